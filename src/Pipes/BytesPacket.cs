@@ -1,0 +1,42 @@
+// Пакет входящих или исходящих данных SSH.
+using System;
+using System.Text;
+
+namespace Pipes {
+internal class BytesPacket : Packet {
+// Байты данных пакета.
+private readonly byte[] data;
+
+// Конструктор, использующий байты, начинающиеся с указанной позиции буфера.
+public BytesPacket(PacketBuffer buffer) : base(ReturnCode.IgnoreData) {
+// Parse errors are reported as a non-fatal protocol error.
+try {
+// прочитать из входного буфера строку байтов
+this.data = buffer.ReadString();
+} catch (Exception x) {
+// ошибка
+throw new SshException(false, PacketType.ProtocolError, "Error while parsing packet.", x);
+}
+}
+
+// Конструктор, заполняющий поля пакета из указанных параметров.
+public BytesPacket(byte[] data) : base(ReturnCode.IgnoreData) {
+this.data = data;
+}
+
+// Конструктор, заполняющий поля пакета из указанных параметров.
+public BytesPacket(string text) : base(ReturnCode.IgnoreData) {
+this.data = Encoding.UTF8.GetBytes(text);
+}
+
+// Заполнить выходной буфер данными пакета
+protected override void WritePayload(PacketBuffer buffer) {
+// Null data is written as a zero uint32, which is an empty string.
+if (this.data != null) {
+buffer.WriteString(this.data);
+return;
+}
+buffer.Write(0);
+}
+}
+}

@@ -1,0 +1,47 @@
+using System;
+using System.Linq;
+using Microsoft.Win32.SafeHandles;
+using System.Security.Principal;
+
+namespace Pipes
+{
+    internal class DataPacket : Packet
+    {
+        private string m_StartLocation;
+        private byte[] m_Chunk;
+
+        /// <summary>
+        /// Reads the fields in the same order WriteBody writes them, path then data; any parse
+        /// failure is reported as a protocol error.
+        /// </summary>
+        public DataPacket(PacketBuffer buffer)
+            : base(ReturnCode.Data)
+        {
+            try
+            {
+                this.m_StartLocation = buffer.ExtractString();
+                this.m_Chunk = buffer.ExtractBytes();
+            }
+            catch (Exception x)
+            {
+                throw new SshException(false, PacketType.ProtocolError, "Error while parsing packet.", x);
+            }
+        }
+
+        public DataPacket(string remotePath, byte[] chunk)
+            : base(ReturnCode.Data)
+        {
+            this.m_StartLocation = remotePath;
+            this.m_Chunk = chunk;
+        }
+
+        /// <summary>
+        /// Field order here must match the parsing constructor.
+        /// </summary>
+        protected override void WriteBody(PacketBuffer buffer)
+        {
+            buffer.Append(this.m_StartLocation);
+            buffer.Append(this.m_Chunk);
+        }
+    }
+}

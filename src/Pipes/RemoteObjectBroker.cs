@@ -1,0 +1,91 @@
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+
+namespace Pipes {
+	internal abstract class RemoteObjectBroker : ObjectTracker {
+		private object m_destroyLock = new object();
+		private List<Guid> m_destroyList = new List<Guid>();
+
+		protected RemoteObjectBroker() {
+		}
+
+		public abstract PacketBuffer CreateMessage();
+
+		public abstract byte[] SendMessage(PacketBuffer message);
+
+		/// <summary>
+		/// Pending releases go out after each call's reply, so the finalizer thread never sends on
+		/// its own; a null reply means the link is gone.
+		/// </summary>
+		public byte[] SendWithReleases(PacketBuffer reader) {
+			byte[] buffer = SendMessage(reader);
+			if (buffer == null) {
+				throw new InvalidOperationException("Disconnected.");
+			}
+
+			Guid[] ids;
+			lock (m_destroyLock) {
+				ids = m_destroyList.ToArray();
+				m_destroyList.Clear();
+			}
+
+			if (ids.Length > 0) {
+				var cmd1 = CreateMessage();
+				// Command 2 releases objects: a count, then for each entry a type value of 1 and
+				// the 16-byte id.
+				cmd1.DF(2);
+				cmd1.DF(ids.Length);
+
+				for (int i = 0; i < ids.Length; i++) {
+					cmd1.DF(1);
+					Console.WriteLine("destroying {0}", ids[i]);
+					cmd1.HF(ids[i].ToByteArray());
+				}
+				Console.WriteLine("command 1");
+
+				SendMessage(cmd1);
+			}
+
+			return buffer;
+		}
+
+		protected void SendDisconnect() {
+			var cmd255 = CreateMessage();
+			// Command -1 tells the peer to stop processing requests.
+			cmd255.DF(-1);
+
+			var buffer = SendMessage(cmd255);
+		}
+
+		internal override Guid ObjectIdFor(object proxy) {
+			IPathHolder p = proxy as IPathHolder;
+			if (p == null) {
+				throw new InvalidOperationException("Unsupported object.");
+			}
+			return new Guid(p.W.ToBytes());
+		}
+
+		internal override object ResolveObject(Guid id, Type expectedType) {
+			if (!typeof(IPathHolder).IsAssignableFrom(expectedType)) {
+				throw new InvalidOperationException("Unsupported type.");
+			}
+
+			var p = new ObjectReference(this, id);
+			// Proxy types must have a constructor, public or not, that takes the ObjectReference.
+			IPathHolder proxy = (IPathHolder)Activator.CreateInstance(expectedType, BindingFlags.CreateInstance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance, null, new object[] { p }, System.Globalization.CultureInfo.InvariantCulture);
+
+			return proxy;
+		}
+
+		/// <summary>
+		/// Can run on the finalizer thread, so the queue is guarded by the lock.
+		/// </summary>
+		internal void ReleaseObject(ObjectReference proxy) {
+			Console.WriteLine("destroy");
+			lock (m_destroyLock) {
+				m_destroyList.Add(proxy.ObjectId);
+			}
+		}
+	}
+}

@@ -1,0 +1,192 @@
+using System;
+using System.Reflection;
+
+namespace Pipes {
+	static class Serializer {
+		public static byte[] Serialize(ObjectTracker resolver, object src) {
+			// Null is written as an empty buffer; Deserialize turns an empty buffer back into
+			// null.
+			if (src == null) {
+				return new byte[0];
+			}
+			PacketBuffer data = new PacketBuffer();
+			if (src.GetType().IsArray) {
+				Array arr = (Array)src;
+				// Top-level arrays are written as a count, then each element; nested arrays are
+				// rejected.
+				data.DF(arr.Length);
+				for (int i = 0; i < arr.Length; i++) {
+					Object item = arr.GetValue(i);
+					WriteValue(data, item, resolver);
+
+				}
+			} else {
+				WriteValue(data, src, resolver);
+			}
+			return data.M();
+		}
+
+		static void WriteValue(PacketBuffer data, object src, ObjectTracker resolver) {
+			if (src == null) {
+				// A null element is written as an empty block.
+				data.IF(new byte[0]);
+				return;
+			}
+			var srcType = src.GetType();
+			if (srcType.IsArray) {
+				throw new InvalidOperationException("Unexpected array type.");
+			}
+			if (srcType == typeof(string)) {
+				data.DF((string)src);
+			} else if (srcType.IsValueType) {
+				if (src is bool) {
+					data.DF((bool)src ? 1 : 0);
+				} else if (src is byte) {
+					data.DF((byte)src);
+				} else if (src is Int16) {
+					data.DF((int)(Int16)src);
+				} else if (src is Int32) {
+					data.DF((Int32)src);
+				} else if (src is Int64) {
+					data.DF((Int64)src);
+				} else if (src is DateTime) {
+					// DateTime is sent as UTC ticks and read back with a Utc kind, so local
+					// offsets survive the round trip.
+					data.DF(((DateTime)src).ToUniversalTime().Ticks);
+				} else if (src is TimeSpan) {
+					data.DF(((TimeSpan)src).Ticks);
+				} else {
+					throw new InvalidOperationException("Unsupported type.");
+				}
+			} else if (typeof(IDataObject).IsAssignableFrom(srcType) || HasByValueAttribute(srcType)) {
+				foreach (var field in srcType.GetFields()) {
+					object value = field.GetValue(src);
+					byte[] buffer = Serialize(resolver, value);
+					data.DF(field.Name);
+					data.IF(buffer);
+				}
+				foreach (PropertyInfo prop in srcType.GetProperties()) {
+					if (prop.CanWrite && prop.CanWrite) {
+						object value = prop.GetValue(src, null);
+						byte[] buffer = Serialize(resolver, value);
+						data.DF(prop.Name);
+						data.IF(buffer);
+					}
+				}
+				data.DF("");
+			} else {
+				// Any other reference type is sent by Guid only, and the object stays with the
+				// sender.
+				Guid id = resolver.ObjectIdFor(src);
+				data.IF(id.ToByteArray());
+			}
+		}
+
+		public static object Deserialize(ObjectTracker resolver, Type destType, byte[] buffer) {
+			if (buffer.Length == 0) {
+				return null;
+			}
+			object ret;
+			var src = new PacketBuffer(buffer);
+			if (destType.IsArray) {
+				int count = src.GF();
+				destType = destType.GetElementType();
+				Array dst = Array.CreateInstance(destType, count);
+				ret = dst;
+				for (int i = 0; i < dst.Length; i++) {
+					Object item = ReadValue(src, resolver, destType);
+					dst.SetValue(item, i);
+				}
+			} else {
+				ret = ReadValue(src, resolver, destType);
+			}
+			return ret;
+		}
+
+		static object ReadValue(PacketBuffer data, ObjectTracker resolver, Type destType) {
+			if (destType.IsArray) {
+				throw new InvalidOperationException("Unexpected array type.");
+			}
+			if (destType == typeof(string)) {
+				return data.EF(false);
+			}
+			if (destType.IsValueType) {
+				if (destType == typeof(bool)) {
+					return data.GF() != 0;
+				}
+				if (destType == typeof(byte)) {
+					return data.Z();
+				}
+				if (destType == typeof(Int16)) {
+					// Int16 travels as a 32-bit value and is truncated on read.
+					return (Int16)data.GF();
+				}
+				if (destType == typeof(Int32)) {
+					return data.GF();
+				}
+				if (destType == typeof(Int64)) {
+					return data.PF();
+				}
+				if (destType == typeof(DateTime)) {
+					return new DateTime(data.PF(), DateTimeKind.Utc);
+				}
+				if (destType == typeof(TimeSpan)) {
+					return new TimeSpan(data.PF());
+				}
+				throw new InvalidOperationException("Unsuported type.");
+			} else if (typeof(IDataObject).IsAssignableFrom(destType) || HasByValueAttribute(destType)) {
+				// By-value types need a public parameterless constructor.
+				object m = Activator.CreateInstance(destType);
+				while (true) {
+					string fieldName = data.EF();
+					if (fieldName.Length == 0) {
+						break;
+					}
+					var buffer = data.UF();
+					// Names that match no field or writable property are skipped, so either side
+					// can have extra members.
+					var m1 = destType.GetField(fieldName);
+					if (m1 != null) {
+						object value = Deserialize(resolver, m1.FieldType, buffer);
+						m1.SetValue(m, value);
+					} else {
+						var m2 = destType.GetProperty(fieldName);
+						if (m2 != null) {
+							if (m2.CanWrite && m2.CanWrite) {
+								MethodInfo getMethod = m2.GetGetMethod();
+								object value = Deserialize(resolver, getMethod.ReturnType, buffer);
+								m2.SetValue(m, value, null);
+							}
+						}
+					}
+				}
+				return m;
+			} else {
+				byte[] buffer = data.UF();
+				if (buffer == null) {
+					return null;
+				}
+				// Object references must be exactly 16 bytes, the size of a Guid.
+				if (buffer.Length != 16) {
+					throw new InvalidOperationException("Bad block length.");
+				}
+				Guid id = new Guid(buffer);
+				return resolver.ResolveObject(id, destType);
+			}
+		}
+
+		public static bool HasByValueAttribute(Type type) {
+			// Inherited ByValue attributes count, and only one set to true makes the type
+			// by-value.
+			foreach (object attr in type.GetCustomAttributes(typeof(ByValueAttribute), true)) {
+				ByValueAttribute s = attr as ByValueAttribute;
+				if (s != null) {
+					if (s.ByValue) {
+						return true;
+					}
+				}
+			}
+			return false;
+		}
+	}
+}

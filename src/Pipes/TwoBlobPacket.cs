@@ -1,0 +1,105 @@
+using System; 
+
+namespace Pipes 
+
+{ 
+
+	/// <summary>
+	/// The body is two length-prefixed strings, key then value, and is always sent with the
+	/// Exchange code.
+	/// </summary>
+	internal class TwoBlobPacket: Packet 
+
+	{ 
+
+		private readonly byte[] _keyBlob; 
+
+		private readonly byte[] _valueBlob; 
+
+ 
+		public TwoBlobPacket(PacketBuffer packet) : 
+
+			base(ReturnCode.Exchange) 
+		{ 
+			try 
+
+			{ 
+
+				_keyBlob         = packet.GetString(); 
+
+				_valueBlob       = packet.GetString(); 
+
+			} 
+
+			catch (Exception ex) 
+
+			{ 
+
+				throw new SshException(false, PacketType.ProtocolError, "Error while parsing packet.", ex); 
+
+			} 
+
+		} 
+
+ 
+
+		public TwoBlobPacket(byte[] key, byte[] value ) : 
+
+			base(ReturnCode.Exchange) 
+
+		{ 
+
+			_keyBlob         = key; 
+
+			_valueBlob       = value; 
+
+		} 
+
+ 
+
+		protected override void WriteBody(PacketBuffer result) 
+
+		{ 
+
+			// The order must match the parsing constructor.
+			result.PutString(_keyBlob); 
+
+			result.PutString(_valueBlob); 
+
+		} 
+
+ 
+
+		public byte[] KeyBlob 
+
+		{ 
+
+			get 
+
+			{ 
+
+				return _keyBlob; 
+
+			} 
+
+		} 
+
+ 
+
+		public byte[] ValueBlob 
+
+		{ 
+
+			get 
+
+			{ 
+
+				return _valueBlob; 
+
+			} 
+
+		} 
+
+	} 
+
+} 
