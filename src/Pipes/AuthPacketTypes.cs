@@ -30,7 +30,7 @@ namespace Pipes
 
 			{ 
 
-				_data = packet.GetString(); 
+				_data = packet.ReadMPIntAsByteArray(); 
 
 			} 
 
@@ -66,7 +66,7 @@ namespace Pipes
 
 		{ 
 
-			result.PutString(_data); 
+			result.WriteMPInt(_data); 
 
 		} 
 
@@ -180,13 +180,13 @@ namespace Pipes
 
 			{ 
 
-				_first  = packet.GetBlob(); 
+				_first  = packet.ReadBinaryString(); 
 
 				// The middle field is read as a string, not a blob, so the two encodings must not
 				// be swapped here or in WriteBody.
-				_second = packet.GetString(); 
+				_second = packet.ReadMPIntAsByteArray(); 
 
-				_third  = packet.GetBlob(); 
+				_third  = packet.ReadBinaryString(); 
 
 			} 
 
@@ -222,11 +222,11 @@ namespace Pipes
 
 		{ 
 
-			result.PutBlob(_first); 
+			result.WriteString(_first); 
 
-			result.PutString(_second); 
+			result.WriteMPInt(_second); 
 
-			result.PutBlob(_third); 
+			result.WriteString(_third); 
 
 		} 
 

@@ -12,7 +12,7 @@ public BytesPacket(PacketBuffer buffer) : base(ReturnCode.IgnoreData) {
 // Parse errors are reported as a non-fatal protocol error.
 try {
 // прочитать из входного буфера строку байтов
-this.data = buffer.ReadString();
+this.data = buffer.ReadBinaryString();
 } catch (Exception x) {
 // ошибка
 throw new SshException(false, PacketType.ProtocolError, "Error while parsing packet.", x);
@@ -30,13 +30,13 @@ this.data = Encoding.UTF8.GetBytes(text);
 }
 
 // Заполнить выходной буфер данными пакета
-protected override void WritePayload(PacketBuffer buffer) {
+protected override void WriteBody(PacketBuffer buffer) {
 // Null data is written as a zero uint32, which is an empty string.
 if (this.data != null) {
 buffer.WriteString(this.data);
 return;
 }
-buffer.Write(0);
+buffer.WriteInt32(0);
 }
 }
 }

@@ -130,8 +130,8 @@ namespace Pipes {
 				foreach (ChannelHandler channel in m_channelsById.Values) {
 					// Reserved slots still hold null and are skipped.
 					if (channel != null) {
-						m_processor.Log(LogLevel.Verbose, string.Format("Shutting down channel {0}.", channel.AF));
-						channel.CF();
+						m_processor.Log(LogLevel.Verbose, string.Format("Shutting down channel {0}.", channel.Id));
+						channel.Close();
 					}
 				}
 				// Runs under the lock, so no channel can be added or removed while shutdown is in
@@ -147,7 +147,7 @@ namespace Pipes {
 		/// <param name="userName">User name.</param>
 		/// <returns>Session events.</returns>
 		internal ISessionEvents OpenChannel(string serviceName, string userName) {
-			return m_session.Connect(serviceName, userName);
+			return m_session.Connect(userName, serviceName);
 		}
 	}
 }

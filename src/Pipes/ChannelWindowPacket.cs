@@ -104,11 +104,11 @@ namespace Pipes
 
 				{ 
 
-					_min          = packet.GetInt32(); 
+					_min          = packet.ReadInt32(); 
 
-					_preferred    = packet.GetInt32(); 
+					_preferred    = packet.ReadInt32(); 
 
-					_max          = packet.GetInt32(); 
+					_max          = packet.ReadInt32(); 
 
 				} 
 
@@ -116,7 +116,7 @@ namespace Pipes
 
 				{ 
 
-					_preferred    = packet.GetInt32(); 
+					_preferred    = packet.ReadInt32(); 
 					// Bounds are derived from the preferred size: 1024 gives 512..2048, 256 gives
 					// 256..2048, and 4096 gives 512..4096.
 					_min          = Math.Min(512,  _preferred); 
@@ -166,17 +166,17 @@ namespace Pipes
 
 			if (_packetType != ReturnCode.Request) 
 
-				result.PutInt32(_min); 
+				result.WriteInt32(_min); 
 
  
 
-			result.PutInt32(_preferred); 
+			result.WriteInt32(_preferred); 
 
  
 
 			if (_packetType != ReturnCode.Request) 
 
-				result.PutInt32(_max); 
+				result.WriteInt32(_max); 
 
 		} 
 

@@ -31,7 +31,7 @@ namespace Pipes {
 
 
 		public int Read(byte[] array, int offset, int count) {
-			Arguments.W(array, offset, count);
+			Arguments.VerifyBounds(array, offset, count);
 
 			if (count == 0) {
 				return 0;
@@ -56,7 +56,7 @@ namespace Pipes {
 		}
 
 		public void Write(byte[] array, int offset, int count) {
-			Arguments.W(array, offset, count);
+			Arguments.VerifyBounds(array, offset, count);
 			if (count == 0) {
 				return;
 			}

@@ -90,7 +90,7 @@ namespace Pipes {
 					try {
 						// All these messages begin with the recipient channel id; an unknown id
 						// ends the connection.
-						id = data.GF();
+						id = data.ReadInt32();
 					} catch (Exception error) {
 						throw new SshException(false, PacketType.ProtocolError, "Error while parsing packet.", error);
 					}

@@ -19,8 +19,8 @@ namespace Pipes
         {
             try
             {
-                this.m_StartLocation = buffer.ExtractString();
-                this.m_Chunk = buffer.ExtractBytes();
+                this.m_StartLocation = buffer.ReadString();
+                this.m_Chunk = buffer.ReadBinaryString();
             }
             catch (Exception x)
             {
@@ -40,8 +40,8 @@ namespace Pipes
         /// </summary>
         protected override void WriteBody(PacketBuffer buffer)
         {
-            buffer.Append(this.m_StartLocation);
-            buffer.Append(this.m_Chunk);
+            buffer.WriteString(this.m_StartLocation);
+            buffer.WriteString(this.m_Chunk);
         }
     }
 }

@@ -23,7 +23,7 @@ namespace Pipes {
 		/// Sends the packet.
 		/// </summary>
 		/// <param name="data">Packet data.</param>
-		protected override void HandlePayload(PacketBuffer data) {
+		protected override void WriteBody(PacketBuffer data) {
 		}
 	}
 }

@@ -34,7 +34,7 @@ throw new SshException(false, PacketType.ProtocolError, "Broken packet - zero le
 // Adds the 4 length bytes; the total must be a whole number of cipher blocks. Example: a length of
 // 28 becomes 32, which is valid with 16-byte blocks.
 length += 4;
-if (length % this.CipherBlockSize != 0) {
+if (length % this.BlockSize != 0) {
 throw new SshException(false, PacketType.ProtocolError, "Broken packet - not a multiple of block length");
 }
 int padding = buffer[4];

@@ -13,7 +13,7 @@ namespace Pipes
         Buffers _group;
         byte[] _sharedSecret;
         byte[] _exchangeHash;
-        GroupSizeRequest _request;
+        ChannelWindowPacket _request;
 
         /// <summary>
         /// Create a key exchange that uses the specified fixed group.
@@ -61,17 +61,17 @@ namespace Pipes
                 switch (type)
                 {
                     case ReturnCode.KexDhInit:
-                    case ReturnCode.KexDhGexRequest:
-                        _request = new GroupSizeRequest(packet, type);
+                    case ReturnCode.KexGexRequest:
+                        _request = new ChannelWindowPacket(packet, type);
 
                         // Pick the smallest supported size that satisfies the preferred size.
                         int keySize = 0;
                         for (int size = 512; size <= 1024; size *= 2)
                         {
-                            if (_request.Minimum <= size && size <= _request.Maximum)
+                            if (_request.InitialWindow <= size && size <= _request.MaximumWindow)
                             {
                                 keySize = size;
-                                if (keySize >= _request.Preferred)
+                                if (keySize >= _request.WindowSize)
                                 {
                                     break;
                                 }
@@ -83,8 +83,8 @@ namespace Pipes
                             throw new SshException(true, PacketType.ProtocolError, "Requested key size is not supported.");
                         }
 
-                        _group = _hostInfo.GetGroup(keySize);
-                        var groupPacket = new KeyExchangeRequest(_group.Prime, _group.Generator);
+                        _group = _hostInfo.DeriveKeys(keySize);
+                        var groupPacket = new TwoBlobPacket(_group.Prime, _group.Generator);
                         _session.SendPacket(groupPacket);
                         _state++;
                         return true;
@@ -93,16 +93,16 @@ namespace Pipes
                 throw new SshException(true, PacketType.ProtocolError, "Unexpected packet received.");
             }
 
-            ExchangePacket init;
+            RawPacketBase init;
 
             if (_groupExchange)
             {
-                if (type != ReturnCode.KexDhGexInit)
+                if (type != ReturnCode.KexGexInit)
                 {
                     throw new SshException(true, PacketType.ProtocolError, "Unexpected packet received.");
                 }
 
-                init = new ReceivedServerPacket(packet);
+                init = new RawPacketReply(packet);
             }
             else
             {
@@ -111,13 +111,13 @@ namespace Pipes
                     throw new SshException(true, PacketType.ProtocolError, "Unexpected packet received.");
                 }
 
-                init = new ReceivedClientPacket(packet);
+                init = new RawPacket(packet);
             }
 
             var builder = new ExchangeBuilder();
             builder.SetGroup(_group);
 
-            byte[] clientValue = init.PublicValue;
+            byte[] clientValue = init.Payload;
             _sharedSecret = builder.ComputeSharedSecret(clientValue);
             byte[] serverValue = builder.GetPublicValue();
             byte[] hostKeyBlob = _hostKey.GetBlob();
@@ -132,16 +132,16 @@ namespace Pipes
 
             if (_groupExchange)
             {
-                if (!_request.IsOld)
+                if (!_request.IsCompact)
                 {
-                    hashData.WriteInt32(_request.Minimum);
+                    hashData.WriteInt32(_request.InitialWindow);
                 }
 
-                hashData.WriteInt32(_request.Preferred);
+                hashData.WriteInt32(_request.WindowSize);
 
-                if (!_request.IsOld)
+                if (!_request.IsCompact)
                 {
-                    hashData.WriteInt32(_request.Maximum);
+                    hashData.WriteInt32(_request.MaximumWindow);
                 }
 
                 hashData.WriteMPInt(_group.Prime);
@@ -156,14 +156,14 @@ namespace Pipes
 
             byte[] signature = _hostKey.Sign(ExchangeHash);
 
-            ExchangeOutcome reply;
+            ThreeBlobPacketBase reply;
             if (_groupExchange)
             {
-                reply = new ClientKeyReply(hostKeyBlob, serverValue, signature);
+                reply = new ThreeBlobPacketReply(hostKeyBlob, serverValue, signature);
             }
             else
             {
-                reply = new ServerKeyReply(hostKeyBlob, serverValue, signature);
+                reply = new ThreeBlobPacket(hostKeyBlob, serverValue, signature);
             }
 
             _session.SendPacket(reply);

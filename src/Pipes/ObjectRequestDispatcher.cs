@@ -17,11 +17,11 @@ namespace Pipes {
 			if (!ProcessRequestStream(reader, writer)) {
 				return null;
 			}
-			return writer.M();
+			return writer.ToByteArray();
 		}
 
 		public bool ProcessRequestStream(PacketBuffer reader, PacketBuffer writer) {
-			int cmd = reader.GF();
+			int cmd = reader.ReadInt32();
 			int code;
 			byte[] buffer;
 
@@ -31,14 +31,14 @@ namespace Pipes {
 					return false;
 
 				case 0:
-					byte[] clsIdBuffer = reader.C(16);
-					byte[] idBuffer = reader.C(16);
+					byte[] clsIdBuffer = reader.ReadBytes(16);
+					byte[] idBuffer = reader.ReadBytes(16);
 					Guid clsId = new Guid(clsIdBuffer);
 					Guid methodId = new Guid(idBuffer);
 
-					object r = GetObject(clsId);
 
 					try {
+						object r = GetObject(clsId);
 						// Failures in the call are sent back as code 1 with the exception type and
 						// message instead of being thrown.
 						buffer = Invoke(methodId.ToString(), r, reader);
@@ -54,10 +54,10 @@ namespace Pipes {
 					Console.WriteLine("command 2");
 					// Each release costs one reference; the type value read for each entry is not
 					// used.
-					for (int remaining = reader.GF(); remaining > 0; remaining--) {
-						int type = reader.GF();
+					for (int remaining = reader.ReadInt32(); remaining > 0; remaining--) {
+						int type = reader.ReadInt32();
 
-						byte[] id = reader.C(16);
+						byte[] id = reader.ReadBytes(16);
 						ReleaseObject(new Guid(id));
 					}
 					code = 2;
@@ -71,11 +71,11 @@ namespace Pipes {
 			}
 			// The reply is the code followed by a buffer; with no buffer a zero is written in its
 			// place.
-			writer.DF(code);
+			writer.WriteInt32(code);
 			if (buffer != null) {
-				writer.IF(buffer);
+				writer.WriteString(buffer);
 			} else {
-				writer.DF(0);
+				writer.WriteInt32(0);
 			}
 			return true;
 		}

@@ -18,16 +18,16 @@ public OutboundCipher(OutboundCipher previous, KeyedHashAlgorithm mac, ICryptoTr
 public int EncodePacket(IHandler packet, PacketBuffer buffer, IStreamFactory compressor) {
 // Reserves 4 length bytes and 1 padding-length byte; they are filled in after padding.
 int start = buffer.Position;
-buffer.Write(0);
-buffer.Write((byte)0);
+buffer.WriteInt32(0);
+buffer.WriteByte(0);
 if (compressor != null) {
 try {
-compressor.Compress(packet, buffer);
+compressor.Process(packet, buffer);
 } catch (Exception ex) {
 throw new SshException(false, PacketType.ByApplication, "Error while compressing data packet.", ex);
 }
 } else {
-packet.WriteTo(buffer);
+packet.Handle(buffer);
 }
 int t = buffer.Position - start;
 // The packet length written below uses only 16 bits, and this cap keeps it within that range.
@@ -43,7 +43,7 @@ padding += this.BlockSize;
 if (this.Cipher != null) {
 if (this.PaddingOffset + padding > this.PaddingBuffer.Length) {
 // Random padding is taken from a pooled buffer, which is refilled when it runs short.
-this.PaddingBuffer = CryptoRandom.GetBytes(this.CipherBlockSize * 256);
+this.PaddingBuffer = CryptoRandom.GetBytes(this.BlockSize * 256);
 this.PaddingOffset = 0;
 }
 buffer.WriteBytes(this.PaddingBuffer, this.PaddingOffset, padding);

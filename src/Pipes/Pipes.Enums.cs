@@ -34,6 +34,12 @@ namespace Pipes
     Partial = 3,
     Continue = 4,
     Cancelled = 5,
+    AwaitingVersion = 6,
+    Negotiating = 7,
+    Secure = 8,
+    Disconnecting = 9,
+    Closed = 10,
+    PlainText = 11,
   }
 
   internal enum MessageType
@@ -256,6 +262,9 @@ namespace Pipes
     Signal = 2,
     Timeout = 3,
     Aborted = 4,
+    Closed = 5,
+    Reset = 6,
+    ConnectionClosed = 5,
   }
 
   [Flags]
@@ -273,6 +282,8 @@ namespace Pipes
   {
     Closed = 0,
     Open = 1,
+    Server = 2,
+    Client = 3,
   }
 
   /// <summary>
@@ -296,6 +307,10 @@ namespace Pipes
     KexGexInit = 32,
     KexGexReply = 33,
     KexGexRequest = 34,
+    Request = 30,
+    Exchange = 31,
+    Response = 32,
+    ExchangeReply = 33,
     UserAuthRequest = 50,
     UserAuthFailure = 51,
     UserAuthAccepted = 52,
@@ -303,6 +318,7 @@ namespace Pipes
     UserAuthPasswordChangeRequest = 60,
     UserAuthInfoRequest = 60,
     UserAuthKeyAccepted = 60,
+    Data = 60,
     UserAuthInfoResponse = 61,
     ChannelRequest = 80,
     ServiceAccept = 81,
@@ -338,5 +354,7 @@ namespace Pipes
     public byte[] ServerKey;
     public byte[] ClientIV;
     public byte[] ServerIV;
+    public byte[] Prime;
+    public byte[] Generator;
   }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Net;
 using System.Security.Cryptography;
+using Prilario.Logging;
 
 namespace Pipes
 {
@@ -63,7 +64,7 @@ namespace Pipes
     void WriteBytes(FileTransferHandle handle, byte[] buffer, int offset, int count);
     long Seek(FileTransferHandle handle, SeekOrigin origin, long offset);
     void SetLength(FileTransferHandle handle, long length);
-    void DeleteFile(string path);
+    void CreateDirectory(string path);
     void DeleteDirectory(string path);
     void RemoveFile(string path);
     FileInformation GetEntry(string path);

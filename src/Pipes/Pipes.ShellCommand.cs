@@ -131,7 +131,7 @@ namespace Pipes
       foreach (string argument in this.psi.Arguments)
       {
         string path = this.fileSystem.CombinePath(this.currentPath, argument);
-        this.fileSystem.DeleteFile(path);
+        this.fileSystem.CreateDirectory(path);
       }
     }
 
@@ -339,7 +339,7 @@ namespace Pipes
                 }
                 else
                 {
-                  string p = this.fileSystem.CombinePath(path, "../" + directoryInformation.Filename);
+                  string p = this.fileSystem.CombinePath(path, directoryInformation.Filename);
                   if (!CMRM(p, directoryInformation, verbose, force, recursive))
                     return false;
                 }
@@ -352,7 +352,7 @@ namespace Pipes
         if (recursive || (lastDirectory == null))
           return true;
 
-        path = this.fileSystem.CombinePath(path, "../" + lastDirectory.Filename);
+        path = this.fileSystem.CombinePath(path, lastDirectory.Filename);
         fileInformation = lastDirectory;
       }
 

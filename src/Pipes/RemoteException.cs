@@ -15,8 +15,8 @@ namespace Pipes {
 				return new RemoteException("Invalid response code.", null);
 			}
 			var data = new PacketBuffer(buffer);
-			string type = data.EF();
-			string message = data.EF();
+			string type = data.ReadString();
+			string message = data.ReadString();
 			Type t = FindExceptionType(type);
 			// Only exception types from this assembly or the core library are rebuilt; anything
 			// else becomes a RemoteException carrying the message.
@@ -41,9 +41,9 @@ namespace Pipes {
 
 		public static byte[] ToResponse(Exception error) {
 			PacketBuffer data = new PacketBuffer();
-			data.DF(error.GetType().FullName);
-			data.DF(error.Message);
-			return data.M();
+			data.WriteString(error.GetType().FullName);
+			data.WriteString(error.Message);
+			return data.ToByteArray();
 		}
 	}
 }

@@ -34,13 +34,13 @@ namespace Pipes {
 				var cmd1 = CreateMessage();
 				// Command 2 releases objects: a count, then for each entry a type value of 1 and
 				// the 16-byte id.
-				cmd1.DF(2);
-				cmd1.DF(ids.Length);
+				cmd1.WriteInt32(2);
+				cmd1.WriteInt32(ids.Length);
 
 				for (int i = 0; i < ids.Length; i++) {
-					cmd1.DF(1);
+					cmd1.WriteInt32(1);
 					Console.WriteLine("destroying {0}", ids[i]);
-					cmd1.HF(ids[i].ToByteArray());
+					cmd1.WriteBytes(ids[i].ToByteArray());
 				}
 				Console.WriteLine("command 1");
 
@@ -53,7 +53,7 @@ namespace Pipes {
 		protected void SendDisconnect() {
 			var cmd255 = CreateMessage();
 			// Command -1 tells the peer to stop processing requests.
-			cmd255.DF(-1);
+			cmd255.WriteInt32(-1);
 
 			var buffer = SendMessage(cmd255);
 		}
@@ -63,7 +63,7 @@ namespace Pipes {
 			if (p == null) {
 				throw new InvalidOperationException("Unsupported object.");
 			}
-			return new Guid(p.W.ToBytes());
+			return new Guid(p.Reference.ToBytes());
 		}
 
 		internal override object ResolveObject(Guid id, Type expectedType) {

@@ -14,7 +14,7 @@ namespace Pipes {
 				Array arr = (Array)src;
 				// Top-level arrays are written as a count, then each element; nested arrays are
 				// rejected.
-				data.DF(arr.Length);
+				data.WriteInt32(arr.Length);
 				for (int i = 0; i < arr.Length; i++) {
 					Object item = arr.GetValue(i);
 					WriteValue(data, item, resolver);
@@ -23,13 +23,13 @@ namespace Pipes {
 			} else {
 				WriteValue(data, src, resolver);
 			}
-			return data.M();
+			return data.ToByteArray();
 		}
 
 		static void WriteValue(PacketBuffer data, object src, ObjectTracker resolver) {
 			if (src == null) {
 				// A null element is written as an empty block.
-				data.IF(new byte[0]);
+				data.WriteString(new byte[0]);
 				return;
 			}
 			var srcType = src.GetType();
@@ -37,24 +37,24 @@ namespace Pipes {
 				throw new InvalidOperationException("Unexpected array type.");
 			}
 			if (srcType == typeof(string)) {
-				data.DF((string)src);
+				data.WriteString((string)src);
 			} else if (srcType.IsValueType) {
 				if (src is bool) {
-					data.DF((bool)src ? 1 : 0);
+					data.WriteInt32((bool)src ? 1 : 0);
 				} else if (src is byte) {
-					data.DF((byte)src);
+					data.WriteByte((byte)src);
 				} else if (src is Int16) {
-					data.DF((int)(Int16)src);
+					data.WriteInt32((int)(Int16)src);
 				} else if (src is Int32) {
-					data.DF((Int32)src);
+					data.WriteInt32((Int32)src);
 				} else if (src is Int64) {
-					data.DF((Int64)src);
+					data.WriteInt64((Int64)src);
 				} else if (src is DateTime) {
 					// DateTime is sent as UTC ticks and read back with a Utc kind, so local
 					// offsets survive the round trip.
-					data.DF(((DateTime)src).ToUniversalTime().Ticks);
+					data.WriteInt64(((DateTime)src).ToUniversalTime().Ticks);
 				} else if (src is TimeSpan) {
-					data.DF(((TimeSpan)src).Ticks);
+					data.WriteInt64(((TimeSpan)src).Ticks);
 				} else {
 					throw new InvalidOperationException("Unsupported type.");
 				}
@@ -62,23 +62,23 @@ namespace Pipes {
 				foreach (var field in srcType.GetFields()) {
 					object value = field.GetValue(src);
 					byte[] buffer = Serialize(resolver, value);
-					data.DF(field.Name);
-					data.IF(buffer);
+					data.WriteString(field.Name);
+					data.WriteString(buffer);
 				}
 				foreach (PropertyInfo prop in srcType.GetProperties()) {
 					if (prop.CanWrite && prop.CanWrite) {
 						object value = prop.GetValue(src, null);
 						byte[] buffer = Serialize(resolver, value);
-						data.DF(prop.Name);
-						data.IF(buffer);
+						data.WriteString(prop.Name);
+						data.WriteString(buffer);
 					}
 				}
-				data.DF("");
+				data.WriteString("");
 			} else {
 				// Any other reference type is sent by Guid only, and the object stays with the
 				// sender.
 				Guid id = resolver.ObjectIdFor(src);
-				data.IF(id.ToByteArray());
+				data.WriteString(id.ToByteArray());
 			}
 		}
 
@@ -89,7 +89,7 @@ namespace Pipes {
 			object ret;
 			var src = new PacketBuffer(buffer);
 			if (destType.IsArray) {
-				int count = src.GF();
+				int count = src.ReadInt32();
 				destType = destType.GetElementType();
 				Array dst = Array.CreateInstance(destType, count);
 				ret = dst;
@@ -108,41 +108,41 @@ namespace Pipes {
 				throw new InvalidOperationException("Unexpected array type.");
 			}
 			if (destType == typeof(string)) {
-				return data.EF(false);
+				return data.ReadString();
 			}
 			if (destType.IsValueType) {
 				if (destType == typeof(bool)) {
-					return data.GF() != 0;
+					return data.ReadInt32() != 0;
 				}
 				if (destType == typeof(byte)) {
-					return data.Z();
+					return data.ReadByte();
 				}
 				if (destType == typeof(Int16)) {
 					// Int16 travels as a 32-bit value and is truncated on read.
-					return (Int16)data.GF();
+					return (Int16)data.ReadInt32();
 				}
 				if (destType == typeof(Int32)) {
-					return data.GF();
+					return data.ReadInt32();
 				}
 				if (destType == typeof(Int64)) {
-					return data.PF();
+					return data.ReadInt64();
 				}
 				if (destType == typeof(DateTime)) {
-					return new DateTime(data.PF(), DateTimeKind.Utc);
+					return new DateTime(data.ReadInt64(), DateTimeKind.Utc);
 				}
 				if (destType == typeof(TimeSpan)) {
-					return new TimeSpan(data.PF());
+					return new TimeSpan(data.ReadInt64());
 				}
 				throw new InvalidOperationException("Unsuported type.");
 			} else if (typeof(IDataObject).IsAssignableFrom(destType) || HasByValueAttribute(destType)) {
 				// By-value types need a public parameterless constructor.
 				object m = Activator.CreateInstance(destType);
 				while (true) {
-					string fieldName = data.EF();
+					string fieldName = data.ReadString();
 					if (fieldName.Length == 0) {
 						break;
 					}
-					var buffer = data.UF();
+					var buffer = data.ReadBinaryString();
 					// Names that match no field or writable property are skipped, so either side
 					// can have extra members.
 					var m1 = destType.GetField(fieldName);
@@ -162,8 +162,8 @@ namespace Pipes {
 				}
 				return m;
 			} else {
-				byte[] buffer = data.UF();
-				if (buffer == null) {
+				byte[] buffer = data.ReadBinaryString();
+				if (buffer.Length == 0) {
 					return null;
 				}
 				// Object references must be exactly 16 bytes, the size of a Guid.

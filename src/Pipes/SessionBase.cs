@@ -538,7 +538,7 @@ this.inBuffer.Length = this.inBuffer.Position + payloadLength;
 PacketBuffer data;
 if (this.decompressor != null) {
 try {
-data = this.decompressor.Decompress(this.inBuffer);
+data = this.decompressor.Transform(this.inBuffer);
 } catch (Exception ex) {
 throw new SshException(true, PacketType.CompressionError, "Error while decompressing data packet.", ex);
 }
@@ -591,7 +591,7 @@ throw new SshException(true, PacketType.ProtocolError, "No authentication in pro
 if (this.keyExchange != null) {
 throw new SshException(true, PacketType.ProtocolError, "Authentication protocol packet received while negotiation was in progress.");
 }
-if (!this.authentication.HandlePacket(code, data)) {
+if (!this.authentication.ProcessPacket(code, data)) {
 this.OnAuthenticated();
 }
 return true;
@@ -602,7 +602,7 @@ throw new SshException(true, PacketType.ProtocolError, "No service started yet."
 if (this.keyExchange != null) {
 throw new SshException(true, PacketType.ProtocolError, "Connection protocol packet received while negotiation was in progress.");
 }
-this.service.HandlePacket(code, data);
+this.service.DispatchPacket(code, data);
 return true;
 }
 } catch (Exception ex) {
@@ -635,7 +635,7 @@ return false;
 case ReturnCode.Unimplemented:
 new UnimplementedMessage(data);
 throw new SshException(false, PacketType.ByApplication, "Not implemented by the remote end.");
-case ReturnCode.Debug:
+case ReturnCode.DebugMessage:
 new IgnoreMessage(data);
 break;
 case ReturnCode.ServiceRequest:
@@ -662,7 +662,7 @@ case ReturnCode.ServiceAccept:
 if (this.authentication == null) {
 throw new SshException(true, PacketType.ProtocolError, "No authentication in progress.");
 }
-this.authentication.HandlePacket(code, data);
+this.authentication.ProcessPacket(code, data);
 break;
 case ReturnCode.KexInit:
 if (this.remoteInit != null) {
@@ -750,13 +750,13 @@ this.authentication.Start();
 
 private void OnAuthenticated() {
 lock (this.syncRoot) {
-this.service = this.authentication.CreateService();
+this.service = this.authentication.CreateSession();
 this.authentication = null;
 }
 if (this.kind == ChannelState.Server) {
 this.Log(LogLevel.Info, "Authenticated as '{0}' for '{1}'.", this.service.User.Name, this.service.ServiceName);
 }
-this.service.Start(this);
+this.service.SetTransport(this);
 try {
 if (Authenticated != null) {
 Authenticated(this, EventArgs.Empty);
@@ -876,7 +876,7 @@ this.state = ReplyKind.Closed;
 this.socket.Disconnect();
 this.timer.Dispose();
 if (this.service != null) {
-this.service.Close();
+this.service.CloseAllChannels();
 }
 }
 } catch (Exception ex) {

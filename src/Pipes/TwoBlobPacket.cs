@@ -25,9 +25,9 @@ namespace Pipes
 
 			{ 
 
-				_keyBlob         = packet.GetString(); 
+				_keyBlob         = packet.ReadMPIntAsByteArray(); 
 
-				_valueBlob       = packet.GetString(); 
+				_valueBlob       = packet.ReadMPIntAsByteArray(); 
 
 			} 
 
@@ -62,9 +62,9 @@ namespace Pipes
 		{ 
 
 			// The order must match the parsing constructor.
-			result.PutString(_keyBlob); 
+			result.WriteMPInt(_keyBlob); 
 
-			result.PutString(_valueBlob); 
+			result.WriteMPInt(_valueBlob); 
 
 		} 
 

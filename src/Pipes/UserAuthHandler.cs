@@ -25,7 +25,7 @@ namespace Pipes {
 			m_host = host;
 			// The attempt limit comes from the host; zero or a negative value means practically
 			// unlimited, capped at Int16.MaxValue.
-			m_users = users.R();
+			m_users = users.GetProtocol();
 			m_attempts = host.SD;
 			if (m_attempts <= 0) {
 				m_attempts = Int16.MaxValue;
@@ -55,7 +55,7 @@ namespace Pipes {
 		/// </summary>
 		/// <returns>The service for the authenticated user.</returns>
 		public override ConnectionService CreateSession() {
-			return m_host.AD(m_serviceName, m_session);
+			return m_host.AD(m_userName, m_session);
 		}
 
 		/// <summary>
@@ -97,12 +97,12 @@ namespace Pipes {
 				m_userName = packet.PD;
 				m_serviceName = packet.OV;
 				if (m_iterator != null) {
-					m_iterator.U();
+					m_iterator.Cancel();
 					m_iterator = null;
 				}
 			}
 
-			if (!m_users.D(m_serviceName, m_userName)) {
+			if (!m_users.IsAllowed(m_userName, m_serviceName)) {
 				throw new SshException(true, PacketType.ServiceNotAvailable, "Unsupported service.");
 			}
 
@@ -137,14 +137,14 @@ namespace Pipes {
 					// continues with the new password.
 					if (packet.BD != null) {
 						var passwordNew = new PasswordCredential(packet.BD);
-						if (!m_users.M(m_userName, password, passwordNew)) {
+						if (!m_users.ChangePassword(m_userName, password, passwordNew)) {
 							RejectAttempt();
 							return true;
 						}
 						m_host.Log(LogLevel.Info, "Password changed for '{0}'.", new object[] { m_userName });
 						password = passwordNew;
 					}
-					m_session = m_users.T(m_serviceName, m_userName, password);
+					m_session = m_users.Authenticate(m_userName, m_serviceName, password);
 					if (m_session == null) {
 						m_host.Log(LogLevel.Info, "Invalid password for '{0}'.", new object[] { m_userName });
 						RejectAttempt();
@@ -154,7 +154,7 @@ namespace Pipes {
 					return false;
 
 				case "keyboard-interactive":
-					m_iterator = m_users.L(m_serviceName, m_userName);
+					m_iterator = m_users.CreateAuthenticator(m_userName, m_serviceName);
 					if (m_iterator == null) {
 						// When the user store supplies no prompt sequence, a single "Password: "
 						// prompt is used.
@@ -178,7 +178,7 @@ namespace Pipes {
 						throw new SshException(true, PacketType.ProtocolError, "Unexpected key algorithm.");
 					}
 					signature = packet.KD;
-					if (!m_users.I(m_serviceName, m_userName, key.Key)) {
+					if (!m_users.CanAuthenticate(m_userName, m_serviceName, key.Key)) {
 						// A probe without a signature does not use up an attempt; only a signed
 						// request for an unknown key counts.
 						if (signature != null) {
@@ -200,27 +200,27 @@ namespace Pipes {
 					// in this exact order; a change in any field or in the order makes every
 					// signature fail.
 					data = new PacketBuffer();
-					data.IF(m_host.SessionIdentifier);
+					data.WriteString(m_host.SessionIdentifier);
 					// 50 is the user-auth request message number, written as part of the signed
 					// data.
-					data.DF((byte)50);
-					data.DF(m_userName);
-					data.DF(m_serviceName);
-					data.DF(packet.MD);
+					data.WriteByte((byte)50);
+					data.WriteString(m_userName);
+					data.WriteString(m_serviceName);
+					data.WriteString(packet.MD);
 					// The true flag stands for "signature present", as in the request that was
 					// signed.
-					data.DF(true);
-					data.DF(packet.UD);
-					data.IF(hache);
+					data.WriteBoolean(true);
+					data.WriteString(packet.UD);
+					data.WriteString(hache);
 
-					signedData = data.M();
-					if (!key.Key.PF(signedData, HashKind.Sha1, signature)) {
+					signedData = data.ToByteArray();
+					if (!key.Key.Verify(signedData, HashKind.Sha1, signature)) {
 						m_host.Log(LogLevel.Info, "Invalid signature of '{0}'.", new object[] { m_userName });
 						RejectAttempt();
 						return true;
 					}
 
-					m_session = m_users.T(m_serviceName, m_userName, key.Key);
+					m_session = m_users.Authenticate(m_userName, m_serviceName, key.Key);
 					if (m_session == null) {
 						m_host.Log(LogLevel.Info, "Unable to authenticate '{0}' using a private key.", new object[] { m_userName });
 						RejectAttempt();
@@ -233,7 +233,7 @@ namespace Pipes {
 				case "none":
 					// "none" succeeds only if the user store accepts the bare socket for this
 					// user; otherwise the client gets the method list and no attempt is used.
-					m_session = m_users.T(m_serviceName, m_userName, m_host.Socket);
+					m_session = m_users.Authenticate(m_userName, m_serviceName, m_host.Socket);
 					if (m_session == null) {
 						SendFailure();
 						return true;
@@ -277,14 +277,14 @@ namespace Pipes {
 		private bool ProcessResponses(KeyboardResponse packet) {
 			// Wrong responses use up an attempt; right responses with no session yet lead to the
 			// next round of prompts.
-			if (!m_iterator.B(packet.XD)) {
+			if (!m_iterator.SetResponses(packet.XD)) {
 				m_host.Log(LogLevel.Info, "Invalid responses for '{0}'.", new object[] { m_userName });
 				RejectAttempt();
 				return true;
 			}
 
 			// A null session means the exchange is not finished, so another prompt is sent.
-			m_session = m_iterator.M();
+			m_session = m_iterator.Complete();
 			if (m_session == null) {
 				SendPrompt();
 			} else {
@@ -301,7 +301,7 @@ namespace Pipes {
 			string name, instruction;
 			string[] prompts;
 			bool[] echos;
-			m_iterator.L(out name, out instruction, out prompts, out echos);
+			m_iterator.GetPrompts(out name, out instruction, out prompts, out echos);
 			m_host.SendPacket(new KeyboardInteractivePrompt(name, instruction, prompts, echos));
 		}
 
@@ -334,7 +334,7 @@ namespace Pipes {
 			/// <param name="instruction">Authentication request instruction.</param>
 			/// <param name="prompts">Prompts.</param>
 			/// <param name="echos">Echos.</param>
-			void IAuthenticator.L(out string name, out string instruction, out string[] prompts, out bool[] echos) {
+			void IAuthenticator.GetPrompts(out string name, out string instruction, out string[] prompts, out bool[] echos) {
 				// Only the first call yields a prompt; later calls return nulls, ending the
 				// sequence after one password.
 				if (m_first) {
@@ -356,7 +356,7 @@ namespace Pipes {
 			/// Returns an authentication session.
 			/// </summary>
 			/// <returns>An authentication session.</returns>
-			IConnector IAuthenticator.M() {
+			IConnector IAuthenticator.Complete() {
 				return m_session;
 			}
 
@@ -365,14 +365,14 @@ namespace Pipes {
 			/// </summary>
 			/// <param name="responses">Responses.</param>
 			/// <returns><see langword="true"/> if the responses are valid.</returns>
-			bool IAuthenticator.B(string[] responses) {
+			bool IAuthenticator.SetResponses(string[] responses) {
 				// Exactly one answer is accepted, and only while no session has been established
 				// yet.
 				if (responses.Length != 1 || m_session != null) {
 					return false;
 				}
 				string password = responses[0];
-				m_session = m_users.T(m_serviceName, m_userName, new PasswordCredential(new SecretString(password)));
+				m_session = m_users.Authenticate(m_userName, m_serviceName, new PasswordCredential(new SecretString(password)));
 				bool valid = (m_session != null);
 				return valid;
 			}
@@ -381,7 +381,7 @@ namespace Pipes {
 			/// Clears the session when the exchange is abandoned because the user or service
 			/// changed.
 			/// </summary>
-			void IAuthenticator.U() {
+			void IAuthenticator.Cancel() {
 				m_session = null;
 			}
 		}

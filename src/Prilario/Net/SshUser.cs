@@ -56,7 +56,7 @@ namespace Prilario.Net
 			_name = name; 
 
 			// A null password marks the account as a Windows logon, and
-			// GetRoot(PasswordCredentials) branches on it.
+			// GetRoot(PasswordCredential) branches on it.
 			_password = null; 
 
 			_virtualRoot = virtualRoot; 
@@ -258,7 +258,7 @@ namespace Prilario.Net
 
  
 
-		internal FileAccessContext GetRoot( PasswordCredentials data ) 
+		internal FileAccessContext GetRoot( PasswordCredential data ) 
 
 		{ 
 
@@ -268,7 +268,7 @@ namespace Prilario.Net
 
 			{ 
 
-				ImpersonatedUser logon = ImpersonatedUser.Logon(_name, data.Password.GetString()); 
+				ImpersonatedUser logon = PasswordLogon(data.Password.GetString()); 
 				if (logon == null) 
 					return null; 
 				string user = logon.Name; 
@@ -285,7 +285,7 @@ namespace Prilario.Net
  
 
  
-			if ( !data.CheckPassword( new PasswordCredentials( new Password(_password) ) ) ) 
+			if ( !data.CheckPassword( new PasswordCredential( new SecretString(_password) ) ) ) 
 
 				return null; 
 
@@ -295,6 +295,21 @@ namespace Prilario.Net
 		} 
 
  
+
+		/// <summary>
+		/// Returns the root of this Windows account when the identity names it; otherwise null.
+		/// </summary>
+		internal FileAccessContext GetRoot( System.Security.Principal.WindowsIdentity identity )
+		{
+			// The identity name is qualified, such as "DOMAIN\name"; only the part after the
+			// backslash is compared with the account name.
+			string cat = identity.Name.Substring(identity.Name.IndexOf('\\') + 1);
+			if (_password != null || !String.Equals(_name, cat, StringComparison.OrdinalIgnoreCase))
+				return null;
+
+			return new FileAccessContext( new UserFileSystemRoot(this, cat) );
+		}
+
 	} 
 
 }

@@ -1,0 +1,114 @@
+namespace Pipes {
+	/// <summary>
+	/// SSH_MSG_GLOBAL_REQUEST: the request name and whether a reply is wanted.
+	/// </summary>
+	internal class ChannelRequest {
+		public readonly string Name;
+		public readonly bool TH;
+
+		public ChannelRequest(PacketBuffer data) {
+			Name = data.ReadString();
+			TH = data.ReadBoolean();
+		}
+	}
+
+	/// <summary>
+	/// SSH_MSG_REQUEST_SUCCESS, with no request-specific data.
+	/// </summary>
+	internal class ChannelSuccessMessage : Packet {
+		public ChannelSuccessMessage() : base(ReturnCode.ServiceAccept) {
+		}
+
+		protected override void WriteBody(PacketBuffer packet) {
+		}
+	}
+
+	/// <summary>
+	/// SSH_MSG_CHANNEL_OPEN: channel type (LH), sender channel (PH), initial window and maximum packet.
+	/// </summary>
+	internal class ChannelOpenRequest {
+		public readonly string LH;
+		public readonly int PH;
+		public readonly uint WindowSize;
+		public readonly int MaximumPacket;
+
+		public ChannelOpenRequest(PacketBuffer data) {
+			LH = data.ReadString();
+			PH = data.ReadInt32();
+			WindowSize = (uint)data.ReadInt32();
+			MaximumPacket = data.ReadInt32();
+		}
+	}
+
+	internal class ChannelOpenConfirmation : Packet {
+		/// <summary>
+		/// The largest data packet this side takes.
+		/// </summary>
+		public const int MaximumPacket = 32768;
+		public readonly int Recipient;
+		public readonly int Sender;
+		public readonly int WindowSize;
+
+		public ChannelOpenConfirmation(int recipient, int sender, int windowSize) : base(ReturnCode.UserAuthSuccess) {
+			Recipient = recipient;
+			Sender = sender;
+			WindowSize = windowSize;
+		}
+
+		protected override void WriteBody(PacketBuffer packet) {
+			packet.WriteInt32(Recipient);
+			packet.WriteInt32(Sender);
+			packet.WriteInt32(WindowSize);
+			packet.WriteInt32(MaximumPacket);
+		}
+	}
+
+	internal class ChannelOpenFailure : Packet {
+		private readonly int m_recipient;
+		private readonly AuthLevel m_reason;
+		private readonly string m_description;
+
+		public ChannelOpenFailure(int recipient, AuthLevel reason, string description) : base(ReturnCode.UserAuthPkOk) {
+			m_recipient = recipient;
+			m_reason = reason;
+			m_description = description;
+		}
+
+		protected override void WriteBody(PacketBuffer packet) {
+			packet.WriteInt32(m_recipient);
+			packet.WriteInt32((int)m_reason);
+			packet.WriteString(m_description);
+			packet.WriteString("");
+		}
+	}
+
+	/// <summary>
+	/// A message to a channel of the peer: the recipient channel, then the fields in order (int as
+	/// uint32, string, bool, byte[] as string). Window adjust, data, extended data,
+	/// EOF, CLOSE, requests and their replies.
+	/// </summary>
+	internal class ChannelMessage : Packet {
+		private readonly int m_recipient;
+		private readonly object[] m_fields;
+
+		public ChannelMessage(ReturnCode code, int recipient, params object[] fields) : base(code) {
+			m_recipient = recipient;
+			m_fields = fields;
+		}
+
+		protected override void WriteBody(PacketBuffer packet) {
+			packet.WriteInt32(m_recipient);
+			foreach (object field in m_fields) {
+				if (field is string) {
+					packet.WriteString((string)field);
+				} else if (field is bool) {
+					packet.WriteBoolean((bool)field);
+				} else if (field is byte[]) {
+					packet.WriteString((byte[])field);
+				} else {
+					packet.WriteInt32(System.Convert.ToInt32(field));
+				}
+			}
+		}
+	}
+}

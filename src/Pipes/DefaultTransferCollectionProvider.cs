@@ -1,0 +1,16 @@
+using System.IO;
+
+namespace Pipes {
+	/// <summary>
+	/// The separators of the host file system.
+	/// </summary>
+	internal class DefaultTransferCollectionProvider : IPathInfo {
+		public char DirectorySeparatorChar {
+			get { return Path.DirectorySeparatorChar; }
+		}
+
+		public char VolumeSeparatorChar {
+			get { return Path.VolumeSeparatorChar; }
+		}
+	}
+}

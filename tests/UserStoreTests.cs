@@ -1,0 +1,37 @@
+using System;
+using Prilario.Net;
+using Xunit;
+
+namespace Pipes.Tests {
+	public class UserStoreTests {
+		private static SshUserCollection CreateStore() {
+			var users = new SshUserCollection();
+			users.Add(new SshUser("Alice", "secret", "/tmp"));
+			return users;
+		}
+
+		[Fact]
+		public void LookupIgnoresCase() {
+			var users = CreateStore();
+			Assert.Equal("Alice", users["aLICE"].Name);
+			Assert.Null(users["bob"]);
+		}
+
+		[Fact]
+		public void DuplicateNameInAnotherCaseIsRefused() {
+			var users = CreateStore();
+			Assert.Throws<InvalidOperationException>(() => users.Add(new SshUser("ALICE", "other", "/tmp")));
+			Assert.Equal(1, users.Count);
+		}
+
+		[Theory]
+		[InlineData("alice", "secret", true)]
+		[InlineData("alice", "wrong", false)]
+		[InlineData("bob", "secret", false)]
+		public void PasswordSignIn(string user, string password, bool signedIn) {
+			IProtocol store = CreateStore();
+			IConnector session = store.Authenticate(user, "ssh-connection", new PasswordCredential(new SecretString(password)));
+			Assert.Equal(signedIn, session != null);
+		}
+	}
+}
