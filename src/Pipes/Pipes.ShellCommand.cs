@@ -137,7 +137,7 @@ namespace Pipes
 
     private void MV()
     {
-      if (this.psi.Arguments.Count < 2)
+      if (this.psi.Arguments.Count < (this.psi.GetOption("target-directory") == null ? 2 : 1))
       {
         this.error = "missing operand";
         this.status = 1;
