@@ -40,45 +40,22 @@ namespace Pipes {
 		}
 	}
 
-	internal class ChannelOpenConfirmation : Packet {
+	internal class ChannelOpenConfirmation : ChannelMessage {
 		/// <summary>
 		/// The largest data packet this side takes.
 		/// </summary>
 		public const int MaximumPacket = 32768;
-		public readonly int Recipient;
 		public readonly int Sender;
-		public readonly int WindowSize;
 
-		public ChannelOpenConfirmation(int recipient, int sender, int windowSize) : base(ReturnCode.UserAuthSuccess) {
-			Recipient = recipient;
+		public ChannelOpenConfirmation(int recipient, int sender, int windowSize)
+			: base(ReturnCode.UserAuthSuccess, recipient, sender, windowSize, MaximumPacket) {
 			Sender = sender;
-			WindowSize = windowSize;
-		}
-
-		protected override void WriteBody(PacketBuffer packet) {
-			packet.WriteInt32(Recipient);
-			packet.WriteInt32(Sender);
-			packet.WriteInt32(WindowSize);
-			packet.WriteInt32(MaximumPacket);
 		}
 	}
 
-	internal class ChannelOpenFailure : Packet {
-		private readonly int m_recipient;
-		private readonly AuthLevel m_reason;
-		private readonly string m_description;
-
-		public ChannelOpenFailure(int recipient, AuthLevel reason, string description) : base(ReturnCode.UserAuthPkOk) {
-			m_recipient = recipient;
-			m_reason = reason;
-			m_description = description;
-		}
-
-		protected override void WriteBody(PacketBuffer packet) {
-			packet.WriteInt32(m_recipient);
-			packet.WriteInt32((int)m_reason);
-			packet.WriteString(m_description);
-			packet.WriteString("");
+	internal class ChannelOpenFailure : ChannelMessage {
+		public ChannelOpenFailure(int recipient, AuthLevel reason, string description)
+			: base(ReturnCode.UserAuthPkOk, recipient, (int)reason, description, "") {
 		}
 	}
 
