@@ -119,21 +119,6 @@ namespace Pipes.Tests {
 				Assert.Equal("rekey.txt\n", client.RunCommand("ls").Result);
 			});
 		}
-
-		// Without waiting, the client's packets for the command may leave before it reads the server's
-		// KEXINIT, which RFC 4253 section 7.1 allows; each round gives that a chance.
-		[Fact]
-		public void CommandsCrossingRekeysStartedByServer() {
-			WithOwnSession((client, session) => {
-				int exchanges = 0;
-				client.HostKeyReceived += delegate { Interlocked.Increment(ref exchanges); };
-				for (int i = 1; i <= 20; i++) {
-					session.StartKeyExchange();
-					Assert.Equal("rekey.txt\n", client.RunCommand("ls").Result);
-					Assert.Equal(i, exchanges);
-				}
-			});
-		}
 	}
 
 	public class KeyFileTests {

@@ -332,7 +332,7 @@ namespace Pipes
             }
 
             int i;
-            for (i = 0; i < a_msb; i++)
+            for (i = 0; i <= a_msb; i++)
             {
                 if (!ArrayGreaterEqual(b, x))
                     ArraySub(x, b);
