@@ -588,7 +588,7 @@ case 7:
 if (this.authentication == null) {
 throw new SshException(true, PacketType.ProtocolError, "No authentication in progress.");
 }
-if (this.keyExchange != null) {
+if (this.remoteInit != null) {
 throw new SshException(true, PacketType.ProtocolError, "Authentication protocol packet received while negotiation was in progress.");
 }
 if (!this.authentication.ProcessPacket(code, data)) {
@@ -599,7 +599,7 @@ default:
 if (this.service == null) {
 throw new SshException(true, PacketType.ProtocolError, "No service started yet.");
 }
-if (this.keyExchange != null) {
+if (this.remoteInit != null) {
 throw new SshException(true, PacketType.ProtocolError, "Connection protocol packet received while negotiation was in progress.");
 }
 this.service.DispatchPacket(code, data);
