@@ -51,9 +51,6 @@ namespace Pipes {
 				m_session.SetInboundCipher(CreateMac(m_chosen[4], 'E'), CreateCipher(m_chosen[2], 'A', 'C', false), m_hostInfo.CreateCompression(m_chosen[6], false));
 				return;
 			}
-			if (m_algorithm == null) {
-				throw new SshException(true, PacketType.ProtocolError, "Key exchange message before KEXINIT.");
-			}
 			if (m_algorithm.ProcessMessage(code, data)) {
 				return;
 			}
