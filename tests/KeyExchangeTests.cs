@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -88,6 +89,20 @@ namespace Pipes.Tests {
 			}
 		}
 
+		// A line before the version, sent with it in one write, is skipped and the version read at once.
+		[Fact]
+		public void LineBeforeVersionInSameWriteIsSkipped() {
+			using (TcpClient tcp = new TcpClient("127.0.0.1", m_server.Port)) {
+				NetworkStream stream = tcp.GetStream();
+				tcp.ReceiveTimeout = 10000;
+				while (stream.ReadByte() != '\n') {
+				}
+				byte[] lines = Encoding.ASCII.GetBytes("Hello\r\nSSH-2.0-Test\r\n");
+				stream.Write(lines, 0, lines.Length);
+				Assert.Equal((byte)ReturnCode.KexInit, ReadExactly(stream, 6)[5]);
+			}
+		}
+
 		// SshServer keeps no list of its sessions, so this one is made as SshServer.OnAccept makes it.
 		private void WithOwnSession(Action<SshClient, SshSession> test) {
 			File.WriteAllText(Path.Combine(m_server.Root, "rekey.txt"), "x");
@@ -117,6 +132,22 @@ namespace Pipes.Tests {
 				session.StartKeyExchange();
 				Assert.True(rekeyed.Wait(20000));
 				Assert.Equal("rekey.txt\n", client.RunCommand("ls").Result);
+			});
+		}
+
+		// The timer's rekey on a connection that can no longer send ends the session, and nothing escapes.
+		[Fact]
+		public void TimerOnBrokenConnectionEndsTheSession() {
+			WithOwnSession((client, session) => {
+				Assert.Equal("rekey.txt\n", client.RunCommand("ls").Result);
+				ManualResetEventSlim closed = new ManualResetEventSlim();
+				session.Closed += delegate { closed.Set(); };
+				session.RekeyByteLimit = 1;
+				MethodInfo onTimer = typeof(SessionBase).GetMethod("OnTimer", BindingFlags.NonPublic | BindingFlags.Instance);
+				Socket socket = (Socket)typeof(LoopbackSocket).GetField("m_socket", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(session.Socket);
+				socket.Shutdown(SocketShutdown.Send);
+				onTimer.Invoke(session, new object[] { null });
+				Assert.True(closed.Wait(10000));
 			});
 		}
 	}

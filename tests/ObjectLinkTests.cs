@@ -10,6 +10,13 @@ namespace Pipes.Tests {
 		class Pair {
 			public int A;
 			public string B { get; set; }
+			// C is read only inside the class and still travels; D can only be written and is not sent.
+			public int C { private get; set; }
+			public int D { set { } }
+
+			public int GetC() {
+				return C;
+			}
 		}
 
 		class Proxy : IPathHolder {
@@ -93,9 +100,10 @@ namespace Pipes.Tests {
 			Assert.Equal(info.ToString(), copy.ToString());
 			Assert.Null(copy.Client);
 			Assert.Equal(info.Created, copy.Created);
-			var pair = (Pair)RoundTrip(new Pair { A = -3, B = "x" }, typeof(Pair));
+			var pair = (Pair)RoundTrip(new Pair { A = -3, B = "x", C = 4 }, typeof(Pair));
 			Assert.Equal(-3, pair.A);
 			Assert.Equal("x", pair.B);
+			Assert.Equal(4, pair.GetC());
 		}
 
 		[Fact]

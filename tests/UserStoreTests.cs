@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using Prilario.Net;
 using Xunit;
 
@@ -22,6 +23,16 @@ namespace Pipes.Tests {
 			var users = CreateStore();
 			Assert.Throws<InvalidOperationException>(() => users.Add(new SshUser("ALICE", "other", "/tmp")));
 			Assert.Equal(1, users.Count);
+		}
+
+		[Fact]
+		public void ReplacingByIndexWithAnotherEntrysNameChangesNothing() {
+			var users = CreateStore();
+			users.Add(new SshUser("Bob", "other", "/tmp"));
+			IList<SshUser> list = users;
+			Assert.Throws<InvalidOperationException>(() => list[1] = new SshUser("ALICE", "x", "/tmp"));
+			Assert.Equal("Bob", users[1].Name);
+			Assert.Same(users[1], users["bob"]);
 		}
 
 		[Theory]

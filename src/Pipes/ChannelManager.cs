@@ -37,7 +37,10 @@ namespace Pipes {
 			List<IChannel> channels = new List<IChannel>();
 			lock (m_syncRoot) {
 				foreach (IChannel channel in m_channelsById.Values) {
-					channels.Add(channel);
+					// Reserved slots still hold null and are skipped.
+					if (channel != null) {
+						channels.Add(channel);
+					}
 				}
 			}
 			return channels.ToArray();

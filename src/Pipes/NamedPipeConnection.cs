@@ -44,6 +44,7 @@ namespace Pipes
         public const UInt32 GenericReadAccess = 2147483648u;
         public const UInt32 GenericWriteMask = 1073741824u;
         public const UInt32 OpenExisting = 3u;
+        public const int ErrorPipeConnected = 535;
 
         private readonly AcceptHandler m_AcceptHandler;
         private SafeFileHandle m_SafeFileHandle;
@@ -133,7 +134,7 @@ namespace Pipes
             {
                 if (m_SafeFileHandle != null)
                 {
-                    int r = CloseHandle(m_SafeFileHandle);
+                    m_SafeFileHandle.Close();
                 }
             }
             m_Closed = true;
@@ -190,11 +191,12 @@ namespace Pipes
             {
                 try
                 {
-                    // ConnectNamedPipe blocks until a client connects. On failure the instance is
-                    // closed and the loop waits again on the fresh instance that the finally block
-                    // creates.
+                    // ConnectNamedPipe blocks until a client connects. A client that connected
+                    // before the call makes it fail with ERROR_PIPE_CONNECTED and is accepted. On
+                    // any other failure the instance is closed and the loop waits again on the fresh
+                    // instance that the finally block creates.
                     p = ConnectNamedPipe(m_SafeFileHandle, IntPtr.Zero);
-                    if (p == 0)
+                    if (p == 0 && Marshal.GetLastWin32Error() != ErrorPipeConnected)
                     {
                         m_SafeFileHandle.Close();
                         continue;

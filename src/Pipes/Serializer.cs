@@ -66,7 +66,7 @@ namespace Pipes {
 					data.WriteString(buffer);
 				}
 				foreach (PropertyInfo prop in srcType.GetProperties()) {
-					if (prop.CanWrite && prop.CanWrite) {
+					if (prop.CanRead && prop.CanWrite) {
 						object value = prop.GetValue(src, null);
 						byte[] buffer = Serialize(resolver, value);
 						data.WriteString(prop.Name);
@@ -153,8 +153,7 @@ namespace Pipes {
 						var m2 = destType.GetProperty(fieldName);
 						if (m2 != null) {
 							if (m2.CanWrite && m2.CanWrite) {
-								MethodInfo getMethod = m2.GetGetMethod();
-								object value = Deserialize(resolver, getMethod.ReturnType, buffer);
+								object value = Deserialize(resolver, m2.PropertyType, buffer);
 								m2.SetValue(m, value, null);
 							}
 						}

@@ -439,7 +439,8 @@ found = true;
 }
 if (!found) {
 this.inBuffer.Discard(index + 1);
-this.BeginReceive(this.inBuffer.Length + 1);
+// The next line may already be buffered, so one byte is enough to look at it again.
+this.BeginReceive(1);
 return;
 }
 this.remoteVersionBytes = bytes;
@@ -770,6 +771,7 @@ Authenticated(this, EventArgs.Empty);
 /// int subtraction wraps too. Each configurable limit below 10 seconds turns its check off.
 /// </summary>
 private void OnTimer(object state) {
+try {
 int now = Environment.TickCount;
 int idle = (now - this.lastActivity) / 1000;
 int sinceKeyExchange;
@@ -811,6 +813,11 @@ this.Log(LogLevel.Detailed, "Sending keep-alive packet.");
 // The keep-alive is an IgnoreData packet carrying 4 random bytes.
 this.SendPacket(new BytesPacket(CryptoRandom.GetBytes(4)));
 }
+}
+} catch (Exception ex) {
+// A failed send, as on a broken connection, ends the session; left to the timer thread, the
+// exception would end the process.
+this.Terminate(ex);
 }
 }
 

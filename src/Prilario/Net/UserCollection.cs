@@ -414,6 +414,11 @@ namespace Prilario.Net
 				if (existing == value) 
 					return; 
 
+				// A name that belongs to another entry is refused before either structure changes.
+				SshUser other; 
+				if (_userIndex.TryGetValue(value.Name.ToLowerInvariant(), out other) && other != existing) 
+					throw new InvalidOperationException("Another user with the same name is already present."); 
+
 	 
 				// The old name is released first so that a replacement with the same name can be
 				// added.
