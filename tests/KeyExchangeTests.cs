@@ -72,15 +72,21 @@ namespace Pipes.Tests {
 			return data;
 		}
 
+		// Skips the server's version line, then sends the given lines in one write.
+		private static NetworkStream SendLines(TcpClient tcp, string lines) {
+			NetworkStream stream = tcp.GetStream();
+			tcp.ReceiveTimeout = 10000;
+			while (stream.ReadByte() != '\n') {
+			}
+			byte[] data = Encoding.ASCII.GetBytes(lines);
+			stream.Write(data, 0, data.Length);
+			return stream;
+		}
+
 		[Fact]
 		public void OldVersionLineGetsDisconnectVersionNotSupported() {
 			using (TcpClient tcp = new TcpClient("127.0.0.1", m_server.Port)) {
-				NetworkStream stream = tcp.GetStream();
-				tcp.ReceiveTimeout = 10000;
-				while (stream.ReadByte() != '\n') {
-				}
-				byte[] line = Encoding.ASCII.GetBytes("SSH-1.5-Old\r\n");
-				stream.Write(line, 0, line.Length);
+				NetworkStream stream = SendLines(tcp, "SSH-1.5-Old\r\n");
 				PacketBuffer packet = new PacketBuffer(ReadExactly(stream, 10));
 				Assert.InRange(packet.ReadInt32(), 6, 64);
 				packet.Skip(1);
@@ -93,13 +99,7 @@ namespace Pipes.Tests {
 		[Fact]
 		public void LineBeforeVersionInSameWriteIsSkipped() {
 			using (TcpClient tcp = new TcpClient("127.0.0.1", m_server.Port)) {
-				NetworkStream stream = tcp.GetStream();
-				tcp.ReceiveTimeout = 10000;
-				while (stream.ReadByte() != '\n') {
-				}
-				byte[] lines = Encoding.ASCII.GetBytes("Hello\r\nSSH-2.0-Test\r\n");
-				stream.Write(lines, 0, lines.Length);
-				Assert.Equal((byte)ReturnCode.KexInit, ReadExactly(stream, 6)[5]);
+				Assert.Equal((byte)ReturnCode.KexInit, ReadExactly(SendLines(tcp, "Hello\r\nSSH-2.0-Test\r\n"), 6)[5]);
 			}
 		}
 
