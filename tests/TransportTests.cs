@@ -59,7 +59,7 @@ namespace Pipes.Tests {
 			new ChannelWindowPacket(4096).Handle(written);
 			Assert.Equal(Hex("1E00001000"), written.ToByteArray());
 			written.Position = 1;
-			ChannelWindowPacket parsed = new ChannelWindowPacket(written, ReturnCode.Request);
+			ChannelWindowPacket parsed = new ChannelWindowPacket(written, ReturnCode.KexGexRequestOld);
 			Assert.Equal(new[] { 512, 4096, 4096 }, new[] { parsed.InitialWindow, parsed.WindowSize, parsed.MaximumWindow });
 		}
 

@@ -102,7 +102,7 @@ namespace Pipes
 
 		public RawPacket(PacketBuffer packet) : 
 
-			base(packet, ReturnCode.Request) 
+			base(packet, ReturnCode.KexDhInit) 
 
 		{ 
 
@@ -112,7 +112,7 @@ namespace Pipes
 
 		public RawPacket(byte[] data) : 
 
-			base(data, ReturnCode.Request) 
+			base(data, ReturnCode.KexDhInit) 
 
 		{ 
 
@@ -128,7 +128,7 @@ namespace Pipes
 
 		public RawPacketReply(PacketBuffer packet) : 
 
-			base(packet, ReturnCode.Response) 
+			base(packet, ReturnCode.KexGexInit) 
 
 		{ 
 
@@ -138,7 +138,7 @@ namespace Pipes
 
 		public RawPacketReply(byte[] data) : 
 
-			base(data, ReturnCode.Response) 
+			base(data, ReturnCode.KexGexInit) 
 
 		{ 
 
@@ -297,7 +297,7 @@ namespace Pipes
 
 		public ThreeBlobPacket(PacketBuffer packet) : 
 
-			base(packet, ReturnCode.Exchange) 
+			base(packet, ReturnCode.KexDhReply) 
 
 		{ 
 
@@ -307,7 +307,7 @@ namespace Pipes
 
 		public ThreeBlobPacket(byte[] first, byte[] second, byte[] third) : 
 
-			base(first, second, third, ReturnCode.Exchange) 
+			base(first, second, third, ReturnCode.KexDhReply) 
 
 		{ 
 
@@ -323,7 +323,7 @@ namespace Pipes
 
 		public ThreeBlobPacketReply(PacketBuffer packet) : 
 
-			base(packet, ReturnCode.ExchangeReply) 
+			base(packet, ReturnCode.KexGexReply) 
 
 		{ 
 
@@ -333,7 +333,7 @@ namespace Pipes
 
 		public ThreeBlobPacketReply(byte[] first, byte[] second, byte[] third) : 
 
-			base(first, second, third, ReturnCode.ExchangeReply) 
+			base(first, second, third, ReturnCode.KexGexReply) 
 
 		{ 
 

@@ -4,7 +4,7 @@ namespace Pipes {
 	/// </summary>
 	internal class AuthSuccessMessage : Packet {
 		public AuthSuccessMessage()
-			: base(ReturnCode.UserAuthAccepted) {
+			: base(ReturnCode.UserAuthSuccess) {
 		}
 
 		protected override void WriteBody(PacketBuffer packet) {

@@ -6,7 +6,7 @@ namespace Pipes {
 		private readonly string m_message;
 
 		public BannerMessage(string message)
-			: base(ReturnCode.UserAuthNotice) {
+			: base(ReturnCode.UserAuthBanner) {
 			m_message = message;
 		}
 

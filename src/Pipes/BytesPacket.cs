@@ -8,7 +8,7 @@ internal class BytesPacket : Packet {
 private readonly byte[] data;
 
 // Конструктор, использующий байты, начинающиеся с указанной позиции буфера.
-public BytesPacket(PacketBuffer buffer) : base(ReturnCode.IgnoreData) {
+public BytesPacket(PacketBuffer buffer) : base(ReturnCode.Ignore) {
 // Parse errors are reported as a non-fatal protocol error.
 try {
 // прочитать из входного буфера строку байтов
@@ -20,12 +20,12 @@ throw new SshException(false, PacketType.ProtocolError, "Error while parsing pac
 }
 
 // Конструктор, заполняющий поля пакета из указанных параметров.
-public BytesPacket(byte[] data) : base(ReturnCode.IgnoreData) {
+public BytesPacket(byte[] data) : base(ReturnCode.Ignore) {
 this.data = data;
 }
 
 // Конструктор, заполняющий поля пакета из указанных параметров.
-public BytesPacket(string text) : base(ReturnCode.IgnoreData) {
+public BytesPacket(string text) : base(ReturnCode.Ignore) {
 this.data = Encoding.UTF8.GetBytes(text);
 }
 

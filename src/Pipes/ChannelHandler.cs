@@ -77,7 +77,6 @@ namespace Pipes {
 		/// </summary>
 		public void XF(ReturnCode type, PacketBuffer data) {
 			m_lastActivity = DateTime.UtcNow;
-			// Codes go by value (see ReturnCode): 98 is CHANNEL_REQUEST, 99 and 100 its replies.
 			switch (type) {
 				case ReturnCode.ChannelWindowAdjust:
 					lock (m_lock) {
@@ -104,7 +103,7 @@ namespace Pipes {
 				case ReturnCode.ChannelClose:
 					Close();
 					break;
-				case ReturnCode.ChannelSuccess:
+				case ReturnCode.ChannelRequest:
 					HandleRequest(data.ReadString(), data.ReadBoolean(), data);
 					break;
 			}
@@ -124,7 +123,7 @@ namespace Pipes {
 					break;
 			}
 			if (wantReply) {
-				m_session.SendPacket(new ChannelMessage(success ? ReturnCode.ChannelFailure : ReturnCode.ChannelRequestReply, m_remoteId));
+				m_session.SendPacket(new ChannelMessage(success ? ReturnCode.ChannelSuccess : ReturnCode.ChannelFailure, m_remoteId));
 			}
 			if (request == "exec") {
 				Start();
@@ -152,7 +151,7 @@ namespace Pipes {
 				} catch (Exception ex) {
 					m_session.Log(LogLevel.Error, "Channel {0}: {1}", m_id, ex);
 				}
-				Send(new ChannelMessage(ReturnCode.ChannelSuccess, m_remoteId, "exit-status", false, status));
+				Send(new ChannelMessage(ReturnCode.ChannelRequest, m_remoteId, "exit-status", false, status));
 				Send(new ChannelMessage(ReturnCode.ChannelEof, m_remoteId));
 				Close();
 			});

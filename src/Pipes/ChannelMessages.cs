@@ -16,7 +16,7 @@ namespace Pipes {
 	/// SSH_MSG_REQUEST_SUCCESS, with no request-specific data.
 	/// </summary>
 	internal class ChannelSuccessMessage : Packet {
-		public ChannelSuccessMessage() : base(ReturnCode.ServiceAccept) {
+		public ChannelSuccessMessage() : base(ReturnCode.RequestSuccess) {
 		}
 
 		protected override void WriteBody(PacketBuffer packet) {
@@ -48,14 +48,14 @@ namespace Pipes {
 		public readonly int Sender;
 
 		public ChannelOpenConfirmation(int recipient, int sender, int windowSize)
-			: base(ReturnCode.UserAuthSuccess, recipient, sender, windowSize, MaximumPacket) {
+			: base(ReturnCode.ChannelOpenConfirmation, recipient, sender, windowSize, MaximumPacket) {
 			Sender = sender;
 		}
 	}
 
 	internal class ChannelOpenFailure : ChannelMessage {
 		public ChannelOpenFailure(int recipient, AuthLevel reason, string description)
-			: base(ReturnCode.UserAuthPkOk, recipient, (int)reason, description, "") {
+			: base(ReturnCode.ChannelOpenFailure, recipient, (int)reason, description, "") {
 		}
 	}
 

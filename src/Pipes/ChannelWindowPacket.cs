@@ -80,7 +80,7 @@ namespace Pipes
 
 			{ 
 
-				return _packetType == ReturnCode.Request; 
+				return _packetType == ReturnCode.KexGexRequestOld; 
 
 			} 
 
@@ -100,7 +100,7 @@ namespace Pipes
 
 			{ 
 
-				if (_packetType != ReturnCode.Request) 
+				if (_packetType != ReturnCode.KexGexRequestOld) 
 
 				{ 
 
@@ -146,7 +146,7 @@ namespace Pipes
 		/// </summary>
 		public ChannelWindowPacket(int n) : 
 
-			base(ReturnCode.Request) 
+			base(ReturnCode.KexGexRequestOld) 
 
 		{ 
 
@@ -164,7 +164,7 @@ namespace Pipes
 
 		{ 
 
-			if (_packetType != ReturnCode.Request) 
+			if (_packetType != ReturnCode.KexGexRequestOld) 
 
 				result.WriteInt32(_min); 
 
@@ -174,7 +174,7 @@ namespace Pipes
 
  
 
-			if (_packetType != ReturnCode.Request) 
+			if (_packetType != ReturnCode.KexGexRequestOld) 
 
 				result.WriteInt32(_max); 
 

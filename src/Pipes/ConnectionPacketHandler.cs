@@ -33,7 +33,7 @@ namespace Pipes {
 			ChannelHandler channel;
 			int id;
 			switch (type) {
-				case ReturnCode.ChannelRequest:
+				case ReturnCode.GlobalRequest:
 					var request = new ChannelRequest(data);
 					// Every channel request is accepted without action; success is sent only when
 					// the client asked for a reply.
@@ -43,12 +43,12 @@ namespace Pipes {
 					}
 					return;
 
-				case ReturnCode.ServiceAccept:
-				case ReturnCode.UserAuthBanner:
-				case ReturnCode.UserAuthSuccess:
-				case ReturnCode.UserAuthPkOk:
-					// Authentication-stage messages are not allowed once the connection service is
-					// running.
+				case ReturnCode.RequestSuccess:
+				case ReturnCode.RequestFailure:
+				case ReturnCode.ChannelOpenConfirmation:
+				case ReturnCode.ChannelOpenFailure:
+					// Replies to global requests and channel opens are not expected, as this side sends
+					// none.
 					throw new SshException(true, PacketType.ProtocolError, "Unexpected packet received.");
 
 				case ReturnCode.ChannelOpen:
@@ -83,9 +83,9 @@ namespace Pipes {
 				case ReturnCode.ChannelExtendedData:
 				case ReturnCode.ChannelEof:
 				case ReturnCode.ChannelClose:
+				case ReturnCode.ChannelRequest:
 				case ReturnCode.ChannelSuccess:
 				case ReturnCode.ChannelFailure:
-				case ReturnCode.ChannelRequestReply:
 					// These packets are requests.
 					try {
 						// All these messages begin with the recipient channel id; an unknown id

@@ -15,7 +15,7 @@ namespace Pipes
         /// failure is reported as a protocol error.
         /// </summary>
         public DataPacket(PacketBuffer buffer)
-            : base(ReturnCode.Data)
+            : base(ReturnCode.UserAuthPkOk)
         {
             try
             {
@@ -29,7 +29,7 @@ namespace Pipes
         }
 
         public DataPacket(string remotePath, byte[] chunk)
-            : base(ReturnCode.Data)
+            : base(ReturnCode.UserAuthPkOk)
         {
             this.m_StartLocation = remotePath;
             this.m_Chunk = chunk;

@@ -9,14 +9,14 @@ namespace Pipes {
 		/// </summary>
 		/// <param name="data">Packet data.</param>
 		public DefaultServiceHandler(PacketBuffer data)
-			: base(ReturnCode.Ignore) {
+			: base(ReturnCode.NewKeys) {
 		}
 
 		/// <summary>
 		/// Creates a new instance of the <see cref="DefaultServiceHandler"/> class.
 		/// </summary>
 		public DefaultServiceHandler()
-			: base(ReturnCode.Ignore) {
+			: base(ReturnCode.NewKeys) {
 		}
 
 		/// <summary>

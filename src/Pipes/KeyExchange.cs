@@ -46,7 +46,7 @@ namespace Pipes {
 		}
 
 		public void HandlePacket(ReturnCode code, PacketBuffer data) {
-			if (code == ReturnCode.Ignore) {
+			if (code == ReturnCode.NewKeys) {
 				// The client's NEWKEYS: client-to-server keys are A (IV), C (key) and E (MAC).
 				m_session.SetInboundCipher(CreateMac(m_chosen[4], 'E'), CreateCipher(m_chosen[2], 'A', 'C', false), m_hostInfo.CreateCompression(m_chosen[6], false));
 				return;

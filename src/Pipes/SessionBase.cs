@@ -247,7 +247,7 @@ ignoreLength = 0;
 }
 level = LogLevel.Detailed;
 break;
-case ReturnCode.IgnoreData:
+case ReturnCode.Ignore:
 case ReturnCode.ChannelWindowAdjust:
 level = LogLevel.Detailed;
 ignoreLength = 0;
@@ -261,9 +261,9 @@ int length = this.outboundCipher.EncodePacket(packet, this.outBuffer, this.compr
 this.socket.Write(this.outBuffer.GetBuffer(), 0, ignoreLength + length);
 // Both packets count toward RekeyByteLimit.
 this.bytesSinceKeyExchange += ignoreLength + length;
-// Keep-alives are sent as IgnoreData, so they do not reset the idle clock used for the inactivity
+// Keep-alives are sent as Ignore packets, so they do not reset the idle clock used for the inactivity
 // timeout.
-if (code != ReturnCode.IgnoreData) {
+if (code != ReturnCode.Ignore) {
 this.lastActivity = Environment.TickCount;
 }
 if (ignoreLength > 0) {
@@ -553,7 +553,7 @@ case ReturnCode.Disconnect:
 this.state = ReplyKind.Disconnecting;
 level = LogLevel.Verbose;
 break;
-case ReturnCode.IgnoreData:
+case ReturnCode.Ignore:
 case ReturnCode.ChannelWindowAdjust:
 case ReturnCode.ChannelData:
 case ReturnCode.ChannelExtendedData:
@@ -636,7 +636,7 @@ return false;
 case ReturnCode.Unimplemented:
 new UnimplementedMessage(data);
 throw new SshException(false, PacketType.ByApplication, "Not implemented by the remote end.");
-case ReturnCode.DebugMessage:
+case ReturnCode.Debug:
 new IgnoreMessage(data);
 break;
 case ReturnCode.ServiceRequest:
@@ -659,7 +659,7 @@ this.authentication.Start();
 accept = new ServiceAccept(request.ServiceName);
 this.SendPacket(accept);
 break;
-case ReturnCode.ServiceAccept:
+case ReturnCode.RequestSuccess:
 if (this.authentication == null) {
 throw new SshException(true, PacketType.ProtocolError, "No authentication in progress.");
 }
@@ -672,14 +672,14 @@ throw new SshException(true, PacketType.ProtocolError, "Key exchange is already 
 this.remoteInit = new KeyExchangeInit(data);
 OnKeyExchangeInit();
 break;
-case ReturnCode.Ignore:
+case ReturnCode.NewKeys:
 if (this.keyExchange == null) {
 throw new SshException(true, PacketType.ProtocolError, "No negotiation in progress.");
 }
 this.keyExchange.HandlePacket(code, data);
 this.OnNewKeys();
 break;
-case ReturnCode.IgnoreData:
+case ReturnCode.Ignore:
 break;
 default:
 // ReadHeader has already advanced the sequence number, so minus one is the number of this packet.
@@ -810,7 +810,7 @@ return;
 }
 if (this.keepAliveInterval >= 10 && idle >= this.keepAliveInterval) {
 this.Log(LogLevel.Detailed, "Sending keep-alive packet.");
-// The keep-alive is an IgnoreData packet carrying 4 random bytes.
+// The keep-alive is an Ignore packet carrying 4 random bytes.
 this.SendPacket(new BytesPacket(CryptoRandom.GetBytes(4)));
 }
 }

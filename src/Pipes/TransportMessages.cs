@@ -48,7 +48,7 @@ namespace Pipes {
 	internal class IgnoreMessage : Packet {
 		private readonly string m_message;
 
-		public IgnoreMessage(PacketBuffer data) : base(ReturnCode.DebugMessage) {
+		public IgnoreMessage(PacketBuffer data) : base(ReturnCode.Debug) {
 			data.ReadBoolean();
 			m_message = data.ReadString();
 		}
@@ -77,7 +77,7 @@ namespace Pipes {
 	internal class ServiceAccept : Packet {
 		private readonly string m_serviceName;
 
-		public ServiceAccept(string serviceName) : base(ReturnCode.ServiceAccepted) {
+		public ServiceAccept(string serviceName) : base(ReturnCode.ServiceAccept) {
 			m_serviceName = serviceName;
 		}
 

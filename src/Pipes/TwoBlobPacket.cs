@@ -19,7 +19,7 @@ namespace Pipes
  
 		public TwoBlobPacket(PacketBuffer packet) : 
 
-			base(ReturnCode.Exchange) 
+			base(ReturnCode.KexGexGroup) 
 		{ 
 			try 
 
@@ -45,7 +45,7 @@ namespace Pipes
 
 		public TwoBlobPacket(byte[] key, byte[] value ) : 
 
-			base(ReturnCode.Exchange) 
+			base(ReturnCode.KexGexGroup) 
 
 		{ 
 
