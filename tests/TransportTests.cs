@@ -52,15 +52,15 @@ namespace Pipes.Tests {
 		public void GroupRequestWrittenAndParsedBack() {
 			PacketBuffer full = new PacketBuffer(Hex("000004000000080000002000"));
 			PacketBuffer written = new PacketBuffer();
-			new ChannelWindowPacket(full, ReturnCode.KexGexRequest).Handle(written);
+			new GroupSizeRequest(full, ReturnCode.KexGexRequest).Handle(written);
 			Assert.Equal(Hex("22000004000000080000002000"), written.ToByteArray());
 
 			written.Clear();
-			new ChannelWindowPacket(4096).Handle(written);
+			new GroupSizeRequest(4096).Handle(written);
 			Assert.Equal(Hex("1E00001000"), written.ToByteArray());
 			written.Position = 1;
-			ChannelWindowPacket parsed = new ChannelWindowPacket(written, ReturnCode.KexGexRequestOld);
-			Assert.Equal(new[] { 512, 4096, 4096 }, new[] { parsed.InitialWindow, parsed.WindowSize, parsed.MaximumWindow });
+			GroupSizeRequest parsed = new GroupSizeRequest(written, ReturnCode.KexGexRequestOld);
+			Assert.Equal(new[] { 512, 4096, 4096 }, new[] { parsed.Minimum, parsed.Preferred, parsed.Maximum });
 		}
 
 		private static Tuple<OutboundCipher, InboundCipher> CipherPair() {
@@ -86,7 +86,7 @@ namespace Pipes.Tests {
 		[Fact]
 		public void EncryptedPacketsDecodeInTurnAndBadMacIsRejected() {
 			Tuple<OutboundCipher, InboundCipher> ciphers = CipherPair();
-			Packet[] packets = { new ChannelWindowPacket(1000), new DisconnectMessage(PacketType.MacError, "hello world"), new ChannelWindowPacket(1) };
+			Packet[] packets = { new GroupSizeRequest(1000), new DisconnectMessage(PacketType.MacError, "hello world"), new GroupSizeRequest(1) };
 			PacketBuffer encoded = new PacketBuffer();
 			int[] lengths = Array.ConvertAll(packets, packet => ciphers.Item1.EncodePacket(packet, encoded, null));
 			for (int i = 0, offset = 0; i < packets.Length; offset += lengths[i++]) {

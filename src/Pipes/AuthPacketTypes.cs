@@ -5,14 +5,14 @@ namespace Pipes
 
 { 
 
-	#region Raw packets 
+	#region Exchange values 
 
  
 	/// <summary>
-	/// Packet whose body is one length-prefixed string, sent with either the Request or the
-	/// Response code.
+	/// Packet whose body is the client's public value e, an mpint: KEXDH_INIT or
+	/// KEX_DH_GEX_INIT.
 	/// </summary>
-	internal abstract class RawPacketBase: Packet 
+	internal abstract class ExchangePacket: Packet 
 
 	{ 
 
@@ -20,7 +20,7 @@ namespace Pipes
 
  
 
-		public RawPacketBase(PacketBuffer packet, ReturnCode type) : 
+		public ExchangePacket(PacketBuffer packet, ReturnCode type) : 
 
 			base(type) 
 
@@ -48,13 +48,13 @@ namespace Pipes
 
  
 
-		public RawPacketBase(byte[] data, ReturnCode type) : 
+		public ExchangePacket(byte[] data, ReturnCode type) : 
 
 			base(type) 
 
 		{ 
 
-			// Stored without a copy, so later changes to the array show in Payload and in the
+			// Stored without a copy, so later changes to the array show in PublicValue and in the
 			// written body.
 			_data = data; 
 
@@ -75,7 +75,7 @@ namespace Pipes
 		#region Properties 
 
  
-		public byte[] Payload 
+		public byte[] PublicValue 
 
 		{ 
 
@@ -96,11 +96,11 @@ namespace Pipes
 
  
 
-	internal class RawPacket: RawPacketBase 
+	internal class DhInitPacket: ExchangePacket 
 
 	{ 
 
-		public RawPacket(PacketBuffer packet) : 
+		public DhInitPacket(PacketBuffer packet) : 
 
 			base(packet, ReturnCode.KexDhInit) 
 
@@ -110,7 +110,7 @@ namespace Pipes
 
  
 
-		public RawPacket(byte[] data) : 
+		public DhInitPacket(byte[] data) : 
 
 			base(data, ReturnCode.KexDhInit) 
 
@@ -122,11 +122,11 @@ namespace Pipes
 
  
 
-	internal class RawPacketReply: RawPacketBase 
+	internal class GexInitPacket: ExchangePacket 
 
 	{ 
 
-		public RawPacketReply(PacketBuffer packet) : 
+		public GexInitPacket(PacketBuffer packet) : 
 
 			base(packet, ReturnCode.KexGexInit) 
 
@@ -136,7 +136,7 @@ namespace Pipes
 
  
 
-		public RawPacketReply(byte[] data) : 
+		public GexInitPacket(byte[] data) : 
 
 			base(data, ReturnCode.KexGexInit) 
 
@@ -151,26 +151,26 @@ namespace Pipes
 
  
 
-	#region Three-blob packets 
+	#region Exchange outcomes 
 
  
 	/// <summary>
-	/// The body layout is blob, string, blob. WriteBody must write the fields in the same order the
-	/// constructor reads them.
+	/// The body layout is string, mpint, string: host key, server value f, signature. WriteBody must
+	/// write the fields in the same order the constructor reads them.
 	/// </summary>
-	internal abstract class ThreeBlobPacketBase: Packet 
+	internal abstract class ExchangeOutcome: Packet 
 
 	{ 
 
-		private byte[] _first; 
+		private byte[] _hostKey; 
 
-		private byte[] _second; 
+		private byte[] _serverValue; 
 
-		private byte[] _third; 
+		private byte[] _signature; 
 
  
 
-		public ThreeBlobPacketBase(PacketBuffer packet, ReturnCode type) : 
+		public ExchangeOutcome(PacketBuffer packet, ReturnCode type) : 
 
 			base(type) 
 
@@ -180,13 +180,13 @@ namespace Pipes
 
 			{ 
 
-				_first  = packet.ReadBinaryString(); 
+				_hostKey = packet.ReadBinaryString(); 
 
-				// The middle field is read as a string, not a blob, so the two encodings must not
+				// The middle field is an mpint, not a string, so the two encodings must not
 				// be swapped here or in WriteBody.
-				_second = packet.ReadMPIntAsByteArray(); 
+				_serverValue = packet.ReadMPIntAsByteArray(); 
 
-				_third  = packet.ReadBinaryString(); 
+				_signature = packet.ReadBinaryString(); 
 
 			} 
 
@@ -202,17 +202,17 @@ namespace Pipes
 
  
 
-		public ThreeBlobPacketBase(byte[] first, byte[] second, byte[] third, ReturnCode type) : 
+		public ExchangeOutcome(byte[] hostKey, byte[] serverValue, byte[] signature, ReturnCode type) : 
 
 			base(type) 
 
 		{ 
 
-			_first  = first; 
+			_hostKey = hostKey; 
 
-			_second = second; 
+			_serverValue = serverValue; 
 
-			_third  = third; 
+			_signature = signature; 
 
 		} 
 
@@ -222,11 +222,11 @@ namespace Pipes
 
 		{ 
 
-			result.WriteString(_first); 
+			result.WriteString(_hostKey); 
 
-			result.WriteMPInt(_second); 
+			result.WriteMPInt(_serverValue); 
 
-			result.WriteString(_third); 
+			result.WriteString(_signature); 
 
 		} 
 
@@ -235,7 +235,7 @@ namespace Pipes
 		#region Properties 
 
  
-		public byte[] FirstBlob 
+		public byte[] HostKey 
 
 		{ 
 
@@ -243,7 +243,7 @@ namespace Pipes
 
 			{ 
 
-				return _first; 
+				return _hostKey; 
 
 			} 
 
@@ -251,7 +251,7 @@ namespace Pipes
 
  
 
-		public byte[] SecondBlob 
+		public byte[] ServerValue 
 
 		{ 
 
@@ -259,7 +259,7 @@ namespace Pipes
 
 			{ 
 
-				return _second; 
+				return _serverValue; 
 
 			} 
 
@@ -267,7 +267,7 @@ namespace Pipes
 
  
 
-		public byte[] ThirdBlob 
+		public byte[] Signature 
 
 		{ 
 
@@ -275,7 +275,7 @@ namespace Pipes
 
 			{ 
 
-				return _third; 
+				return _signature; 
 
 			} 
 
@@ -289,13 +289,13 @@ namespace Pipes
  
 
 	/// <summary>
-	/// Exchange and ExchangeReply share this layout and differ only in the return code.
+	/// KEXDH_REPLY and KEX_DH_GEX_REPLY share this layout and differ only in the return code.
 	/// </summary>
-	internal class ThreeBlobPacket: ThreeBlobPacketBase 
+	internal class DhReplyPacket: ExchangeOutcome 
 
 	{ 
 
-		public ThreeBlobPacket(PacketBuffer packet) : 
+		public DhReplyPacket(PacketBuffer packet) : 
 
 			base(packet, ReturnCode.KexDhReply) 
 
@@ -305,9 +305,9 @@ namespace Pipes
 
  
 
-		public ThreeBlobPacket(byte[] first, byte[] second, byte[] third) : 
+		public DhReplyPacket(byte[] hostKey, byte[] serverValue, byte[] signature) : 
 
-			base(first, second, third, ReturnCode.KexDhReply) 
+			base(hostKey, serverValue, signature, ReturnCode.KexDhReply) 
 
 		{ 
 
@@ -317,11 +317,11 @@ namespace Pipes
 
  
 
-	internal class ThreeBlobPacketReply: ThreeBlobPacketBase 
+	internal class GexReplyPacket: ExchangeOutcome 
 
 	{ 
 
-		public ThreeBlobPacketReply(PacketBuffer packet) : 
+		public GexReplyPacket(PacketBuffer packet) : 
 
 			base(packet, ReturnCode.KexGexReply) 
 
@@ -331,9 +331,9 @@ namespace Pipes
 
  
 
-		public ThreeBlobPacketReply(byte[] first, byte[] second, byte[] third) : 
+		public GexReplyPacket(byte[] hostKey, byte[] serverValue, byte[] signature) : 
 
-			base(first, second, third, ReturnCode.KexGexReply) 
+			base(hostKey, serverValue, signature, ReturnCode.KexGexReply) 
 
 		{ 
 

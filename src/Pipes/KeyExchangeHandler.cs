@@ -13,7 +13,7 @@ namespace Pipes
         Buffers _group;
         byte[] _sharedSecret;
         byte[] _exchangeHash;
-        ChannelWindowPacket _request;
+        GroupSizeRequest _request;
 
         /// <summary>
         /// Create a key exchange that uses the specified fixed group.
@@ -62,16 +62,16 @@ namespace Pipes
                 {
                     case ReturnCode.KexDhInit:
                     case ReturnCode.KexGexRequest:
-                        _request = new ChannelWindowPacket(packet, type);
+                        _request = new GroupSizeRequest(packet, type);
 
                         // Pick the smallest supported size that satisfies the preferred size.
                         int keySize = 0;
                         for (int size = 512; size <= 1024; size *= 2)
                         {
-                            if (_request.InitialWindow <= size && size <= _request.MaximumWindow)
+                            if (_request.Minimum <= size && size <= _request.Maximum)
                             {
                                 keySize = size;
-                                if (keySize >= _request.WindowSize)
+                                if (keySize >= _request.Preferred)
                                 {
                                     break;
                                 }
@@ -84,7 +84,7 @@ namespace Pipes
                         }
 
                         _group = _hostInfo.DeriveKeys(keySize);
-                        var groupPacket = new TwoBlobPacket(_group.Prime, _group.Generator);
+                        var groupPacket = new GexGroupPacket(_group.Prime, _group.Generator);
                         _session.SendPacket(groupPacket);
                         _state++;
                         return true;
@@ -93,7 +93,7 @@ namespace Pipes
                 throw new SshException(true, PacketType.ProtocolError, "Unexpected packet received.");
             }
 
-            RawPacketBase init;
+            ExchangePacket init;
 
             if (_groupExchange)
             {
@@ -102,7 +102,7 @@ namespace Pipes
                     throw new SshException(true, PacketType.ProtocolError, "Unexpected packet received.");
                 }
 
-                init = new RawPacketReply(packet);
+                init = new GexInitPacket(packet);
             }
             else
             {
@@ -111,13 +111,13 @@ namespace Pipes
                     throw new SshException(true, PacketType.ProtocolError, "Unexpected packet received.");
                 }
 
-                init = new RawPacket(packet);
+                init = new DhInitPacket(packet);
             }
 
             var builder = new ExchangeBuilder();
             builder.SetGroup(_group);
 
-            byte[] clientValue = init.Payload;
+            byte[] clientValue = init.PublicValue;
             _sharedSecret = builder.ComputeSharedSecret(clientValue);
             byte[] serverValue = builder.GetPublicValue();
             byte[] hostKeyBlob = _hostKey.GetBlob();
@@ -132,16 +132,16 @@ namespace Pipes
 
             if (_groupExchange)
             {
-                if (!_request.IsCompact)
+                if (!_request.IsOld)
                 {
-                    hashData.WriteInt32(_request.InitialWindow);
+                    hashData.WriteInt32(_request.Minimum);
                 }
 
-                hashData.WriteInt32(_request.WindowSize);
+                hashData.WriteInt32(_request.Preferred);
 
-                if (!_request.IsCompact)
+                if (!_request.IsOld)
                 {
-                    hashData.WriteInt32(_request.MaximumWindow);
+                    hashData.WriteInt32(_request.Maximum);
                 }
 
                 hashData.WriteMPInt(_group.Prime);
@@ -156,14 +156,14 @@ namespace Pipes
 
             byte[] signature = _hostKey.Sign(ExchangeHash);
 
-            ThreeBlobPacketBase reply;
+            ExchangeOutcome reply;
             if (_groupExchange)
             {
-                reply = new ThreeBlobPacketReply(hostKeyBlob, serverValue, signature);
+                reply = new GexReplyPacket(hostKeyBlob, serverValue, signature);
             }
             else
             {
-                reply = new ThreeBlobPacket(hostKeyBlob, serverValue, signature);
+                reply = new DhReplyPacket(hostKeyBlob, serverValue, signature);
             }
 
             _session.SendPacket(reply);

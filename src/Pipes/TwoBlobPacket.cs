@@ -5,19 +5,18 @@ namespace Pipes
 { 
 
 	/// <summary>
-	/// The body is two length-prefixed strings, key then value, and is always sent with the
-	/// Exchange code.
+	/// KEX_DH_GEX_GROUP: the body is the group's prime and generator, two mpints.
 	/// </summary>
-	internal class TwoBlobPacket: Packet 
+	internal class GexGroupPacket: Packet 
 
 	{ 
 
-		private readonly byte[] _keyBlob; 
+		private readonly byte[] _prime; 
 
-		private readonly byte[] _valueBlob; 
+		private readonly byte[] _generator; 
 
  
-		public TwoBlobPacket(PacketBuffer packet) : 
+		public GexGroupPacket(PacketBuffer packet) : 
 
 			base(ReturnCode.KexGexGroup) 
 		{ 
@@ -25,9 +24,9 @@ namespace Pipes
 
 			{ 
 
-				_keyBlob         = packet.ReadMPIntAsByteArray(); 
+				_prime           = packet.ReadMPIntAsByteArray(); 
 
-				_valueBlob       = packet.ReadMPIntAsByteArray(); 
+				_generator       = packet.ReadMPIntAsByteArray(); 
 
 			} 
 
@@ -43,15 +42,15 @@ namespace Pipes
 
  
 
-		public TwoBlobPacket(byte[] key, byte[] value ) : 
+		public GexGroupPacket(byte[] prime, byte[] generator ) : 
 
 			base(ReturnCode.KexGexGroup) 
 
 		{ 
 
-			_keyBlob         = key; 
+			_prime           = prime; 
 
-			_valueBlob       = value; 
+			_generator       = generator; 
 
 		} 
 
@@ -62,15 +61,15 @@ namespace Pipes
 		{ 
 
 			// The order must match the parsing constructor.
-			result.WriteMPInt(_keyBlob); 
+			result.WriteMPInt(_prime); 
 
-			result.WriteMPInt(_valueBlob); 
+			result.WriteMPInt(_generator); 
 
 		} 
 
  
 
-		public byte[] KeyBlob 
+		public byte[] Prime 
 
 		{ 
 
@@ -78,7 +77,7 @@ namespace Pipes
 
 			{ 
 
-				return _keyBlob; 
+				return _prime; 
 
 			} 
 
@@ -86,7 +85,7 @@ namespace Pipes
 
  
 
-		public byte[] ValueBlob 
+		public byte[] Generator 
 
 		{ 
 
@@ -94,7 +93,7 @@ namespace Pipes
 
 			{ 
 
-				return _valueBlob; 
+				return _generator; 
 
 			} 
 

@@ -6,10 +6,10 @@ namespace Pipes
 { 
 
 	/// <summary>
-	/// The Request form carries only the preferred size. Other forms carry minimum, preferred and
-	/// maximum, in that order.
+	/// KEX_DH_GEX_REQUEST. The old form carries only the preferred size. The other form carries
+	/// minimum, preferred and maximum, in that order.
 	/// </summary>
-	internal class ChannelWindowPacket: Packet 
+	internal class GroupSizeRequest: Packet 
 
 	{ 
 
@@ -24,7 +24,7 @@ namespace Pipes
 		#region Properties 
 
  
-		public int InitialWindow 
+		public int Minimum 
 
 		{ 
 
@@ -40,7 +40,7 @@ namespace Pipes
 
  
 
-		public int WindowSize 
+		public int Preferred 
 
 		{ 
 
@@ -56,7 +56,7 @@ namespace Pipes
 
  
 
-		public int MaximumWindow 
+		public int Maximum 
 
 		{ 
 
@@ -72,7 +72,7 @@ namespace Pipes
 
  
 
-		public bool IsCompact 
+		public bool IsOld 
 
 		{ 
 
@@ -90,7 +90,7 @@ namespace Pipes
 		#endregion 
 
  
-		public ChannelWindowPacket(PacketBuffer packet, ReturnCode type) : 
+		public GroupSizeRequest(PacketBuffer packet, ReturnCode type) : 
 
 			base(type) 
 
@@ -142,9 +142,9 @@ namespace Pipes
  
 
 		/// <summary>
-		/// Always builds the compact Request form.
+		/// Always builds the old form.
 		/// </summary>
-		public ChannelWindowPacket(int n) : 
+		public GroupSizeRequest(int n) : 
 
 			base(ReturnCode.KexGexRequestOld) 
 
