@@ -91,7 +91,7 @@ namespace Pipes.Tests {
 				Assert.InRange(packet.ReadInt32(), 6, 64);
 				packet.Skip(1);
 				Assert.Equal((byte)ReturnCode.Disconnect, packet.ReadByte());
-				Assert.Equal((int)PacketType.ProtocolVersionNotSupported, packet.ReadInt32());
+				Assert.Equal((int)DisconnectReason.ProtocolVersionNotSupported, packet.ReadInt32());
 			}
 		}
 

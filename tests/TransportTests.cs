@@ -86,7 +86,7 @@ namespace Pipes.Tests {
 		[Fact]
 		public void EncryptedPacketsDecodeInTurnAndBadMacIsRejected() {
 			Tuple<OutboundCipher, InboundCipher> ciphers = CipherPair();
-			Packet[] packets = { new GroupSizeRequest(1000), new DisconnectMessage(PacketType.MacError, "hello world"), new GroupSizeRequest(1) };
+			Packet[] packets = { new GroupSizeRequest(1000), new DisconnectMessage(DisconnectReason.MacError, "hello world"), new GroupSizeRequest(1) };
 			PacketBuffer encoded = new PacketBuffer();
 			int[] lengths = Array.ConvertAll(packets, packet => ciphers.Item1.EncodePacket(packet, encoded, null));
 			for (int i = 0, offset = 0; i < packets.Length; offset += lengths[i++]) {
@@ -96,7 +96,7 @@ namespace Pipes.Tests {
 				if (i == 2) {
 					bytes[bytes.Length - 1] ^= 1;
 					SshException error = Assert.Throws<SshException>(() => Decode(ciphers.Item2, bytes, out payload));
-					Assert.Equal(PacketType.MacError, error.Reason);
+					Assert.Equal(DisconnectReason.MacError, error.Reason);
 					Assert.Equal(encoded.Length, offset + bytes.Length);
 					break;
 				}

@@ -40,7 +40,7 @@ namespace Pipes
 
 				// Any read failure becomes a ProtocolError SshException, so callers handle one
 				// exception type.
-				throw new SshException(false, PacketType.ProtocolError, "Error while parsing packet.", ex); 
+				throw new SshException(false, DisconnectReason.ProtocolError, "Error while parsing packet.", ex); 
 
 			} 
 
@@ -194,7 +194,7 @@ namespace Pipes
 
 			{ 
 
-				throw new SshException(false, PacketType.ProtocolError, "Error while parsing packet.", ex); 
+				throw new SshException(false, DisconnectReason.ProtocolError, "Error while parsing packet.", ex); 
 
 			} 
 

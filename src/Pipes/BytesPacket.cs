@@ -15,7 +15,7 @@ try {
 this.data = buffer.ReadBinaryString();
 } catch (Exception x) {
 // ошибка
-throw new SshException(false, PacketType.ProtocolError, "Error while parsing packet.", x);
+throw new SshException(false, DisconnectReason.ProtocolError, "Error while parsing packet.", x);
 }
 }
 

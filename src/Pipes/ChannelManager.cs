@@ -94,7 +94,7 @@ namespace Pipes {
 			lock (m_syncRoot) {
 				// Removing an unknown id is treated as a protocol error and ends the connection.
 				if (!m_channelsById.ContainsKey(id)) {
-					throw new SshException(true, PacketType.ProtocolError, string.Format("Channel {0} does not exist.", id));
+					throw new SshException(true, DisconnectReason.ProtocolError, string.Format("Channel {0} does not exist.", id));
 				}
 				m_channelsById.Remove(id);
 			}
@@ -111,7 +111,7 @@ namespace Pipes {
 				// An unknown id ends the connection; a reserved id that is not yet filled returns
 				// null.
 				if (!m_channelsById.TryGetValue(id, out channel)) {
-					throw new SshException(true, PacketType.ProtocolError, string.Format("Channel {0} does not exist.", id));
+					throw new SshException(true, DisconnectReason.ProtocolError, string.Format("Channel {0} does not exist.", id));
 				}
 			}
 			return channel;

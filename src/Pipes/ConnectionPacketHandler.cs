@@ -49,7 +49,7 @@ namespace Pipes {
 				case ReturnCode.ChannelOpenFailure:
 					// Replies to global requests and channel opens are not expected, as this side sends
 					// none.
-					throw new SshException(true, PacketType.ProtocolError, "Unexpected packet received.");
+					throw new SshException(true, DisconnectReason.ProtocolError, "Unexpected packet received.");
 
 				case ReturnCode.ChannelOpen:
 					var open = new ChannelOpenRequest(data);
@@ -92,7 +92,7 @@ namespace Pipes {
 						// ends the connection.
 						id = data.ReadInt32();
 					} catch (Exception error) {
-						throw new SshException(false, PacketType.ProtocolError, "Error while parsing packet.", error);
+						throw new SshException(false, DisconnectReason.ProtocolError, "Error while parsing packet.", error);
 					}
 
 					channel = GetChannel(id);
@@ -106,7 +106,7 @@ namespace Pipes {
 					}
 					return;
 			}
-			throw new SshException(true, PacketType.ProtocolError, "Unknown packet received.");
+			throw new SshException(true, DisconnectReason.ProtocolError, "Unknown packet received.");
 		}
 	}
 }

@@ -24,7 +24,7 @@ namespace Pipes
             }
             catch (Exception x)
             {
-                throw new SshException(false, PacketType.ProtocolError, "Error while parsing packet.", x);
+                throw new SshException(false, DisconnectReason.ProtocolError, "Error while parsing packet.", x);
             }
         }
 

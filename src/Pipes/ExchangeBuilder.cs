@@ -25,7 +25,7 @@ namespace Pipes {
 		public byte[] ComputeSharedSecret(byte[] publicValue) {
 			BigInteger value = ToInteger(publicValue);
 			if (value <= 1 || value >= m_prime - 1) {
-				throw new SshException(true, PacketType.KeyExchangeFailed, "Invalid public value.");
+				throw new SshException(true, DisconnectReason.KeyExchangeFailed, "Invalid public value.");
 			}
 			return ToBytes(BigInteger.ModPow(value, m_private, m_prime));
 		}

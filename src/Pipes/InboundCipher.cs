@@ -25,24 +25,24 @@ Cipher.TransformBlock(data, offset, this.BlockSize, data, offset);
 Mac.TransformBlock(data, offset, this.BlockSize, data, offset);
 }
 if (buffer[0] != 0) {
-throw new SshException(true, PacketType.ProtocolError, "Broken packet - bad length.");
+throw new SshException(true, DisconnectReason.ProtocolError, "Broken packet - bad length.");
 }
 int length = buffer[1] * 65536 + buffer[2] * 256 + buffer[3];
 if (length == 0) {
-throw new SshException(false, PacketType.ProtocolError, "Broken packet - zero length.");
+throw new SshException(false, DisconnectReason.ProtocolError, "Broken packet - zero length.");
 }
 // Adds the 4 length bytes; the total must be a whole number of cipher blocks. Example: a length of
 // 28 becomes 32, which is valid with 16-byte blocks.
 length += 4;
 if (length % this.BlockSize != 0) {
-throw new SshException(false, PacketType.ProtocolError, "Broken packet - not a multiple of block length");
+throw new SshException(false, DisconnectReason.ProtocolError, "Broken packet - not a multiple of block length");
 }
 int padding = buffer[4];
 if (padding < 4) {
-throw new SshException(false, PacketType.ProtocolError, "Broken packet - insufficient padding.");
+throw new SshException(false, DisconnectReason.ProtocolError, "Broken packet - insufficient padding.");
 }
 if (length <= padding) {
-throw new SshException(false, PacketType.ProtocolError, "Broken packet - padding too long.");
+throw new SshException(false, DisconnectReason.ProtocolError, "Broken packet - padding too long.");
 }
 // The sequence number advances when the header is read, before the packet body is verified.
 this.NextSequence();
@@ -70,7 +70,7 @@ Mac.TransformFinalBlock(data, offset, count);
 hash = Mac.Hash;
 for (i = 0; i < this.MacLength; i++) {
 if (hash[i] != buffer[length - this.MacLength + i]) {
-throw new SshException(false, PacketType.MacError, "Message authentication code does not match.");
+throw new SshException(false, DisconnectReason.MacError, "Message authentication code does not match.");
 }
 }
 }

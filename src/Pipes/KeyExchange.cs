@@ -34,7 +34,7 @@ namespace Pipes {
 			for (int i = 0; i < m_chosen.Length; i++) {
 				m_chosen[i] = Array.Find(remoteInit.NameLists[i], name => Array.IndexOf(localInit.NameLists[i], name) >= 0);
 				if (m_chosen[i] == null) {
-					throw new SshException(true, PacketType.KeyExchangeFailed, "No common algorithm.");
+					throw new SshException(true, DisconnectReason.KeyExchangeFailed, "No common algorithm.");
 				}
 			}
 			m_algorithm = m_session.CreateKeyExchange(m_chosen[0], m_chosen[1]);

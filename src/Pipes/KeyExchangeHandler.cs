@@ -80,7 +80,7 @@ namespace Pipes
 
                         if (keySize == 0)
                         {
-                            throw new SshException(true, PacketType.ProtocolError, "Requested key size is not supported.");
+                            throw new SshException(true, DisconnectReason.ProtocolError, "Requested key size is not supported.");
                         }
 
                         _group = _hostInfo.DeriveKeys(keySize);
@@ -90,7 +90,7 @@ namespace Pipes
                         return true;
                 }
 
-                throw new SshException(true, PacketType.ProtocolError, "Unexpected packet received.");
+                throw new SshException(true, DisconnectReason.ProtocolError, "Unexpected packet received.");
             }
 
             ExchangePacket init;
@@ -99,7 +99,7 @@ namespace Pipes
             {
                 if (type != ReturnCode.KexGexInit)
                 {
-                    throw new SshException(true, PacketType.ProtocolError, "Unexpected packet received.");
+                    throw new SshException(true, DisconnectReason.ProtocolError, "Unexpected packet received.");
                 }
 
                 init = new GexInitPacket(packet);
@@ -108,7 +108,7 @@ namespace Pipes
             {
                 if (type != ReturnCode.KexDhInit)
                 {
-                    throw new SshException(true, PacketType.ProtocolError, "Unexpected packet received.");
+                    throw new SshException(true, DisconnectReason.ProtocolError, "Unexpected packet received.");
                 }
 
                 init = new DhInitPacket(packet);

@@ -14,7 +14,7 @@ namespace Pipes {
 					m_responses[i] = reader.ReadString();
 				}
 			} catch (Exception ex) {
-				throw new SshException(false, PacketType.ProtocolError, "Error while parsing packet.", ex);
+				throw new SshException(false, DisconnectReason.ProtocolError, "Error while parsing packet.", ex);
 			}
 		}
 

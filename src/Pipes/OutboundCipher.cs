@@ -24,7 +24,7 @@ if (compressor != null) {
 try {
 compressor.Process(packet, buffer);
 } catch (Exception ex) {
-throw new SshException(false, PacketType.ByApplication, "Error while compressing data packet.", ex);
+throw new SshException(false, DisconnectReason.ByApplication, "Error while compressing data packet.", ex);
 }
 } else {
 packet.Handle(buffer);
@@ -32,7 +32,7 @@ packet.Handle(buffer);
 int t = buffer.Position - start;
 // The packet length written below uses only 16 bits, and this cap keeps it within that range.
 if (t >= 35000) {
-throw new SshException(false, PacketType.ByApplication, "Outgoing packet is too long.");
+throw new SshException(false, DisconnectReason.ByApplication, "Outgoing packet is too long.");
 }
 // код дополняет пакет до длины блока
 int padding = this.BlockSize * ((t + this.BlockSize - 1) / this.BlockSize) - t;

@@ -42,7 +42,7 @@ namespace Pipes {
 						break;
 				}
 			} catch (Exception ex) {
-				throw new SshException(false, PacketType.ProtocolError, "Error while parsing packet.", ex);
+				throw new SshException(false, DisconnectReason.ProtocolError, "Error while parsing packet.", ex);
 			}
 		}
 

@@ -74,7 +74,7 @@ namespace Pipes
     Attrs = 105,
   }
 
-  internal enum PacketType
+  internal enum DisconnectReason
   {
     HostNotAllowedToConnect = 1,
     ProtocolError = 2,

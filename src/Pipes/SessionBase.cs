@@ -276,12 +276,12 @@ return;
 // Packets are processed on this thread, including the one that ends the key exchange. Waiting here
 // would never end, so the send fails instead.
 if (this.workerThread == Thread.CurrentThread) {
-throw new SshException(false, PacketType.ByApplication, "Worker thread tried sending a packet not allowed in the current state.");
+throw new SshException(false, DisconnectReason.ByApplication, "Worker thread tried sending a packet not allowed in the current state.");
 }
 // The wait is limited to 120 seconds. After it, the loop rechecks the state under the lock before
 // sending.
 if (!this.keyExchangeDone.WaitOne(KeyExchangeTimeout, true)) {
-throw new SshException(false, PacketType.ByApplication, "Timed out while waiting for a key exchange to complete.");
+throw new SshException(false, DisconnectReason.ByApplication, "Timed out while waiting for a key exchange to complete.");
 }
 }
 } catch (SshException ex) {
@@ -298,14 +298,14 @@ this.Log(LogLevel.Error, "Error while sending data: {0}", ex);
 } else {
 this.Log(LogLevel.Warning, ex.Message);
 }
-throw new SshException(false, PacketType.ConnectionLost, "Error while sending data.");
+throw new SshException(false, DisconnectReason.ConnectionLost, "Error while sending data.");
 }
 throw new ConnectionException(ex);
 } catch (Exception ex) {
 if (this.workerThread != Thread.CurrentThread) {
 this.Log(LogLevel.Error, "Error while sending packet: {0}", ex);
 }
-throw new SshException(false, PacketType.ByApplication, "Error while sending packet.", ex);
+throw new SshException(false, DisconnectReason.ByApplication, "Error while sending packet.", ex);
 }
 }
 
@@ -448,20 +448,20 @@ string version = line;
 this.Log(LogLevel.Info, "Remote SSH version: {0}", version);
 this.state = ReplyKind.Negotiating;
 if (!version.StartsWith("SSH-1.99") && !version.StartsWith("SSH-2.")) {
-throw new SshException(true, PacketType.ProtocolVersionNotSupported, "Unsupported protocol version.");
+throw new SshException(true, DisconnectReason.ProtocolVersionNotSupported, "Unsupported protocol version.");
 }
 // The search starts at index 4 so it finds the dash after the protocol version. If no dash is
 // found, IndexOf returns -1 and start becomes 0, which the next check rejects.
 int start = version.IndexOf('-', 4) + 1;
 if (start < 4 || start >= version.Length) {
-throw new SshException(true, PacketType.ProtocolError, "Invalid welcome message.");
+throw new SshException(true, DisconnectReason.ProtocolError, "Invalid welcome message.");
 }
 int stop = version.IndexOf(' ', start);
 if (stop < 0) {
 stop = version.Length;
 }
 if (stop == start) {
-throw new SshException(true, PacketType.ProtocolError, "Invalid welcome message.");
+throw new SshException(true, DisconnectReason.ProtocolError, "Invalid welcome message.");
 }
 this.remoteVersion = version.Substring(start, stop - start);
 StartKeyExchange();
@@ -485,7 +485,7 @@ this.BeginReceive(1);
 this.state = ReplyKind.Closed;
 this.socket.Disconnect();
 this.timer.Dispose();
-throw new SshException(false, PacketType.ByApplication, "Session initialization failure.", ex);
+throw new SshException(false, DisconnectReason.ByApplication, "Session initialization failure.", ex);
 }
 }
 
@@ -495,7 +495,7 @@ case ReplyKind.AwaitingVersion:
 this.ReadVersion();
 return;
 case ReplyKind.Closed:
-throw new SshException(false, PacketType.ByApplication, "Invalid session state.");
+throw new SshException(false, DisconnectReason.ByApplication, "Invalid session state.");
 default:
 // A zero pendingLength means no header has been read yet. A nonzero value means the first block
 // was already decrypted and must not be decrypted again when more data arrives.
@@ -504,10 +504,10 @@ this.pendingLength = this.inboundCipher.ReadHeader(this.inBuffer);
 // Packets longer than 131072 bytes, counting the MAC, are rejected before any buffer grows for
 // them.
 if (this.pendingLength > 131072) {
-throw new SshException(true, PacketType.ProtocolError, string.Format("Packet is too long ({0} bytes).", this.pendingLength));
+throw new SshException(true, DisconnectReason.ProtocolError, string.Format("Packet is too long ({0} bytes).", this.pendingLength));
 }
 if (this.pendingLength < this.inboundCipher.HeaderLength) {
-throw new SshException(true, PacketType.ProtocolError, string.Format("Packet is too short ({0} bytes).", this.pendingLength));
+throw new SshException(true, DisconnectReason.ProtocolError, string.Format("Packet is too short ({0} bytes).", this.pendingLength));
 }
 }
 if (this.pendingLength > this.inBuffer.Length - this.inBuffer.Position) {
@@ -541,7 +541,7 @@ if (this.decompressor != null) {
 try {
 data = this.decompressor.Transform(this.inBuffer);
 } catch (Exception ex) {
-throw new SshException(true, PacketType.CompressionError, "Error while decompressing data packet.", ex);
+throw new SshException(true, DisconnectReason.CompressionError, "Error while decompressing data packet.", ex);
 }
 } else {
 data = this.inBuffer;
@@ -579,7 +579,7 @@ return this.HandleTransportPacket(code, data);
 case 3:
 case 4:
 if (this.keyExchange == null) {
-throw new SshException(true, PacketType.ProtocolError, "No negotiation in progress.");
+throw new SshException(true, DisconnectReason.ProtocolError, "No negotiation in progress.");
 }
 this.keyExchange.HandlePacket(code, data);
 return true;
@@ -587,10 +587,10 @@ case 5:
 case 6:
 case 7:
 if (this.authentication == null) {
-throw new SshException(true, PacketType.ProtocolError, "No authentication in progress.");
+throw new SshException(true, DisconnectReason.ProtocolError, "No authentication in progress.");
 }
 if (this.remoteInit != null) {
-throw new SshException(true, PacketType.ProtocolError, "Authentication protocol packet received while negotiation was in progress.");
+throw new SshException(true, DisconnectReason.ProtocolError, "Authentication protocol packet received while negotiation was in progress.");
 }
 if (!this.authentication.ProcessPacket(code, data)) {
 this.OnAuthenticated();
@@ -598,10 +598,10 @@ this.OnAuthenticated();
 return true;
 default:
 if (this.service == null) {
-throw new SshException(true, PacketType.ProtocolError, "No service started yet.");
+throw new SshException(true, DisconnectReason.ProtocolError, "No service started yet.");
 }
 if (this.remoteInit != null) {
-throw new SshException(true, PacketType.ProtocolError, "Connection protocol packet received while negotiation was in progress.");
+throw new SshException(true, DisconnectReason.ProtocolError, "Connection protocol packet received while negotiation was in progress.");
 }
 this.service.DispatchPacket(code, data);
 return true;
@@ -610,7 +610,7 @@ return true;
 string message = string.Format("Error while processing packet {0}.", code);
 SshException sshException = ex as SshException;
 if (sshException == null) {
-throw new SshException(false, PacketType.ProtocolError, message, ex);
+throw new SshException(false, DisconnectReason.ProtocolError, message, ex);
 }
 // Fatal errors pass through unchanged. Non-fatal ones get the packet code added to their message.
 if (sshException.IsFatal) {
@@ -631,27 +631,27 @@ switch (code) {
 case ReturnCode.Disconnect:
 this.state = ReplyKind.Disconnecting;
 new DisconnectMessage(data);
-this.Shutdown("Disconnect requested by the remote side.", PacketType.ByApplication);
+this.Shutdown("Disconnect requested by the remote side.", DisconnectReason.ByApplication);
 return false;
 case ReturnCode.Unimplemented:
 new UnimplementedMessage(data);
-throw new SshException(false, PacketType.ByApplication, "Not implemented by the remote end.");
+throw new SshException(false, DisconnectReason.ByApplication, "Not implemented by the remote end.");
 case ReturnCode.Debug:
 new IgnoreMessage(data);
 break;
 case ReturnCode.ServiceRequest:
 if (this.kind != ChannelState.Server) {
-throw new SshException(true, PacketType.ProtocolError, "Only the client can initiate an authentication.");
+throw new SshException(true, DisconnectReason.ProtocolError, "Only the client can initiate an authentication.");
 }
 if (this.state != ReplyKind.Secure) {
-throw new SshException(true, PacketType.ByApplication, "Authentication is only allowed over a secure channel.");
+throw new SshException(true, DisconnectReason.ByApplication, "Authentication is only allowed over a secure channel.");
 }
 if (this.authentication != null) {
-throw new SshException(true, PacketType.ProtocolError, "Authentication is already in progress.");
+throw new SshException(true, DisconnectReason.ProtocolError, "Authentication is already in progress.");
 }
 request = new ServiceRequest(data);
 if (request.ServiceName != "ssh-userauth") {
-throw new SshException(true, PacketType.ServiceNotAvailable, "Requested service not supported.");
+throw new SshException(true, DisconnectReason.ServiceNotAvailable, "Requested service not supported.");
 }
 this.Log(LogLevel.Debug, "Performing authentication.");
 this.authentication = this.CreateAuthentication();
@@ -661,20 +661,20 @@ this.SendPacket(accept);
 break;
 case ReturnCode.RequestSuccess:
 if (this.authentication == null) {
-throw new SshException(true, PacketType.ProtocolError, "No authentication in progress.");
+throw new SshException(true, DisconnectReason.ProtocolError, "No authentication in progress.");
 }
 this.authentication.ProcessPacket(code, data);
 break;
 case ReturnCode.KexInit:
 if (this.remoteInit != null) {
-throw new SshException(true, PacketType.ProtocolError, "Key exchange is already in progress.");
+throw new SshException(true, DisconnectReason.ProtocolError, "Key exchange is already in progress.");
 }
 this.remoteInit = new KeyExchangeInit(data);
 OnKeyExchangeInit();
 break;
 case ReturnCode.NewKeys:
 if (this.keyExchange == null) {
-throw new SshException(true, PacketType.ProtocolError, "No negotiation in progress.");
+throw new SshException(true, DisconnectReason.ProtocolError, "No negotiation in progress.");
 }
 this.keyExchange.HandlePacket(code, data);
 this.OnNewKeys();
@@ -778,14 +778,14 @@ int sinceKeyExchange;
 if (this.state == ReplyKind.AwaitingVersion) {
 if (idle >= InitializationTimeout / 1000) {
 this.Log(LogLevel.Warning, "Session initialization timed out after {0} seconds of inactivity.", idle);
-this.Shutdown("Session initialization timed out.", PacketType.ByApplication);
+this.Shutdown("Session initialization timed out.", DisconnectReason.ByApplication);
 }
 return;
 }
 if (this.keyExchange != null) {
 if (idle >= KeyExchangeTimeout / 1000) {
 this.Log(LogLevel.Warning, "Key exchange timed out after {0} seconds of inactivity.", idle);
-this.Shutdown("Key exchange timed out.", PacketType.KeyExchangeFailed);
+this.Shutdown("Key exchange timed out.", DisconnectReason.KeyExchangeFailed);
 }
 return;
 }
@@ -794,13 +794,13 @@ if (this.service == null) {
 // The authentication timeout is measured from the last key exchange, not from the last activity.
 if (this.authentication != null && this.authenticationTimeout >= 10 && sinceKeyExchange >= this.authenticationTimeout) {
 this.Log(LogLevel.Warning, "Closing session because of incomplete authentication after {0} seconds.", sinceKeyExchange);
-this.Shutdown("Closing session because of incomplete authentication.", PacketType.ByApplication);
+this.Shutdown("Closing session because of incomplete authentication.", DisconnectReason.ByApplication);
 return;
 }
 } else {
 if (this.inactivityTimeout >= 10 && idle >= this.inactivityTimeout) {
 this.Log(LogLevel.Warning, "Closing session because of inactivity after {0} seconds.", idle);
-this.Shutdown("Closing session because of inactivity.", PacketType.ByApplication);
+this.Shutdown("Closing session because of inactivity.", DisconnectReason.ByApplication);
 return;
 }
 // A rekey starts when either the time limit or the byte limit is reached.
@@ -822,14 +822,14 @@ this.Terminate(ex);
 }
 
 public void Disconnect() {
-this.Shutdown("Session closed.", PacketType.ByApplication);
+this.Shutdown("Session closed.", DisconnectReason.ByApplication);
 }
 
 /// <summary>
 /// In the PlainText state the message goes out as raw ASCII, and in Closed nothing is sent. In
 /// every case the state ends as Closed and the socket is disconnected.
 /// </summary>
-private void Shutdown(string message, PacketType reason) {
+private void Shutdown(string message, DisconnectReason reason) {
 DisconnectMessage disconnect;
 byte[] data;
 if (this.state != ReplyKind.Closed) {
@@ -872,7 +872,7 @@ SshException sshException = error as SshException;
 if (sshException != null && sshException.IsFatal) {
 this.Shutdown(sshException.Message, sshException.Reason);
 } else if (!(error is ConnectionException)) {
-this.Shutdown("Internal server error.", PacketType.ByApplication);
+this.Shutdown("Internal server error.", DisconnectReason.ByApplication);
 }
 }
 } catch {

@@ -6,13 +6,13 @@ namespace Pipes {
 	/// </summary>
 	internal class SshException : Exception {
 		private readonly bool m_fatal;
-		private readonly PacketType m_reason;
+		private readonly DisconnectReason m_reason;
 
-		public SshException(bool fatal, PacketType reason, string message)
+		public SshException(bool fatal, DisconnectReason reason, string message)
 			: this(fatal, reason, message, null) {
 		}
 
-		public SshException(bool fatal, PacketType reason, string message, Exception inner)
+		public SshException(bool fatal, DisconnectReason reason, string message, Exception inner)
 			: base(message, inner) {
 			m_fatal = fatal;
 			m_reason = reason;
@@ -26,7 +26,7 @@ namespace Pipes {
 			get { return m_fatal; }
 		}
 
-		public PacketType Reason {
+		public DisconnectReason Reason {
 			get { return m_reason; }
 		}
 	}

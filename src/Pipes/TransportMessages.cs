@@ -3,15 +3,15 @@ namespace Pipes {
 	/// SSH_MSG_DISCONNECT: reason code, description and language tag.
 	/// </summary>
 	internal class DisconnectMessage : Packet {
-		private readonly PacketType m_reason;
+		private readonly DisconnectReason m_reason;
 		private readonly string m_message;
 
 		public DisconnectMessage(PacketBuffer data) : base(ReturnCode.Disconnect) {
-			m_reason = (PacketType)data.ReadInt32();
+			m_reason = (DisconnectReason)data.ReadInt32();
 			m_message = data.ReadString();
 		}
 
-		public DisconnectMessage(PacketType reason, string message) : base(ReturnCode.Disconnect) {
+		public DisconnectMessage(DisconnectReason reason, string message) : base(ReturnCode.Disconnect) {
 			m_reason = reason;
 			m_message = message;
 		}

@@ -34,7 +34,7 @@ namespace Pipes
 
 			{ 
 
-				throw new SshException(false, PacketType.ProtocolError, "Error while parsing packet.", ex); 
+				throw new SshException(false, DisconnectReason.ProtocolError, "Error while parsing packet.", ex); 
 
 			} 
 

@@ -81,7 +81,7 @@ namespace Pipes {
 					}
 					break;
 			}
-			throw new SshException(true, PacketType.ProtocolError, "Unexpected packet.");
+			throw new SshException(true, DisconnectReason.ProtocolError, "Unexpected packet.");
 		}
 
 		/// <summary>
@@ -103,7 +103,7 @@ namespace Pipes {
 			}
 
 			if (!m_users.IsAllowed(m_userName, m_serviceName)) {
-				throw new SshException(true, PacketType.ServiceNotAvailable, "Unsupported service.");
+				throw new SshException(true, DisconnectReason.ServiceNotAvailable, "Unsupported service.");
 			}
 
 			// Check host banner.
@@ -175,7 +175,7 @@ namespace Pipes {
 					// The algorithm encoded inside the key blob must match the declared one; a
 					// mismatch ends the connection.
 					if (key.AlgorithmName != packet.UD) {
-						throw new SshException(true, PacketType.ProtocolError, "Unexpected key algorithm.");
+						throw new SshException(true, DisconnectReason.ProtocolError, "Unexpected key algorithm.");
 					}
 					signature = packet.KD;
 					if (!m_users.CanAuthenticate(m_userName, m_serviceName, key.Key)) {
@@ -264,7 +264,7 @@ namespace Pipes {
 			// failure reply.
 			m_attempts--;
 			if (m_attempts <= 0) {
-				throw new SshException(true, PacketType.ByApplication, "Authentication canceled.");
+				throw new SshException(true, DisconnectReason.ByApplication, "Authentication canceled.");
 			}
 			SendFailure();
 		}
