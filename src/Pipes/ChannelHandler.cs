@@ -33,7 +33,7 @@ namespace Pipes {
 			m_session = session;
 			m_manager = manager;
 			m_id = confirmation.Sender;
-			m_remoteId = open.PH;
+			m_remoteId = open.SenderChannel;
 			m_remoteWindow = open.WindowSize;
 			m_remoteMaximumPacket = Math.Min(open.MaximumPacket, ChannelOpenConfirmation.MaximumPacket);
 		}
@@ -75,7 +75,7 @@ namespace Pipes {
 		/// <summary>
 		/// Handles a channel message (codes 93 to 100) whose recipient channel is this one.
 		/// </summary>
-		public void XF(ReturnCode type, PacketBuffer data) {
+		public void HandleMessage(ReturnCode type, PacketBuffer data) {
 			m_lastActivity = DateTime.UtcNow;
 			switch (type) {
 				case ReturnCode.ChannelWindowAdjust:

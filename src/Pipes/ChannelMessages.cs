@@ -2,21 +2,21 @@ namespace Pipes {
 	/// <summary>
 	/// SSH_MSG_GLOBAL_REQUEST: the request name and whether a reply is wanted.
 	/// </summary>
-	internal class ChannelRequest {
+	internal class GlobalRequest {
 		public readonly string Name;
-		public readonly bool TH;
+		public readonly bool WantReply;
 
-		public ChannelRequest(PacketBuffer data) {
+		public GlobalRequest(PacketBuffer data) {
 			Name = data.ReadString();
-			TH = data.ReadBoolean();
+			WantReply = data.ReadBoolean();
 		}
 	}
 
 	/// <summary>
 	/// SSH_MSG_REQUEST_SUCCESS, with no request-specific data.
 	/// </summary>
-	internal class ChannelSuccessMessage : Packet {
-		public ChannelSuccessMessage() : base(ReturnCode.RequestSuccess) {
+	internal class RequestSuccessMessage : Packet {
+		public RequestSuccessMessage() : base(ReturnCode.RequestSuccess) {
 		}
 
 		protected override void WriteBody(PacketBuffer packet) {
@@ -24,17 +24,17 @@ namespace Pipes {
 	}
 
 	/// <summary>
-	/// SSH_MSG_CHANNEL_OPEN: channel type (LH), sender channel (PH), initial window and maximum packet.
+	/// SSH_MSG_CHANNEL_OPEN: channel type, sender channel, initial window and maximum packet.
 	/// </summary>
 	internal class ChannelOpenRequest {
-		public readonly string LH;
-		public readonly int PH;
+		public readonly string ChannelType;
+		public readonly int SenderChannel;
 		public readonly uint WindowSize;
 		public readonly int MaximumPacket;
 
 		public ChannelOpenRequest(PacketBuffer data) {
-			LH = data.ReadString();
-			PH = data.ReadInt32();
+			ChannelType = data.ReadString();
+			SenderChannel = data.ReadInt32();
 			WindowSize = (uint)data.ReadInt32();
 			MaximumPacket = data.ReadInt32();
 		}

@@ -34,11 +34,11 @@ namespace Pipes {
 			int id;
 			switch (type) {
 				case ReturnCode.GlobalRequest:
-					var request = new ChannelRequest(data);
+					var request = new GlobalRequest(data);
 					// Every channel request is accepted without action; success is sent only when
 					// the client asked for a reply.
-					if (request.TH) {
-						var response = new ChannelSuccessMessage();
+					if (request.WantReply) {
+						var response = new RequestSuccessMessage();
 						m_processor.SendPacket(response);
 					}
 					return;
@@ -54,8 +54,8 @@ namespace Pipes {
 				case ReturnCode.ChannelOpen:
 					var open = new ChannelOpenRequest(data);
 					// Validate channel type.
-					if (open.LH != "session") {
-						var openFailure = new ChannelOpenFailure(open.PH, AuthLevel.UnknownChannelType, "Unsupported channel type.");
+					if (open.ChannelType != "session") {
+						var openFailure = new ChannelOpenFailure(open.SenderChannel, AuthLevel.UnknownChannelType, "Unsupported channel type.");
 						m_processor.SendPacket(openFailure);
 						return;
 					}
@@ -66,7 +66,7 @@ namespace Pipes {
 					bool success = false;
 					try {
 						// Create and reply a channel.
-						var openCompleted = new ChannelOpenConfirmation(open.PH, id, 0);
+						var openCompleted = new ChannelOpenConfirmation(open.SenderChannel, id, 0);
 						channel = new ChannelHandler(m_processor, this, open, openCompleted, false);
 						RegisterChannel(id, channel);
 						m_processor.SendPacket(openCompleted);
@@ -97,7 +97,7 @@ namespace Pipes {
 
 					channel = GetChannel(id);
 
-					channel.XF(type, data);
+					channel.HandleMessage(type, data);
 
 					// Close the request.
 					if (type == ReturnCode.ChannelClose) {

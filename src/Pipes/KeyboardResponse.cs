@@ -21,7 +21,7 @@ namespace Pipes {
 		/// <summary>
 		/// Responses, in the order of the prompts.
 		/// </summary>
-		public string[] XD {
+		public string[] Responses {
 			get { return m_responses; }
 		}
 	}

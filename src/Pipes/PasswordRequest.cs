@@ -49,56 +49,56 @@ namespace Pipes {
 		/// <summary>
 		/// User name.
 		/// </summary>
-		public string PD {
+		public string UserName {
 			get { return m_userName; }
 		}
 
 		/// <summary>
 		/// Service name.
 		/// </summary>
-		public string OV {
+		public string ServiceName {
 			get { return m_serviceName; }
 		}
 
 		/// <summary>
 		/// Method name.
 		/// </summary>
-		public string MD {
+		public string MethodName {
 			get { return m_methodName; }
 		}
 
 		/// <summary>
 		/// Password.
 		/// </summary>
-		public SecretString GD {
+		public SecretString Password {
 			get { return m_password; }
 		}
 
 		/// <summary>
 		/// New password, or null when no change is asked.
 		/// </summary>
-		public SecretString BD {
+		public SecretString NewPassword {
 			get { return m_newPassword; }
 		}
 
 		/// <summary>
 		/// Public key algorithm name.
 		/// </summary>
-		public string UD {
+		public string KeyAlgorithm {
 			get { return m_keyAlgorithm; }
 		}
 
 		/// <summary>
 		/// Public key blob.
 		/// </summary>
-		public byte[] ED {
+		public byte[] KeyBlob {
 			get { return m_keyBlob; }
 		}
 
 		/// <summary>
 		/// Raw signature bytes, or null when the request carries no signature.
 		/// </summary>
-		public byte[] KD {
+		public byte[] Signature {
 			get { return m_signature; }
 		}
 	}

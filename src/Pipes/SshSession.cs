@@ -22,14 +22,14 @@ namespace Pipes {
 		/// <summary>
 		/// Sign-in attempts allowed.
 		/// </summary>
-		public int SD {
+		public int MaxAttempts {
 			get { return m_settings.MaxAttempts; }
 		}
 
 		/// <summary>
 		/// Creates the connection service of the signed-in user.
 		/// </summary>
-		public ConnectionService AD(string userName, IConnector session) {
+		public ConnectionService CreateService(string userName, IConnector session) {
 			ConnectionService service = new ConnectionPacketHandler(session);
 			service.User = new GenericIdentity(userName);
 			return service;

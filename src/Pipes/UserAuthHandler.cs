@@ -26,7 +26,7 @@ namespace Pipes {
 			// The attempt limit comes from the host; zero or a negative value means practically
 			// unlimited, capped at Int16.MaxValue.
 			m_users = users.GetProtocol();
-			m_attempts = host.SD;
+			m_attempts = host.MaxAttempts;
 			if (m_attempts <= 0) {
 				m_attempts = Int16.MaxValue;
 			}
@@ -55,7 +55,7 @@ namespace Pipes {
 		/// </summary>
 		/// <returns>The service for the authenticated user.</returns>
 		public override ConnectionService CreateSession() {
-			return m_host.AD(m_userName, m_session);
+			return m_host.CreateService(m_userName, m_session);
 		}
 
 		/// <summary>
@@ -91,11 +91,11 @@ namespace Pipes {
 		/// <returns><see langword="true"/> to process more packet.</returns>
 		private bool ProcessRequest(PasswordRequest packet) {
 			// Check the service and user.
-			if (m_userName != packet.PD || m_serviceName != packet.OV) {
+			if (m_userName != packet.UserName || m_serviceName != packet.ServiceName) {
 				// A change of user or service starts over: any keyboard-interactive exchange in
 				// progress is dropped, so its state cannot carry over to another identity.
-				m_userName = packet.PD;
-				m_serviceName = packet.OV;
+				m_userName = packet.UserName;
+				m_serviceName = packet.ServiceName;
 				if (m_iterator != null) {
 					m_iterator.Cancel();
 					m_iterator = null;
@@ -117,26 +117,26 @@ namespace Pipes {
 				m_banner = true;
 			}
 
-			byte[] hache;
+			byte[] keyBlob;
 			SshPublicKey key;
 			PacketBuffer data;
 			byte[] signature;
 			byte[] signedData;
-			string hashAlgorithm;
+			string keyAlgorithm;
 
 			// A request with no method name costs one attempt and gets a failure reply.
-			if (packet.MD == null) {
+			if (packet.MethodName == null) {
 				RejectAttempt();
 				return true;
 			}
 
-			switch (packet.MD) {
+			switch (packet.MethodName) {
 				case "password":
-					var password = new PasswordCredential(packet.GD);
+					var password = new PasswordCredential(packet.Password);
 					// A new password is only accepted after the old one checks out; sign-in then
 					// continues with the new password.
-					if (packet.BD != null) {
-						var passwordNew = new PasswordCredential(packet.BD);
+					if (packet.NewPassword != null) {
+						var passwordNew = new PasswordCredential(packet.NewPassword);
 						if (!m_users.ChangePassword(m_userName, password, passwordNew)) {
 							RejectAttempt();
 							return true;
@@ -166,18 +166,18 @@ namespace Pipes {
 				case "publickey":
 					// Only "ssh-rsa" and "ssh-dss" keys are considered; other algorithms get a
 					// plain failure without using up an attempt.
-					if (!((hashAlgorithm = packet.UD) == "ssh-rsa" || hashAlgorithm == "ssh-dss")) {
+					if (!((keyAlgorithm = packet.KeyAlgorithm) == "ssh-rsa" || keyAlgorithm == "ssh-dss")) {
 						SendFailure();
 						return true;
 					}
-					hache = packet.ED;
-					key = new SshPublicKey(hache);
+					keyBlob = packet.KeyBlob;
+					key = new SshPublicKey(keyBlob);
 					// The algorithm encoded inside the key blob must match the declared one; a
 					// mismatch ends the connection.
-					if (key.AlgorithmName != packet.UD) {
+					if (key.AlgorithmName != packet.KeyAlgorithm) {
 						throw new SshException(true, DisconnectReason.ProtocolError, "Unexpected key algorithm.");
 					}
-					signature = packet.KD;
+					signature = packet.Signature;
 					if (!m_users.CanAuthenticate(m_userName, m_serviceName, key.Key)) {
 						// A probe without a signature does not use up an attempt; only a signed
 						// request for an unknown key counts.
@@ -192,7 +192,7 @@ namespace Pipes {
 					// Signature probe: the key is acceptable, so the algorithm and key blob are
 					// echoed back and the client then signs.
 					if (signature == null) {
-						m_host.SendPacket(new DataPacket(packet.UD, hache));
+						m_host.SendPacket(new DataPacket(packet.KeyAlgorithm, keyBlob));
 						return true;
 					}
 
@@ -206,12 +206,12 @@ namespace Pipes {
 					data.WriteByte((byte)50);
 					data.WriteString(m_userName);
 					data.WriteString(m_serviceName);
-					data.WriteString(packet.MD);
+					data.WriteString(packet.MethodName);
 					// The true flag stands for "signature present", as in the request that was
 					// signed.
 					data.WriteBoolean(true);
-					data.WriteString(packet.UD);
-					data.WriteString(hache);
+					data.WriteString(packet.KeyAlgorithm);
+					data.WriteString(keyBlob);
 
 					signedData = data.ToByteArray();
 					if (!key.Key.Verify(signedData, HashKind.Sha1, signature)) {
@@ -277,7 +277,7 @@ namespace Pipes {
 		private bool ProcessResponses(KeyboardResponse packet) {
 			// Wrong responses use up an attempt; right responses with no session yet lead to the
 			// next round of prompts.
-			if (!m_iterator.SetResponses(packet.XD)) {
+			if (!m_iterator.SetResponses(packet.Responses)) {
 				m_host.Log(LogLevel.Info, "Invalid responses for '{0}'.", new object[] { m_userName });
 				RejectAttempt();
 				return true;
