@@ -55,7 +55,7 @@ namespace Pipes {
 				return;
 			}
 			m_exchangeHash = m_algorithm.ExchangeHash;
-			m_session.SendPacket(new DefaultServiceHandler());
+			m_session.SendPacket(new NewKeysMessage());
 			m_session.SetOutboundCipher(CreateMac(m_chosen[5], 'F'), CreateCipher(m_chosen[3], 'B', 'D', true), m_hostInfo.CreateCompression(m_chosen[7], true));
 		}
 

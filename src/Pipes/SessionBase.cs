@@ -35,7 +35,7 @@ private int pendingLength;
 private readonly PacketBuffer inBuffer;
 private InboundCipher inboundCipher;
 private IStreamFactory decompressor;
-private readonly BytesPacket ignorePacket;
+private readonly IgnoreMessage ignorePacket;
 private readonly PacketBuffer outBuffer;
 private OutboundCipher outboundCipher;
 private IStreamFactory compressor;
@@ -88,7 +88,7 @@ this.outBuffer = new PacketBuffer();
 this.outboundCipher = new OutboundCipher();
 // Null data makes this packet carry an empty string. It is encoded in front of channel data once
 // the session is secure.
-this.ignorePacket = new BytesPacket((byte[])null);
+this.ignorePacket = new IgnoreMessage((byte[])null);
 this.logger = Logger.Default;
 // The timer is created stopped (due time -1). Connect starts it after the version line has been
 // written.
@@ -637,7 +637,7 @@ case ReturnCode.Unimplemented:
 new UnimplementedMessage(data);
 throw new SshException(false, DisconnectReason.ByApplication, "Not implemented by the remote end.");
 case ReturnCode.Debug:
-new IgnoreMessage(data);
+new DebugMessage(data);
 break;
 case ReturnCode.ServiceRequest:
 if (this.kind != ChannelState.Server) {
@@ -811,7 +811,7 @@ return;
 if (this.keepAliveInterval >= 10 && idle >= this.keepAliveInterval) {
 this.Log(LogLevel.Detailed, "Sending keep-alive packet.");
 // The keep-alive is an Ignore packet carrying 4 random bytes.
-this.SendPacket(new BytesPacket(CryptoRandom.GetBytes(4)));
+this.SendPacket(new IgnoreMessage(CryptoRandom.GetBytes(4)));
 }
 }
 } catch (Exception ex) {

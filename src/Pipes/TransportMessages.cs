@@ -45,10 +45,10 @@ namespace Pipes {
 	/// <summary>
 	/// SSH_MSG_DEBUG, which the session reads and otherwise ignores.
 	/// </summary>
-	internal class IgnoreMessage : Packet {
+	internal class DebugMessage : Packet {
 		private readonly string m_message;
 
-		public IgnoreMessage(PacketBuffer data) : base(ReturnCode.Debug) {
+		public DebugMessage(PacketBuffer data) : base(ReturnCode.Debug) {
 			data.ReadBoolean();
 			m_message = data.ReadString();
 		}

@@ -192,7 +192,7 @@ namespace Pipes {
 					// Signature probe: the key is acceptable, so the algorithm and key blob are
 					// echoed back and the client then signs.
 					if (signature == null) {
-						m_host.SendPacket(new DataPacket(packet.KeyAlgorithm, keyBlob));
+						m_host.SendPacket(new PublicKeyOkMessage(packet.KeyAlgorithm, keyBlob));
 						return true;
 					}
 

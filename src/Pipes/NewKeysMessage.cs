@@ -1,21 +1,21 @@
 namespace Pipes {
 
 	/// <summary>
-	/// Implements the 'ignore' packet.
+	/// Implements the 'newkeys' packet.
 	/// </summary>
-	internal class DefaultServiceHandler : Packet {
+	internal class NewKeysMessage : Packet {
 		/// <summary>
-		/// Creates a new instance of the <see cref="DefaultServiceHandler"/> class.
+		/// Creates a new instance of the <see cref="NewKeysMessage"/> class.
 		/// </summary>
 		/// <param name="data">Packet data.</param>
-		public DefaultServiceHandler(PacketBuffer data)
+		public NewKeysMessage(PacketBuffer data)
 			: base(ReturnCode.NewKeys) {
 		}
 
 		/// <summary>
-		/// Creates a new instance of the <see cref="DefaultServiceHandler"/> class.
+		/// Creates a new instance of the <see cref="NewKeysMessage"/> class.
 		/// </summary>
-		public DefaultServiceHandler()
+		public NewKeysMessage()
 			: base(ReturnCode.NewKeys) {
 		}
 

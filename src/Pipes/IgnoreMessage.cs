@@ -1,14 +1,14 @@
-// Пакет входящих или исходящих данных SSH.
+// Пакет SSH_MSG_IGNORE, данные которого получатель пропускает.
 using System;
 using System.Text;
 
 namespace Pipes {
-internal class BytesPacket : Packet {
+internal class IgnoreMessage : Packet {
 // Байты данных пакета.
 private readonly byte[] data;
 
 // Конструктор, использующий байты, начинающиеся с указанной позиции буфера.
-public BytesPacket(PacketBuffer buffer) : base(ReturnCode.Ignore) {
+public IgnoreMessage(PacketBuffer buffer) : base(ReturnCode.Ignore) {
 // Parse errors are reported as a non-fatal protocol error.
 try {
 // прочитать из входного буфера строку байтов
@@ -20,12 +20,12 @@ throw new SshException(false, DisconnectReason.ProtocolError, "Error while parsi
 }
 
 // Конструктор, заполняющий поля пакета из указанных параметров.
-public BytesPacket(byte[] data) : base(ReturnCode.Ignore) {
+public IgnoreMessage(byte[] data) : base(ReturnCode.Ignore) {
 this.data = data;
 }
 
 // Конструктор, заполняющий поля пакета из указанных параметров.
-public BytesPacket(string text) : base(ReturnCode.Ignore) {
+public IgnoreMessage(string text) : base(ReturnCode.Ignore) {
 this.data = Encoding.UTF8.GetBytes(text);
 }
 
