@@ -52,11 +52,11 @@ namespace Pipes.Tests {
 		public void GroupRequestWrittenAndParsedBack() {
 			PacketBuffer full = new PacketBuffer(Hex("000004000000080000002000"));
 			PacketBuffer written = new PacketBuffer();
-			new GroupSizeRequest(full, ReturnCode.KexGexRequest).Handle(written);
+			new GroupSizeRequest(full, ReturnCode.KexGexRequest).WriteTo(written);
 			Assert.Equal(Hex("22000004000000080000002000"), written.ToByteArray());
 
 			written.Clear();
-			new GroupSizeRequest(4096).Handle(written);
+			new GroupSizeRequest(4096).WriteTo(written);
 			Assert.Equal(Hex("1E00001000"), written.ToByteArray());
 			written.Position = 1;
 			GroupSizeRequest parsed = new GroupSizeRequest(written, ReturnCode.KexGexRequestOld);
@@ -104,7 +104,7 @@ namespace Pipes.Tests {
 				Assert.Equal(bytes.Length - 20 - 4, packet.ReadInt32());
 				Assert.InRange(packet.ReadByte(), 4, 4 + 15);
 				PacketBuffer expected = new PacketBuffer();
-				packets[i].Handle(expected);
+				packets[i].WriteTo(expected);
 				Assert.Equal(expected.ToByteArray(), packet.ReadBytes(payload));
 			}
 		}

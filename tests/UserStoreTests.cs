@@ -40,7 +40,7 @@ namespace Pipes.Tests {
 		[InlineData("alice", "wrong", false)]
 		[InlineData("bob", "secret", false)]
 		public void PasswordSignIn(string user, string password, bool signedIn) {
-			IProtocol store = CreateStore();
+			IUserStore store = CreateStore();
 			IConnector session = store.Authenticate(user, "ssh-connection", new PasswordCredential(new SecretString(password)));
 			Assert.Equal(signedIn, session != null);
 		}

@@ -33,9 +33,9 @@ namespace Pipes {
 		/// <summary>
 		/// Returns the Diffie-Hellman group of the given size in bits.
 		/// </summary>
-		public Buffers DeriveKeys(int length) {
+		public Buffers GetGroup(int size) {
 			Buffers group = default(Buffers);
-			string hex = s_groups[length];
+			string hex = s_groups[size];
 			group.Prime = new byte[hex.Length / 2];
 			for (int i = 0; i < group.Prime.Length; i++) {
 				group.Prime[i] = Convert.ToByte(hex.Substring(2 * i, 2), 16);
@@ -92,7 +92,7 @@ namespace Pipes {
 			return new string[] { "none" };
 		}
 
-		public IStreamFactory CreateCompression(string algorithm, bool outbound) {
+		public ICompressor CreateCompression(string algorithm, bool outbound) {
 			return null;
 		}
 	}

@@ -78,7 +78,7 @@ namespace Pipes {
 		/// </summary>
 		private byte[] DeriveKey(char letter, int length) {
 			PacketBuffer data = new PacketBuffer();
-			data.WriteMPInt(m_algorithm.Signature);
+			data.WriteMPInt(m_algorithm.SharedSecret);
 			data.WriteBytes(m_exchangeHash);
 			int prefix = data.Length;
 			data.WriteByte((byte)letter);

@@ -15,7 +15,7 @@ namespace Pipes {
 		/// <summary>
 		/// The shared secret K, unsigned big-endian.
 		/// </summary>
-		public abstract byte[] Signature { get; }
+		public abstract byte[] SharedSecret { get; }
 
 		public abstract byte[] ExchangeHash { get; }
 

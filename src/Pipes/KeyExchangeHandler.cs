@@ -38,7 +38,7 @@ namespace Pipes
             _hostKey = hostKey;
         }
 
-        public override byte[] Signature
+        public override byte[] SharedSecret
         {
             get { return _sharedSecret; }
         }
@@ -83,7 +83,7 @@ namespace Pipes
                             throw new SshException(true, DisconnectReason.ProtocolError, "Requested key size is not supported.");
                         }
 
-                        _group = _hostInfo.DeriveKeys(keySize);
+                        _group = _hostInfo.GetGroup(keySize);
                         var groupPacket = new GexGroupPacket(_group.Prime, _group.Generator);
                         _session.SendPacket(groupPacket);
                         _state++;

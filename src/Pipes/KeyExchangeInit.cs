@@ -29,7 +29,7 @@ namespace Pipes {
 			string[][] lists = { kex, hostKeys, ciphers, ciphers, macs, macs, compressions, compressions, new string[0], new string[0] };
 			lists.CopyTo(NameLists, 0);
 			PacketBuffer buffer = new PacketBuffer();
-			Handle(buffer);
+			WriteTo(buffer);
 			m_payload = buffer.ToByteArray();
 		}
 

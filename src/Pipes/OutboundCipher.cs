@@ -15,19 +15,19 @@ public OutboundCipher(OutboundCipher previous, KeyedHashAlgorithm mac, ICryptoTr
 // Упаковка указанного пакета с записью упакованной версии в указанный буфер.
 // Необходимо добавить длину пакета, дополнить ее до длины блока, выполнить
 // компрессию, шифрование и подсчитать MAC.
-public int EncodePacket(IHandler packet, PacketBuffer buffer, IStreamFactory compressor) {
+public int EncodePacket(IPacket packet, PacketBuffer buffer, ICompressor compressor) {
 // Reserves 4 length bytes and 1 padding-length byte; they are filled in after padding.
 int start = buffer.Position;
 buffer.WriteInt32(0);
 buffer.WriteByte(0);
 if (compressor != null) {
 try {
-compressor.Process(packet, buffer);
+compressor.Compress(packet, buffer);
 } catch (Exception ex) {
 throw new SshException(false, DisconnectReason.ByApplication, "Error while compressing data packet.", ex);
 }
 } else {
-packet.Handle(buffer);
+packet.WriteTo(buffer);
 }
 int t = buffer.Position - start;
 // The packet length written below uses only 16 bits, and this cap keeps it within that range.

@@ -2,7 +2,7 @@ namespace Pipes {
 	/// <summary>
 	/// An SSH message: the code byte followed by the body that WriteBody writes.
 	/// </summary>
-	internal abstract class Packet : IHandler {
+	internal abstract class Packet : IPacket {
 		protected readonly ReturnCode _packetType;
 
 		protected Packet(ReturnCode type) {
@@ -13,7 +13,7 @@ namespace Pipes {
 			get { return _packetType; }
 		}
 
-		public void Handle(PacketBuffer packet) {
+		public void WriteTo(PacketBuffer packet) {
 			packet.WriteByte((byte)_packetType);
 			WriteBody(packet);
 		}

@@ -341,7 +341,7 @@ namespace Pipes
   }
 
   /// <summary>
-  /// Key and IV bytes for each direction, as returned by IHostInfo.DeriveKeys.
+  /// Key and IV bytes for each direction; IHostInfo.GetGroup fills in the Diffie-Hellman group.
   /// </summary>
   internal struct Buffers
   {

@@ -76,15 +76,15 @@ namespace Pipes
     string CombinePath(string basePath, string path);
   }
 
-  internal interface IEntryReader
+  internal interface IServer
   {
     IHostInfo GetHostInfo();
-    IProtocol GetProtocol();
+    IUserStore GetUsers();
   }
 
-  internal interface IHandler
+  internal interface IPacket
   {
-    void Handle(PacketBuffer packet);
+    void WriteTo(PacketBuffer packet);
   }
 
   internal interface IPathHolder
@@ -92,10 +92,10 @@ namespace Pipes
     ObjectReference Reference { get; }
   }
 
-  internal interface IStreamFactory
+  internal interface ICompressor
   {
-    PacketBuffer Transform(PacketBuffer packet);
-    void Process(IHandler handler, PacketBuffer packet);
+    PacketBuffer Decompress(PacketBuffer packet);
+    void Compress(IPacket packet, PacketBuffer buffer);
   }
 
   internal interface IStreamChannel
@@ -129,7 +129,7 @@ namespace Pipes
     IPathContext Paths { get; }
   }
 
-  internal interface IProtocol
+  internal interface IUserStore
   {
     bool IsAllowed(string user, string service);
     bool CanAuthenticate(string user, string service, KeyPair key);
@@ -193,7 +193,7 @@ namespace Pipes
   internal interface IHostInfo
   {
     string[] GetKeyExchangeAlgorithms();
-    Buffers DeriveKeys(int length);
+    Buffers GetGroup(int size);
     string[] GetHostKeyAlgorithms();
     KeyPair GetHostKey(string algorithm);
     string[] GetCipherAlgorithms();
@@ -201,6 +201,6 @@ namespace Pipes
     string[] GetMacAlgorithms();
     KeyedHashAlgorithm CreateMac(string algorithm, out int length);
     string[] GetCompressionAlgorithms();
-    IStreamFactory CreateCompression(string algorithm, bool outbound);
+    ICompressor CreateCompression(string algorithm, bool outbound);
   }
 }

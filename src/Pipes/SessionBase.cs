@@ -34,11 +34,11 @@ private Thread workerThread;
 private int pendingLength;
 private readonly PacketBuffer inBuffer;
 private InboundCipher inboundCipher;
-private IStreamFactory decompressor;
+private ICompressor decompressor;
 private readonly IgnoreMessage ignorePacket;
 private readonly PacketBuffer outBuffer;
 private OutboundCipher outboundCipher;
-private IStreamFactory compressor;
+private ICompressor compressor;
 private ReplyKind state;
 private string remoteVersion;
 private byte[] remoteVersionBytes;
@@ -205,12 +205,12 @@ return;
 this.Log(level, string.Format(format, args));
 }
 
-internal void SetOutboundCipher(KeyedHashAlgorithm mac, ICryptoTransform cipher, IStreamFactory compressor) {
+internal void SetOutboundCipher(KeyedHashAlgorithm mac, ICryptoTransform cipher, ICompressor compressor) {
 this.outboundCipher = new OutboundCipher(this.outboundCipher, mac, cipher);
 this.compressor = compressor;
 }
 
-internal void SetInboundCipher(KeyedHashAlgorithm mac, ICryptoTransform cipher, IStreamFactory decompressor) {
+internal void SetInboundCipher(KeyedHashAlgorithm mac, ICryptoTransform cipher, ICompressor decompressor) {
 this.inboundCipher = new InboundCipher(this.inboundCipher, mac, cipher);
 this.decompressor = decompressor;
 }
@@ -539,7 +539,7 @@ this.inBuffer.Length = this.inBuffer.Position + payloadLength;
 PacketBuffer data;
 if (this.decompressor != null) {
 try {
-data = this.decompressor.Transform(this.inBuffer);
+data = this.decompressor.Decompress(this.inBuffer);
 } catch (Exception ex) {
 throw new SshException(true, DisconnectReason.CompressionError, "Error while decompressing data packet.", ex);
 }

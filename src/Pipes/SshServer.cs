@@ -7,14 +7,14 @@ namespace Pipes {
 	/// Holds the host info and the user store, accepts connections from the listener and runs an
 	/// SshSession for each, with the next id.
 	/// </summary>
-	internal class SshServer : IEntryReader {
+	internal class SshServer : IServer {
 		private readonly IHostInfo m_hostInfo;
-		private readonly IProtocol m_users;
+		private readonly IUserStore m_users;
 		private readonly SessionSettings m_settings;
 		private ISocket m_listener;
 		private int m_lastId;
 
-		public SshServer(IHostInfo hostInfo, IProtocol users, SessionSettings settings) {
+		public SshServer(IHostInfo hostInfo, IUserStore users, SessionSettings settings) {
 			m_hostInfo = hostInfo;
 			m_users = users;
 			m_settings = settings;
@@ -24,7 +24,7 @@ namespace Pipes {
 			return m_hostInfo;
 		}
 
-		public IProtocol GetProtocol() {
+		public IUserStore GetUsers() {
 			return m_users;
 		}
 

@@ -5,10 +5,10 @@ namespace Pipes {
 	/// The server side of one SSH connection.
 	/// </summary>
 	internal class SshSession : SessionBase {
-		private readonly IEntryReader m_server;
+		private readonly IServer m_server;
 		private readonly SessionSettings m_settings;
 
-		public SshSession(ISocket socket, int id, IEntryReader server, SessionSettings settings)
+		public SshSession(ISocket socket, int id, IServer server, SessionSettings settings)
 			: base(socket, id, ChannelState.Server) {
 			m_server = server;
 			m_settings = settings;
@@ -45,7 +45,7 @@ namespace Pipes {
 			switch (kexAlgorithm) {
 				case "diffie-hellman-group1-sha1":
 				case "diffie-hellman-group14-sha1":
-					Buffers group = hostInfo.DeriveKeys(kexAlgorithm == "diffie-hellman-group1-sha1" ? 1024 : 2048);
+					Buffers group = hostInfo.GetGroup(kexAlgorithm == "diffie-hellman-group1-sha1" ? 1024 : 2048);
 					return new KeyExchangeHandler(this, hostInfo, hostKey, group.Prime, group.Generator);
 				default:
 					return new KeyExchangeHandler(this, hostInfo, hostKey);

@@ -7,7 +7,7 @@ namespace Pipes {
 	/// </summary>
 	internal class UserAuthHandler : Authentication {
 		private readonly SshSession m_host;
-		private readonly IProtocol m_users;
+		private readonly IUserStore m_users;
 		private string m_userName;
 		private string m_serviceName;
 		private IConnector m_session;
@@ -20,12 +20,12 @@ namespace Pipes {
 		/// Creates a new instance of the <see cref="UserAuthHandler"/> class.
 		/// </summary>
 		/// <param name="host">Host.</param>
-		/// <param name="users">Users.</param>
-		public UserAuthHandler(SshSession host, IEntryReader users) {
+		/// <param name="server">Server.</param>
+		public UserAuthHandler(SshSession host, IServer server) {
 			m_host = host;
 			// The attempt limit comes from the host; zero or a negative value means practically
 			// unlimited, capped at Int16.MaxValue.
-			m_users = users.GetProtocol();
+			m_users = server.GetUsers();
 			m_attempts = host.MaxAttempts;
 			if (m_attempts <= 0) {
 				m_attempts = Int16.MaxValue;
@@ -309,7 +309,7 @@ namespace Pipes {
 		/// Iterator.
 		/// </summary>
 		private class PasswordPromptHandler : IAuthenticator {
-			private readonly IProtocol m_users;
+			private readonly IUserStore m_users;
 			private readonly string m_serviceName;
 			private readonly string m_userName;
 			private bool m_first;
@@ -321,7 +321,7 @@ namespace Pipes {
 			/// <param name="users">Users.</param>
 			/// <param name="serviceName">Service name.</param>
 			/// <param name="userName">User name.</param>
-			public PasswordPromptHandler(IProtocol users, string serviceName, string userName) {
+			public PasswordPromptHandler(IUserStore users, string serviceName, string userName) {
 				m_users = users;
 				m_serviceName = serviceName;
 				m_userName = userName;

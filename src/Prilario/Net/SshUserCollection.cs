@@ -7,7 +7,7 @@ namespace Prilario.Net
 	/// <summary>
 	/// The user store that signs users in: every check goes through the user of that name.
 	/// </summary>
-	internal class SshUserCollection: UserCollection, IProtocol 
+	internal class SshUserCollection: UserCollection, IUserStore 
 	{ 
 		/// <summary>
 		/// Only the connection service is offered.
