@@ -63,7 +63,7 @@ namespace Pipes {
 					throw new FormatException(string.Format("{0}({1}): {2}", file, i + 1, ex.Message), ex);
 				}
 			}
-			KeyPair rsa = KeyPair.OpenContainer(LinkKind.Rsa, rsaKey), dsa = KeyPair.OpenContainer(LinkKind.Dsa, dsaKey);
+			KeyPair rsa = KeyPair.OpenContainer(KeyAlgorithm.Rsa, rsaKey), dsa = KeyPair.OpenContainer(KeyAlgorithm.Dsa, dsaKey);
 			Console.WriteLine("Host key {0}", new SshPublicKey(rsa).GetFingerprint());
 			Console.WriteLine("Host key {0}", new SshPublicKey(dsa).GetFingerprint());
 			SshServer server = new SshServer(new HostInfo(rsa, dsa), users, settings);

@@ -163,7 +163,7 @@ namespace Pipes.Tests {
 		[InlineData(true)]
 		[InlineData(false)]
 		public void PuttyFileSavedAndLoadedBack(bool rsa) {
-			KeyPair key = rsa ? KeyPair.FromXml(RsaKey) : KeyPair.GenerateKey(LinkKind.Dsa, 1024);
+			KeyPair key = rsa ? KeyPair.FromXml(RsaKey) : KeyPair.GenerateKey(KeyAlgorithm.Dsa, 1024);
 			byte[] data = { 1, 2, 3 };
 			foreach (string passphrase in new[] { null, "pass" }) {
 				KeyPair loaded = Load(Save(key, passphrase), passphrase);

@@ -54,7 +54,7 @@ namespace Pipes {
 	}
 
 	internal class ChannelOpenFailure : ChannelMessage {
-		public ChannelOpenFailure(int recipient, AuthLevel reason, string description)
+		public ChannelOpenFailure(int recipient, ChannelOpenFailureReason reason, string description)
 			: base(ReturnCode.ChannelOpenFailure, recipient, (int)reason, description, "") {
 		}
 	}

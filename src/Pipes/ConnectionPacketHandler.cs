@@ -55,7 +55,7 @@ namespace Pipes {
 					var open = new ChannelOpenRequest(data);
 					// Validate channel type.
 					if (open.ChannelType != "session") {
-						var openFailure = new ChannelOpenFailure(open.SenderChannel, AuthLevel.UnknownChannelType, "Unsupported channel type.");
+						var openFailure = new ChannelOpenFailure(open.SenderChannel, ChannelOpenFailureReason.UnknownChannelType, "Unsupported channel type.");
 						m_processor.SendPacket(openFailure);
 						return;
 					}

@@ -10,7 +10,7 @@ namespace Pipes
 	{
 		#region Constructors
 
-		readonly LinkKind _algorithm;
+		readonly KeyAlgorithm _algorithm;
 		readonly int _keySize;
 	    readonly bool _publicOnly;
         RSACryptoServiceProvider _rsaProvider;
@@ -22,7 +22,7 @@ namespace Pipes
 		/// <param name="p"></param>
 		public KeyPair(RSAParameters p)
 		{
-			_algorithm = LinkKind.Rsa;
+			_algorithm = KeyAlgorithm.Rsa;
 			this._rsaProvider = new RSACryptoServiceProvider();
 			this._rsaProvider.ImportParameters(p);
 			_publicOnly = this._rsaProvider.PublicOnly;
@@ -35,7 +35,7 @@ namespace Pipes
 		/// <param name="provider"></param>
 		public KeyPair(RSACryptoServiceProvider provider)
 		{
-			_algorithm = LinkKind.Rsa;
+			_algorithm = KeyAlgorithm.Rsa;
 			this._rsaProvider = provider;
 			_publicOnly = this._rsaProvider.PublicOnly;
 			_keySize = this._rsaProvider.KeySize;
@@ -47,7 +47,7 @@ namespace Pipes
 		/// <param name="p"></param>
 		public KeyPair(DSAParameters p)
 		{
-            _algorithm = LinkKind.Dsa;
+            _algorithm = KeyAlgorithm.Dsa;
             this._dsaProvider = new DSACryptoServiceProvider();
             this._dsaProvider.ImportParameters(p);
             _publicOnly = this._dsaProvider.PublicOnly;
@@ -60,7 +60,7 @@ namespace Pipes
         /// <param name="provider"></param>
         public KeyPair(DSACryptoServiceProvider provider)
 		{
-            _algorithm = LinkKind.Dsa;
+            _algorithm = KeyAlgorithm.Dsa;
             this._dsaProvider = provider;
             _publicOnly = this._dsaProvider.PublicOnly;
             _keySize = this._dsaProvider.KeySize;
@@ -70,7 +70,7 @@ namespace Pipes
         {
             if (xml.IndexOf("RSAKeyValue") >= 0)
             {
-                _algorithm = LinkKind.Rsa;
+                _algorithm = KeyAlgorithm.Rsa;
                 this._rsaProvider = new RSACryptoServiceProvider();
                 this._rsaProvider.FromXmlString(xml);
                 this._keySize = this._rsaProvider.KeySize;
@@ -80,7 +80,7 @@ namespace Pipes
 			
             if (xml.IndexOf("DSAKeyValue") >=0)
             {
-                _algorithm = LinkKind.Dsa;
+                _algorithm = KeyAlgorithm.Dsa;
                 _dsaProvider = new DSACryptoServiceProvider();
                 _dsaProvider.FromXmlString(xml);
                 _keySize = _dsaProvider.KeySize;
@@ -99,9 +99,9 @@ namespace Pipes
         /// Gets the encryption algorithm of the key.
         /// </summary>
         /// <value>
-        /// An <see cref="LinkKind"/> value.
+        /// An <see cref="KeyAlgorithm"/> value.
         /// </value>
-		public LinkKind Algorithm
+		public KeyAlgorithm Algorithm
 		{
 			get { return _algorithm; }
 		}
@@ -355,15 +355,15 @@ namespace Pipes
         /// </summary>
         /// <param name="algorithm"></param>
         /// <param name="keySize"></param>
-        public static KeyPair GenerateKey(LinkKind algorithm, int keySize)
+        public static KeyPair GenerateKey(KeyAlgorithm algorithm, int keySize)
         {
             switch (algorithm)
             {
-                case LinkKind.Rsa:
+                case KeyAlgorithm.Rsa:
                     var rsa = new RSACryptoServiceProvider(keySize);
                     return new KeyPair(rsa);
 
-                case LinkKind.Dsa:
+                case KeyAlgorithm.Dsa:
                     var dsa = new DSACryptoServiceProvider(keySize);
                     return new KeyPair(dsa);
             }
@@ -376,7 +376,7 @@ namespace Pipes
         /// </summary>
         /// <param name="algorithm"></param>
         /// <param name="keyName"></param>
-        public static KeyPair OpenContainer(LinkKind algorithm, string keyName)
+        public static KeyPair OpenContainer(KeyAlgorithm algorithm, string keyName)
         {
             var cspParams = new CspParameters();
             cspParams.Flags = CspProviderFlags.UseExistingKey | CspProviderFlags.NoPrompt;
@@ -384,7 +384,7 @@ namespace Pipes
 
             switch (algorithm)
             {
-                case LinkKind.Rsa:
+                case KeyAlgorithm.Rsa:
                     cspParams.ProviderType = 0x01;
 
                     RSACryptoServiceProvider rsa;
@@ -400,7 +400,7 @@ namespace Pipes
 
                     return new KeyPair(rsa);
 
-                case LinkKind.Dsa:
+                case KeyAlgorithm.Dsa:
                     cspParams.ProviderType = 13;
 
                     DSACryptoServiceProvider dsa;
@@ -425,7 +425,7 @@ namespace Pipes
         /// Store the CSP key with the specified name on persistent storage.
         /// </summary>
         /// <param name="keyName"></param>
-        public void DisconnectCode(string keyName)
+        public void SaveKeyContainer(string keyName)
         {
             var cspParams = new CspParameters();
 
@@ -434,7 +434,7 @@ namespace Pipes
 
             switch (_algorithm)
             {
-                case LinkKind.Rsa:
+                case KeyAlgorithm.Rsa:
                     {
                         var p = this._rsaProvider.ExportParameters(true);
 
@@ -451,7 +451,7 @@ namespace Pipes
                         break;
                     }
 
-                case LinkKind.Dsa:
+                case KeyAlgorithm.Dsa:
                     {
                         cspParams.ProviderType = 13;
                         var p = _dsaProvider.ExportParameters(true);
@@ -476,7 +476,7 @@ namespace Pipes
         /// </summary>
         /// <param name="algorithm"></param>
         /// <param name="keyName"></param>
-        public static void DeleteKeyContainer(LinkKind algorithm, string keyName)
+        public static void DeleteKeyContainer(KeyAlgorithm algorithm, string keyName)
         {
             var cspParams = new CspParameters();
             cspParams.Flags = CspProviderFlags.UseExistingKey | CspProviderFlags.NoPrompt;
@@ -484,7 +484,7 @@ namespace Pipes
 
             switch (algorithm)
             {
-                case LinkKind.Rsa:
+                case KeyAlgorithm.Rsa:
                     {
                         cspParams.ProviderType = 0x01;
 
@@ -502,7 +502,7 @@ namespace Pipes
                         break;
                     }
 
-                case LinkKind.Dsa:
+                case KeyAlgorithm.Dsa:
                     {
                         cspParams.ProviderType = 13;
 
@@ -623,10 +623,10 @@ namespace Pipes
         {
             switch (this._algorithm)
             {
-                case LinkKind.Rsa:
+                case KeyAlgorithm.Rsa:
                     return "ssh-rsa";
 
-                case LinkKind.Dsa:
+                case KeyAlgorithm.Dsa:
                     return "ssh-dss";
 
                 default:
@@ -644,7 +644,7 @@ namespace Pipes
 
             switch (this._algorithm)
             {
-                case LinkKind.Rsa:
+                case KeyAlgorithm.Rsa:
                     var r = ExportRsaParameters(true);
                     buffer.WriteMPInt(r.D);
                     buffer.WriteMPInt(r.P);
@@ -652,7 +652,7 @@ namespace Pipes
                     buffer.WriteMPInt(r.InverseQ);
                     break;
 
-                case LinkKind.Dsa:
+                case KeyAlgorithm.Dsa:
                     var d = ExportDsaParameters(true);
                     buffer.WriteMPInt(d.X);
                     break;
@@ -675,13 +675,13 @@ namespace Pipes
 
             switch (this._algorithm)
             {
-                case LinkKind.Rsa:
+                case KeyAlgorithm.Rsa:
                     var r = ExportRsaParameters(false);
                     buffer.WriteMPInt(r.Exponent);
                     buffer.WriteMPInt(r.Modulus);
                     break;
 
-                case LinkKind.Dsa:
+                case KeyAlgorithm.Dsa:
                     var d = ExportDsaParameters(false);
                     buffer.WriteMPInt(d.P);
                     buffer.WriteMPInt(d.Q);

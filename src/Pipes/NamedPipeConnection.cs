@@ -263,7 +263,7 @@ namespace Pipes
 
             if (m_Closed) 
             {
-                throw new ConnectionException("Socket is closed.", ExitKind.ConnectionClosed, null);
+                throw new ConnectionException("Socket is closed.", ExitKind.Closed, null);
             }
 
             // A zero-length read finishes at once with 0 bytes and never reaches the stream.

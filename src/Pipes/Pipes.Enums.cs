@@ -139,7 +139,7 @@ namespace Pipes
     All = 1575,
   }
 
-  internal enum LinkKind
+  internal enum KeyAlgorithm
   {
     None = 0,
     Rsa = 1,
@@ -177,7 +177,7 @@ namespace Pipes
     On = 1,
   }
 
-  internal enum AuthLevel
+  internal enum ChannelOpenFailureReason
   {
     AdministrativelyProhibited = 1,
     ConnectFailed = 2,
@@ -264,7 +264,6 @@ namespace Pipes
     Aborted = 4,
     Closed = 5,
     Reset = 6,
-    ConnectionClosed = 5,
   }
 
   [Flags]

@@ -24,11 +24,11 @@ namespace Pipes
 
             switch (key.Algorithm)
             {
-                case LinkKind.Rsa:
+                case KeyAlgorithm.Rsa:
                     this._sshKeyName = "ssh-rsa";
                     break;
 
-                case LinkKind.Dsa:
+                case KeyAlgorithm.Dsa:
                     this._sshKeyName = "ssh-dss";
                     break;
 
@@ -54,11 +54,11 @@ namespace Pipes
 
             switch (this._key.Algorithm)
             {
-                case LinkKind.Rsa:
+                case KeyAlgorithm.Rsa:
                     this._sshKeyName = "ssh-rsa";
                     break;
 
-                case LinkKind.Dsa:
+                case KeyAlgorithm.Dsa:
                     this._sshKeyName = "ssh-dss";
                     break;
 
