@@ -36,13 +36,13 @@ namespace Pipes
         public const UInt32 WriteDacAccess = 262144u;
         public const UInt32 FirstPipeInstanceFlag = 524288u;
         public const UInt32 AccessSystemSecurity = 16777216u;
-        public const UInt32 WriteOwnerAccess = 65536u;
+        public const UInt32 DeleteAccess = 65536u;
         public const UInt32 ReadControlAccess = 131072u;
-        public const UInt32 FileFlagOverlapped = 1048576u;
+        public const UInt32 SynchronizeAccess = 1048576u;
         public const UInt32 ShareReadWrite = 3u;
         public const UInt32 GenericWriteAccess = 1073741824u;
         public const UInt32 GenericReadAccess = 2147483648u;
-        public const UInt32 GenericWriteMask = 1073741824u;
+        public const UInt32 FileFlagOverlapped = 1073741824u;
         public const UInt32 OpenExisting = 3u;
         public const int ErrorPipeConnected = 535;
 
@@ -151,7 +151,7 @@ namespace Pipes
                     0,
                     IntPtr.Zero,
                     OpenExisting,
-                    0x40000000,
+                    FileFlagOverlapped,
                     IntPtr.Zero);
             if (h.IsInvalid)
             {
@@ -241,7 +241,7 @@ namespace Pipes
                 IAsyncResult r = m_FileStream.BeginWrite(buffer, offset, count, null, null);
                 // Waits for the asynchronous write to finish, so Write blocks; the sent count
                 // grows only after EndWrite succeeds.
-                bool b = r.AsyncWaitHandle.WaitOne();
+                r.AsyncWaitHandle.WaitOne();
                 m_FileStream.EndWrite(r);
                 this.m_BytesSent += count;
             }

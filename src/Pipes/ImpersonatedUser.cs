@@ -6,12 +6,12 @@ namespace Pipes
 {
   internal static class NativeMethods
   {
-    public enum LogonType : int
+    public enum LogonProvider : int
     {
       Default = 0
     }
 
-    public enum LogonProvider : int
+    public enum LogonType : int
     {
       Interactive = 2,
       Network = 3,
@@ -24,7 +24,7 @@ namespace Pipes
 
     [DllImport("advapi32.dll", SetLastError = true)]
     public static extern Boolean LogonUser(String username, String domain, String password,
-      LogonProvider logonProvider, LogonType logonType, out IntPtr token);
+      LogonType logonType, LogonProvider logonProvider, out IntPtr token);
 
     [DllImport("kernel32.dll", CharSet = CharSet.Auto)]
     public extern static Boolean CloseHandle(IntPtr handle);
@@ -63,8 +63,8 @@ namespace Pipes
       }
 
       if (false == NativeMethods.LogonUser(user, domain, password,
-        NativeMethods.LogonProvider.Network,
-        NativeMethods.LogonType.Default,
+        NativeMethods.LogonType.Network,
+        NativeMethods.LogonProvider.Default,
         out tokenHandle))
       {
         // The Win32 error code is shown as 8 hex digits.
