@@ -7,7 +7,7 @@ using Xunit;
 namespace Pipes.Tests {
 	public class FileSystemTests : IDisposable {
 		private readonly string m_root;
-		private readonly DefaultTransferCollection m_fileSystem;
+		private readonly UserFileSystem m_fileSystem;
 
 		public FileSystemTests() {
 			m_root = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
@@ -15,7 +15,7 @@ namespace Pipes.Tests {
 			foreach (string name in new[] { "a.txt", "b.txt", "c.log" }) {
 				File.WriteAllText(Path.Combine(m_root, name), "x");
 			}
-			m_fileSystem = new DefaultTransferCollection(m_root, new DefaultTransferCollectionProvider());
+			m_fileSystem = new UserFileSystem(m_root, new HostPathInfo());
 		}
 
 		public void Dispose() {

@@ -235,7 +235,7 @@ namespace Prilario.Net
 
 				// Every call builds a new file system over the account's virtual root, whatever
 				// the home directory is.
-				return new DefaultTransferCollection( _parent._virtualRoot, new DefaultTransferCollectionProvider() ); 
+				return new UserFileSystem( _parent._virtualRoot, new HostPathInfo() ); 
 
 			} 
 

@@ -8,13 +8,13 @@ namespace Pipes {
 	/// The host file system seen through a user's virtual root. Paths are virtual: "/" is the
 	/// root directory on the host, and ".." at the root stays at the root.
 	/// </summary>
-	internal class DefaultTransferCollection : IFileSystem {
+	internal class UserFileSystem : IFileSystem {
 		private readonly string m_root;
-		private readonly DefaultTransferCollectionProvider m_provider;
+		private readonly HostPathInfo m_pathInfo;
 
-		public DefaultTransferCollection(string virtualRoot, DefaultTransferCollectionProvider provider) {
+		public UserFileSystem(string virtualRoot, HostPathInfo pathInfo) {
 			m_root = virtualRoot;
-			m_provider = provider;
+			m_pathInfo = pathInfo;
 		}
 
 		/// <summary>
@@ -44,12 +44,12 @@ namespace Pipes {
 			if (relative.Length == 0) {
 				return m_root;
 			}
-			char separator = m_provider.DirectorySeparatorChar;
+			char separator = m_pathInfo.DirectorySeparatorChar;
 			return m_root.TrimEnd(separator) + separator + relative.Replace('/', separator);
 		}
 
 		public IPathInfo GetRoot() {
-			return m_provider;
+			return m_pathInfo;
 		}
 
 		public FileInformation GetEntry(string path) {
@@ -77,7 +77,7 @@ namespace Pipes {
 
 			string expression = "^" + Regex.Escape(pattern).Replace(@"\*", ".*").Replace(@"\?", ".") + "$";
 			RegexOptions options = RegexOptions.Singleline | RegexOptions.CultureInvariant;
-			if (m_provider.DirectorySeparatorChar == '\\') {
+			if (m_pathInfo.DirectorySeparatorChar == '\\') {
 				options |= RegexOptions.IgnoreCase;
 			}
 			Regex matcher = new Regex(expression, options);

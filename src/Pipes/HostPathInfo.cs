@@ -4,7 +4,7 @@ namespace Pipes {
 	/// <summary>
 	/// The separators of the host file system.
 	/// </summary>
-	internal class DefaultTransferCollectionProvider : IPathInfo {
+	internal class HostPathInfo : IPathInfo {
 		public char DirectorySeparatorChar {
 			get { return Path.DirectorySeparatorChar; }
 		}
