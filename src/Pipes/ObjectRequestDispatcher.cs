@@ -131,8 +131,8 @@ namespace Pipes {
 			// unknown.
 			if (proxy.RefCount == 0) {
 				Console.WriteLine("remove: {0}", id);
-				bool ok = m_proxyIdToInfo.Remove(id);
-				ok = m_objToProxy.Remove(proxy.Target);
+				m_proxyIdToInfo.Remove(id);
+				m_objToProxy.Remove(proxy.Target);
 				proxy.Target = null;
 			}
 		}

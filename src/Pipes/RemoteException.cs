@@ -24,8 +24,7 @@ namespace Pipes {
 				return new RemoteException(message, type);
 			}
 			// The rebuilt type needs a constructor that takes a single string message.
-			Exception e = (Exception)Activator.CreateInstance(t, message);
-			return e;
+			return (Exception)Activator.CreateInstance(t, message);
 		}
 
 		private static Type FindExceptionType(string type) {

@@ -31,31 +31,31 @@ namespace Pipes {
 			}
 
 			if (ids.Length > 0) {
-				var cmd1 = CreateMessage();
+				var release = CreateMessage();
 				// Command 2 releases objects: a count, then for each entry a type value of 1 and
 				// the 16-byte id.
-				cmd1.WriteInt32(2);
-				cmd1.WriteInt32(ids.Length);
+				release.WriteInt32(2);
+				release.WriteInt32(ids.Length);
 
 				for (int i = 0; i < ids.Length; i++) {
-					cmd1.WriteInt32(1);
+					release.WriteInt32(1);
 					Console.WriteLine("destroying {0}", ids[i]);
-					cmd1.WriteBytes(ids[i].ToByteArray());
+					release.WriteBytes(ids[i].ToByteArray());
 				}
 				Console.WriteLine("command 1");
 
-				SendMessage(cmd1);
+				SendMessage(release);
 			}
 
 			return buffer;
 		}
 
 		protected void SendDisconnect() {
-			var cmd255 = CreateMessage();
+			var disconnect = CreateMessage();
 			// Command -1 tells the peer to stop processing requests.
-			cmd255.WriteInt32(-1);
+			disconnect.WriteInt32(-1);
 
-			var buffer = SendMessage(cmd255);
+			SendMessage(disconnect);
 		}
 
 		internal override Guid ObjectIdFor(object proxy) {
@@ -71,11 +71,9 @@ namespace Pipes {
 				throw new InvalidOperationException("Unsupported type.");
 			}
 
-			var p = new ObjectReference(this, id);
+			var reference = new ObjectReference(this, id);
 			// Proxy types must have a constructor, public or not, that takes the ObjectReference.
-			IPathHolder proxy = (IPathHolder)Activator.CreateInstance(expectedType, BindingFlags.CreateInstance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance, null, new object[] { p }, System.Globalization.CultureInfo.InvariantCulture);
-
-			return proxy;
+			return Activator.CreateInstance(expectedType, BindingFlags.CreateInstance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance, null, new object[] { reference }, System.Globalization.CultureInfo.InvariantCulture);
 		}
 
 		/// <summary>

@@ -44,7 +44,7 @@ namespace Pipes {
 				} else if (src is byte) {
 					data.WriteByte((byte)src);
 				} else if (src is Int16) {
-					data.WriteInt32((int)(Int16)src);
+					data.WriteInt32((Int16)src);
 				} else if (src is Int32) {
 					data.WriteInt32((Int32)src);
 				} else if (src is Int64) {
@@ -136,7 +136,7 @@ namespace Pipes {
 				throw new InvalidOperationException("Unsuported type.");
 			} else if (typeof(IDataObject).IsAssignableFrom(destType) || HasByValueAttribute(destType)) {
 				// By-value types need a public parameterless constructor.
-				object m = Activator.CreateInstance(destType);
+				object result = Activator.CreateInstance(destType);
 				while (true) {
 					string fieldName = data.ReadString();
 					if (fieldName.Length == 0) {
@@ -145,21 +145,21 @@ namespace Pipes {
 					var buffer = data.ReadBinaryString();
 					// Names that match no field or writable property are skipped, so either side
 					// can have extra members.
-					var m1 = destType.GetField(fieldName);
-					if (m1 != null) {
-						object value = Deserialize(resolver, m1.FieldType, buffer);
-						m1.SetValue(m, value);
+					var field = destType.GetField(fieldName);
+					if (field != null) {
+						object value = Deserialize(resolver, field.FieldType, buffer);
+						field.SetValue(result, value);
 					} else {
-						var m2 = destType.GetProperty(fieldName);
-						if (m2 != null) {
-							if (m2.CanWrite && m2.CanWrite) {
-								object value = Deserialize(resolver, m2.PropertyType, buffer);
-								m2.SetValue(m, value, null);
+						var property = destType.GetProperty(fieldName);
+						if (property != null) {
+							if (property.CanWrite) {
+								object value = Deserialize(resolver, property.PropertyType, buffer);
+								property.SetValue(result, value, null);
 							}
 						}
 					}
 				}
-				return m;
+				return result;
 			} else {
 				byte[] buffer = data.ReadBinaryString();
 				if (buffer.Length == 0) {
@@ -178,9 +178,9 @@ namespace Pipes {
 			// Inherited ByValue attributes count, and only one set to true makes the type
 			// by-value.
 			foreach (object attr in type.GetCustomAttributes(typeof(ByValueAttribute), true)) {
-				ByValueAttribute s = attr as ByValueAttribute;
-				if (s != null) {
-					if (s.ByValue) {
+				ByValueAttribute attribute = attr as ByValueAttribute;
+				if (attribute != null) {
+					if (attribute.ByValue) {
 						return true;
 					}
 				}

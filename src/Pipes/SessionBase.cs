@@ -90,9 +90,9 @@ this.outboundCipher = new OutboundCipher();
 // the session is secure.
 this.ignorePacket = new IgnoreMessage((byte[])null);
 this.logger = Logger.Default;
-// The timer is created stopped (due time -1). Connect starts it after the version line has been
+// The timer is created stopped. Connect starts it after the version line has been
 // written.
-this.timer = new Timer(new TimerCallback(this.OnTimer), null, -1, TimerPeriod);
+this.timer = new Timer(new TimerCallback(this.OnTimer), null, Timeout.Infinite, TimerPeriod);
 }
 
 public event EventHandler KeyExchanged;
@@ -231,7 +231,7 @@ if (this.state == ReplyKind.Closed || (this.state == ReplyKind.Disconnecting && 
 this.Log(LogLevel.Info, "Ignoring outgoing packet {0}.", code);
 return;
 }
-if ((int)code < 50 || this.keyExchange == null) {
+if (code < ReturnCode.UserAuthRequest || this.keyExchange == null) {
 this.outBuffer.Clear();
 int ignoreLength;
 LogLevel level;
@@ -444,26 +444,25 @@ this.BeginReceive(1);
 return;
 }
 this.remoteVersionBytes = bytes;
-string version = line;
-this.Log(LogLevel.Info, "Remote SSH version: {0}", version);
+this.Log(LogLevel.Info, "Remote SSH version: {0}", line);
 this.state = ReplyKind.Negotiating;
-if (!version.StartsWith("SSH-1.99") && !version.StartsWith("SSH-2.")) {
+if (!line.StartsWith("SSH-1.99") && !line.StartsWith("SSH-2.")) {
 throw new SshException(true, DisconnectReason.ProtocolVersionNotSupported, "Unsupported protocol version.");
 }
 // The search starts at index 4 so it finds the dash after the protocol version. If no dash is
 // found, IndexOf returns -1 and start becomes 0, which the next check rejects.
-int start = version.IndexOf('-', 4) + 1;
-if (start < 4 || start >= version.Length) {
+int start = line.IndexOf('-', 4) + 1;
+if (start < 4 || start >= line.Length) {
 throw new SshException(true, DisconnectReason.ProtocolError, "Invalid welcome message.");
 }
-int stop = version.IndexOf(' ', start);
+int stop = line.IndexOf(' ', start);
 if (stop < 0) {
-stop = version.Length;
+stop = line.Length;
 }
 if (stop == start) {
 throw new SshException(true, DisconnectReason.ProtocolError, "Invalid welcome message.");
 }
-this.remoteVersion = version.Substring(start, stop - start);
+this.remoteVersion = line.Substring(start, stop - start);
 StartKeyExchange();
 this.BeginReceive(this.inboundCipher.HeaderLength);
 }

@@ -141,12 +141,12 @@ namespace Pipes {
 							RejectAttempt();
 							return true;
 						}
-						m_host.Log(LogLevel.Info, "Password changed for '{0}'.", new object[] { m_userName });
+						m_host.Log(LogLevel.Info, "Password changed for '{0}'.", m_userName);
 						password = passwordNew;
 					}
 					m_session = m_users.Authenticate(m_userName, m_serviceName, password);
 					if (m_session == null) {
-						m_host.Log(LogLevel.Info, "Invalid password for '{0}'.", new object[] { m_userName });
+						m_host.Log(LogLevel.Info, "Invalid password for '{0}'.", m_userName);
 						RejectAttempt();
 						return true;
 					}
@@ -201,9 +201,8 @@ namespace Pipes {
 					// signature fail.
 					data = new PacketBuffer();
 					data.WriteString(m_host.SessionIdentifier);
-					// 50 is the user-auth request message number, written as part of the signed
-					// data.
-					data.WriteByte((byte)50);
+					// The user-auth request message number is written as part of the signed data.
+					data.WriteByte((byte)ReturnCode.UserAuthRequest);
 					data.WriteString(m_userName);
 					data.WriteString(m_serviceName);
 					data.WriteString(packet.MethodName);
@@ -215,14 +214,14 @@ namespace Pipes {
 
 					signedData = data.ToByteArray();
 					if (!key.Key.Verify(signedData, HashKind.Sha1, signature)) {
-						m_host.Log(LogLevel.Info, "Invalid signature of '{0}'.", new object[] { m_userName });
+						m_host.Log(LogLevel.Info, "Invalid signature of '{0}'.", m_userName);
 						RejectAttempt();
 						return true;
 					}
 
 					m_session = m_users.Authenticate(m_userName, m_serviceName, key.Key);
 					if (m_session == null) {
-						m_host.Log(LogLevel.Info, "Unable to authenticate '{0}' using a private key.", new object[] { m_userName });
+						m_host.Log(LogLevel.Info, "Unable to authenticate '{0}' using a private key.", m_userName);
 						RejectAttempt();
 						return true;
 					}
@@ -278,7 +277,7 @@ namespace Pipes {
 			// Wrong responses use up an attempt; right responses with no session yet lead to the
 			// next round of prompts.
 			if (!m_iterator.SetResponses(packet.Responses)) {
-				m_host.Log(LogLevel.Info, "Invalid responses for '{0}'.", new object[] { m_userName });
+				m_host.Log(LogLevel.Info, "Invalid responses for '{0}'.", m_userName);
 				RejectAttempt();
 				return true;
 			}
@@ -373,8 +372,7 @@ namespace Pipes {
 				}
 				string password = responses[0];
 				m_session = m_users.Authenticate(m_userName, m_serviceName, new PasswordCredential(new SecretString(password)));
-				bool valid = (m_session != null);
-				return valid;
+				return m_session != null;
 			}
 
 			/// <summary>

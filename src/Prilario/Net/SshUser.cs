@@ -197,13 +197,13 @@ namespace Prilario.Net
 
  
 
-			public UserFileSystemRoot( SshUser upper, string lower ) 
+			public UserFileSystemRoot( SshUser parent, string directory ) 
 
 			{ 
 
-				_parent     = upper; 
+				_parent     = parent; 
 
-				_directory  = lower; 
+				_directory  = directory; 
 
 			} 
 
@@ -275,10 +275,10 @@ namespace Prilario.Net
 				// Expects a qualified name such as "DOMAIN\name". The second backslash-separated
 				// part becomes the home directory, and a name without a backslash throws
 				// IndexOutOfRangeException.
-				string cat = user.Split('\\')[1]; 
+				string home = user.Split('\\')[1]; 
 				// Only the name is needed, so the token is disposed at once.
 				logon.Dispose(); 
-				return new FileAccessContext(new UserFileSystemRoot(this, cat)); 
+				return new FileAccessContext(new UserFileSystemRoot(this, home)); 
 
 			} 
 
@@ -303,11 +303,11 @@ namespace Prilario.Net
 		{
 			// The identity name is qualified, such as "DOMAIN\name"; only the part after the
 			// backslash is compared with the account name.
-			string cat = identity.Name.Substring(identity.Name.IndexOf('\\') + 1);
-			if (_password != null || !String.Equals(_name, cat, StringComparison.OrdinalIgnoreCase))
+			string name = identity.Name.Substring(identity.Name.IndexOf('\\') + 1);
+			if (_password != null || !String.Equals(_name, name, StringComparison.OrdinalIgnoreCase))
 				return null;
 
-			return new FileAccessContext( new UserFileSystemRoot(this, cat) );
+			return new FileAccessContext( new UserFileSystemRoot(this, name) );
 		}
 
 	} 

@@ -139,7 +139,7 @@ namespace Prilario.Net
 
  
 
-			bool res = _userIndex.Remove( user.Name.ToLowerInvariant() ); 
+			_userIndex.Remove( user.Name.ToLowerInvariant() ); 
 
 			return true; 
 
@@ -176,7 +176,7 @@ namespace Prilario.Net
 
 			_list.Remove(user); 
 
-			bool res = _userIndex.Remove(userName); 
+			_userIndex.Remove(userName); 
 
 			return true; 
 
@@ -195,7 +195,7 @@ namespace Prilario.Net
 
 			_list.RemoveAt(index); 
 
-			bool res = _userIndex.Remove( user.Name.ToLowerInvariant() ); 
+			_userIndex.Remove( user.Name.ToLowerInvariant() ); 
 
 		} 
 
@@ -422,7 +422,7 @@ namespace Prilario.Net
 	 
 				// The old name is released first so that a replacement with the same name can be
 				// added.
-				bool res = _userIndex.Remove( existing.Name.ToLowerInvariant() 
+				_userIndex.Remove( existing.Name.ToLowerInvariant() 
 					); 
 
 				_list[index] = value; 
