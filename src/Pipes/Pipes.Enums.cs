@@ -26,7 +26,7 @@ namespace Pipes
     MD5 = 3,
   }
 
-  internal enum ReplyKind
+  internal enum SessionState
   {
     None = 0,
     Success = 1,
@@ -277,7 +277,7 @@ namespace Pipes
     Agent = 32u,
   }
 
-  internal enum ChannelState
+  internal enum SessionKind
   {
     Closed = 0,
     Open = 1,

@@ -24,7 +24,7 @@ private const int KeyExchangeTimeout = 120000;
 private readonly object syncRoot;
 private readonly ManualResetEvent keyExchangeDone;
 private readonly ISocket socket;
-private readonly ChannelState kind;
+private readonly SessionKind kind;
 private readonly Timer timer;
 private readonly int id;
 private readonly DateTime created;
@@ -39,7 +39,7 @@ private readonly IgnoreMessage ignorePacket;
 private readonly PacketBuffer outBuffer;
 private OutboundCipher outboundCipher;
 private ICompressor compressor;
-private ReplyKind state;
+private SessionState state;
 private string remoteVersion;
 private byte[] remoteVersionBytes;
 private byte[] localVersionBytes;
@@ -64,11 +64,11 @@ internal abstract KeyExchange CreateNegotiation();
 internal abstract KeyExchangeAlgorithm CreateKeyExchange(string kexAlgorithm, string hostKeyAlgorithm);
 internal abstract Authentication CreateAuthentication();
 
-public SessionBase(ISocket socket, int id, ChannelState kind) {
+public SessionBase(ISocket socket, int id, SessionKind kind) {
 if (socket == null) {
 throw new ArgumentNullException("socket");
 }
-if (kind != ChannelState.Server && kind != ChannelState.Client) {
+if (kind != SessionKind.Server && kind != SessionKind.Client) {
 throw new ArgumentOutOfRangeException("kind");
 }
 this.syncRoot = new object();
@@ -227,7 +227,7 @@ while (true) {
 lock (this.syncRoot) {
 // After close, packets are dropped without error. While disconnecting, only the disconnect message
 // itself is still sent.
-if (this.state == ReplyKind.Closed || (this.state == ReplyKind.Disconnecting && code != ReturnCode.Disconnect)) {
+if (this.state == SessionState.Closed || (this.state == SessionState.Disconnecting && code != ReturnCode.Disconnect)) {
 this.Log(LogLevel.Info, "Ignoring outgoing packet {0}.", code);
 return;
 }
@@ -240,7 +240,7 @@ case ReturnCode.ChannelData:
 case ReturnCode.ChannelExtendedData:
 // Once the session is secure, channel data is preceded by an ignore packet. Both are encoded into
 // the same buffer and sent in one Write call.
-if (this.state == ReplyKind.Secure) {
+if (this.state == SessionState.Secure) {
 ignoreLength = this.outboundCipher.EncodePacket(this.ignorePacket, this.outBuffer, this.compressor);
 } else {
 ignoreLength = 0;
@@ -377,7 +377,7 @@ this.Terminate(null);
 return;
 }
 // Only inbound bytes after the first key exchange count toward the rekey byte limit.
-if (this.state == ReplyKind.Secure) {
+if (this.state == SessionState.Secure) {
 this.bytesSinceKeyExchange += read;
 }
 length += read;
@@ -445,7 +445,7 @@ return;
 }
 this.remoteVersionBytes = bytes;
 this.Log(LogLevel.Info, "Remote SSH version: {0}", line);
-this.state = ReplyKind.Negotiating;
+this.state = SessionState.Negotiating;
 if (!line.StartsWith("SSH-1.99") && !line.StartsWith("SSH-2.")) {
 throw new SshException(true, DisconnectReason.ProtocolVersionNotSupported, "Unsupported protocol version.");
 }
@@ -469,7 +469,7 @@ this.BeginReceive(this.inboundCipher.HeaderLength);
 
 public void Connect() {
 lock (this.syncRoot) {
-if (this.state != ReplyKind.None) {
+if (this.state != SessionState.None) {
 throw new InvalidOperationException("Session has already been started.");
 }
 }
@@ -477,11 +477,11 @@ try {
 this.SendVersion();
 // The state is set only after the version has been written; a failure above leaves it to the catch
 // block.
-this.state = ReplyKind.AwaitingVersion;
+this.state = SessionState.AwaitingVersion;
 this.timer.Change(TimerPeriod, TimerPeriod);
 this.BeginReceive(1);
 } catch (Exception ex) {
-this.state = ReplyKind.Closed;
+this.state = SessionState.Closed;
 this.socket.Disconnect();
 this.timer.Dispose();
 throw new SshException(false, DisconnectReason.ByApplication, "Session initialization failure.", ex);
@@ -490,10 +490,10 @@ throw new SshException(false, DisconnectReason.ByApplication, "Session initializ
 
 private void ProcessInput() {
 switch (this.state) {
-case ReplyKind.AwaitingVersion:
+case SessionState.AwaitingVersion:
 this.ReadVersion();
 return;
-case ReplyKind.Closed:
+case SessionState.Closed:
 throw new SshException(false, DisconnectReason.ByApplication, "Invalid session state.");
 default:
 // A zero pendingLength means no header has been read yet. A nonzero value means the first block
@@ -549,7 +549,7 @@ ReturnCode code = (ReturnCode)data.ReadByte();
 LogLevel level;
 switch (code) {
 case ReturnCode.Disconnect:
-this.state = ReplyKind.Disconnecting;
+this.state = SessionState.Disconnecting;
 level = LogLevel.Verbose;
 break;
 case ReturnCode.Ignore:
@@ -628,7 +628,7 @@ ServiceRequest request;
 ServiceAccept accept;
 switch (code) {
 case ReturnCode.Disconnect:
-this.state = ReplyKind.Disconnecting;
+this.state = SessionState.Disconnecting;
 new DisconnectMessage(data);
 this.Shutdown("Disconnect requested by the remote side.", DisconnectReason.ByApplication);
 return false;
@@ -639,10 +639,10 @@ case ReturnCode.Debug:
 new DebugMessage(data);
 break;
 case ReturnCode.ServiceRequest:
-if (this.kind != ChannelState.Server) {
+if (this.kind != SessionKind.Server) {
 throw new SshException(true, DisconnectReason.ProtocolError, "Only the client can initiate an authentication.");
 }
-if (this.state != ReplyKind.Secure) {
+if (this.state != SessionState.Secure) {
 throw new SshException(true, DisconnectReason.ByApplication, "Authentication is only allowed over a secure channel.");
 }
 if (this.authentication != null) {
@@ -723,7 +723,7 @@ this.sessionId = this.keyExchange.ExchangeHash;
 this.keyExchange = null;
 this.remoteInit = null;
 this.localInit = null;
-this.state = ReplyKind.Secure;
+this.state = SessionState.Secure;
 this.lastKeyExchange = Environment.TickCount;
 this.bytesSinceKeyExchange = 0L;
 // Releases senders blocked in SendPacket.
@@ -742,7 +742,7 @@ KeyExchanged(this, EventArgs.Empty);
 } catch {
 }
 // On the client side, authentication is started only once, after the first exchange.
-if (this.kind == ChannelState.Client && this.authentication == null) {
+if (this.kind == SessionKind.Client && this.authentication == null) {
 this.authentication = this.CreateAuthentication();
 this.authentication.Start();
 }
@@ -753,7 +753,7 @@ lock (this.syncRoot) {
 this.service = this.authentication.CreateSession();
 this.authentication = null;
 }
-if (this.kind == ChannelState.Server) {
+if (this.kind == SessionKind.Server) {
 this.Log(LogLevel.Info, "Authenticated as '{0}' for '{1}'.", this.service.User.Name, this.service.ServiceName);
 }
 this.service.SetTransport(this);
@@ -774,7 +774,7 @@ try {
 int now = Environment.TickCount;
 int idle = (now - this.lastActivity) / 1000;
 int sinceKeyExchange;
-if (this.state == ReplyKind.AwaitingVersion) {
+if (this.state == SessionState.AwaitingVersion) {
 if (idle >= InitializationTimeout / 1000) {
 this.Log(LogLevel.Warning, "Session initialization timed out after {0} seconds of inactivity.", idle);
 this.Shutdown("Session initialization timed out.", DisconnectReason.ByApplication);
@@ -831,16 +831,16 @@ this.Shutdown("Session closed.", DisconnectReason.ByApplication);
 private void Shutdown(string message, DisconnectReason reason) {
 DisconnectMessage disconnect;
 byte[] data;
-if (this.state != ReplyKind.Closed) {
+if (this.state != SessionState.Closed) {
 try {
 switch (this.state) {
-case ReplyKind.Negotiating:
-case ReplyKind.Secure:
-case ReplyKind.Disconnecting:
+case SessionState.Negotiating:
+case SessionState.Secure:
+case SessionState.Disconnecting:
 disconnect = new DisconnectMessage(reason, message);
 this.SendPacket(disconnect);
 break;
-case ReplyKind.PlainText:
+case SessionState.PlainText:
 data = Encoding.ASCII.GetBytes(message);
 this.socket.Write(data, 0, data.Length);
 break;
@@ -853,7 +853,7 @@ this.Log(LogLevel.Debug, "Disconnect message not sent, session already closed.")
 }
 }
 lock (this.syncRoot) {
-this.state = ReplyKind.Closed;
+this.state = SessionState.Closed;
 this.socket.Disconnect();
 }
 }
@@ -878,7 +878,7 @@ this.Shutdown("Internal server error.", DisconnectReason.ByApplication);
 }
 try {
 lock (this.syncRoot) {
-this.state = ReplyKind.Closed;
+this.state = SessionState.Closed;
 this.socket.Disconnect();
 this.timer.Dispose();
 if (this.service != null) {

@@ -9,7 +9,7 @@ namespace Pipes {
 		private readonly SessionSettings m_settings;
 
 		public SshSession(ISocket socket, int id, IServer server, SessionSettings settings)
-			: base(socket, id, ChannelState.Server) {
+			: base(socket, id, SessionKind.Server) {
 			m_server = server;
 			m_settings = settings;
 			InactivityTimeout = settings.InactivityTimeout;
