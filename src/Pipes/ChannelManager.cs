@@ -47,9 +47,9 @@ namespace Pipes {
 		}
 
 		/// <summary>
-		/// Returns the user's application.
+		/// Returns the user's paths.
 		/// </summary>
-		public override IPathContext Settings {
+		public override IPathContext Paths {
 			get { return m_session.Paths; }
 		}
 

@@ -9,7 +9,7 @@ namespace Pipes {
 
 		public abstract IChannel[] GetChannels();
 
-		public abstract IPathContext Settings { get; }
+		public abstract IPathContext Paths { get; }
 
 		/// <summary>
 		/// The signed-in user.
