@@ -35,7 +35,7 @@ namespace Pipes {
 			switch (type) {
 				case ReturnCode.GlobalRequest:
 					var request = new GlobalRequest(data);
-					// Every channel request is accepted without action; success is sent only when
+					// Every global request is accepted without action; success is sent only when
 					// the client asked for a reply.
 					if (request.WantReply) {
 						var response = new RequestSuccessMessage();
